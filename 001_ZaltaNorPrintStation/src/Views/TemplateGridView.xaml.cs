@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ZaltaNor.PrintStation.Views;
+
+public partial class TemplateGridView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML.
+    /// </summary>
+    public TemplateGridView()
+    {
+        InitializeComponent();
+    }
+}

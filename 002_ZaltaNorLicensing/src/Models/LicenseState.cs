@@ -1,0 +1,13 @@
+namespace ZaltaNor.Licensing.Models;
+
+public enum LicenseState
+{
+    NotActivated,
+    Valid,
+    Expired,
+    HardwareMismatch,
+    InvalidSignature,
+    Tampered,
+    ProductMismatch,
+    Deactivated,
+}
