@@ -114,9 +114,9 @@ public static class Gs1Database
     // Short factory helpers for readability
     internal static Gs1ApplicationIdentifierDefinition Ai(
         string ai, string name, string dataTitle, int length, bool numericOnly = true)
-        => new(ai, name, dataTitle, length, length, FixedLength: true, numericOnly);
+        => new(ai, name, dataTitle, length, length, IsFixedLength: true, numericOnly);
 
     internal static Gs1ApplicationIdentifierDefinition Ai(
         string ai, string name, string dataTitle, int minLength, int maxLength, bool numericOnly = false)
-        => new(ai, name, dataTitle, minLength, maxLength, FixedLength: false, numericOnly);
+        => new(ai, name, dataTitle, minLength, maxLength, IsFixedLength: false, numericOnly);
 }
