@@ -362,7 +362,7 @@ public sealed class SqliteJobLedger : IJobLedger, IDisposable
             {
                 steps.Add(new LedgerStep(
                     Enum.TryParse<JobStage>(reader.GetString(0), out var stage)
-                        ? stage : JobStage.Failed,
+                        ? stage : JobStage.Unknown,
                     ParseTime(reader.GetString(1)),
                     reader.IsDBNull(2) ? null : reader.GetString(2)));
             }

@@ -38,7 +38,7 @@ public sealed class AutomationProfile
     public bool ArchivePdf { get; set; }
 
     /// <summary>Režim potvrdenia tlače.</summary>
-    public PrintConfirmation PrintConfirmation { get; set; } = PrintConfirmation.None;
+    public PrintConfirmation PrintConfirmation { get; set; } = PrintConfirmation.Handover;
 
     /// <summary>Koľko sekúnd čakať na potvrdenie tlače; overuje sa len pri zapnutom <see cref="PrintConfirmation"/>.</summary>
     public int PrintWaitSeconds { get; set; } = 600;
@@ -71,7 +71,7 @@ public sealed class AutomationProfile
 
         // The wait range, 5 to 3600 seconds, is enforced only when confirmation is on; with None
         // any value, even negative, passes.
-        if (PrintConfirmation != PrintConfirmation.None)
+        if (PrintConfirmation != PrintConfirmation.Handover)
         {
             if (PrintWaitSeconds < MinimumPrintWaitSeconds || PrintWaitSeconds > MaximumPrintWaitSeconds)
             {

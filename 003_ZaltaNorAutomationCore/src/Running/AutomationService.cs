@@ -169,8 +169,8 @@ public sealed class AutomationService : IAsyncDisposable
         var runner = new ProfileRunner(
             running.Profile,
             _ledger,
-            _printer,
-            message => Log?.Invoke(message));
+            _printer);
+        runner.Log += message => Log?.Invoke(message);
 
         ITriggerSource? source = null;
 
@@ -193,7 +193,7 @@ public sealed class AutomationService : IAsyncDisposable
                 {
                     // Built only when absent: a source survives a clean pass, and is rebuilt after
                     // a waited-out failure because that path clears it.
-                    source ??= _triggers.Build(running.Profile);
+                    source ??= _triggers.Create(running.Profile);
 
                     var failuresCleared = false;
 
@@ -207,10 +207,10 @@ public sealed class AutomationService : IAsyncDisposable
                     var interleave = UsesLanes(running.Profile);
 
                     await foreach (var batch in
-                        source.ReadBatchesAsync(running.Cancellation.Token).ConfigureAwait(false))
+                        source.WatchAsync(running.Cancellation.Token).ConfigureAwait(false))
                     {
                         // Runs once per pass, on the first batch, which is the proof that the
-                        // source answered; the back-off count resets here, not when Build
+                        // source answered; the back-off count resets here, not when Create
                         // succeeds.
                         if (!failuresCleared)
                         {
@@ -289,7 +289,7 @@ public sealed class AutomationService : IAsyncDisposable
                 }
                 catch
                 {
-                    Fault(running, CoreText.Text("Runner_StoppedOnUnexpectedError"));
+                    Fault(running, CoreText.Get("Runner_StoppedOnUnexpectedError"));
                     throw;
                 }
             }

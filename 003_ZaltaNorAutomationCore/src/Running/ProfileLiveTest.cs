@@ -94,7 +94,7 @@ public sealed class ProfileLiveTest
             }
             catch (OperationCanceledException)
             {
-                // Caller cancellation still reports the partial counts gathered so far. InFlight
+                // Caller cancellation still reports the partial counts gathered so far. Skipped
                 // keeps whatever Nothing sets, because it is not recomputed here.
                 return ProfileLiveTestResult.Nothing(LiveTestOutcome.Cancelled) with
                 {
@@ -122,7 +122,7 @@ public sealed class ProfileLiveTest
                 Rows: rows,
                 Printed: printed,
                 Failed: failed,
-                InFlight: Math.Max(0, rows - printed - failed),
+                Skipped: Math.Max(0, rows - printed - failed),
                 Batches: batches,
                 Details: details);
     }

@@ -138,7 +138,7 @@ public sealed class ProfileRunner
 
         // Skipped rows are not in the outcome; they were settled with the source one by one as
         // they were skipped.
-        var outcome = new BatchOutcome(tally.Printed, tally.Failed);
+        var outcome = new BatchOutcome(tally.Printed, tally.Failed, Quarantined: 0);
         await batch.Ack.BatchFinishedAsync(outcome, cancellationToken).ConfigureAwait(false);
         return outcome;
     }
@@ -445,7 +445,7 @@ public sealed class ProfileRunner
                     var error = new JobError(
                         transient ? "LP-2100" : "LP-2101",
                         Describe(ex),
-                        Retryable: !transient);
+                        Permanent: !transient);
 
                     foreach (var (row, _) in items)
                     {
@@ -503,7 +503,7 @@ public sealed class ProfileRunner
                     var error = new JobError(
                         transient ? "LP-2100" : "LP-2101",
                         Describe(ex),
-                        Retryable: !transient);
+                        Permanent: !transient);
 
                     await FailAsync(batch, row, error, cancellationToken).ConfigureAwait(false);
                     return RowResult.Failed;

@@ -83,6 +83,17 @@ public sealed class TriggerFactory
         };
     }
 
+    /// <summary>
+    /// Runs the rest of the calling profile's flow in the profile's data culture, the way a print
+    /// runs in its own image-asset scope: the culture flows with the async context, so the batches
+    /// of each profile are read, mapped and printed in their own culture and the host's stays as it is.
+    /// </summary>
+    public void ActivateOriginScope(AutomationProfile profile)
+    {
+        ArgumentNullException.ThrowIfNull(profile);
+        System.Globalization.CultureInfo.CurrentCulture = CultureFor(profile);
+    }
+
     /// <summary>Získa databázový provider pre connection string profilu.</summary>
     private System.Data.Common.DbProviderFactory ResolveProvider(AutomationProfile profile) => _providerFactory is null
         ? throw new InvalidOperationException(CoreText.Format("Runner_NoDatabaseProvider", profile.Name))

@@ -430,7 +430,7 @@ public sealed class FolderTriggerSource : ITriggerSource, IDisposable
 		// Complete is always accepted. Unverifiable is accepted unless the last verifiable file
 		// ended with a line break.
 		if (!(completeness == CsvCompleteness.Complete
-			|| (completeness == CsvCompleteness.Unverifiable && !_exporterEndsWithLineBreak.GetValueOrDefault())))
+			|| (completeness == CsvCompleteness.CompleteWithoutLineBreak && !_exporterEndsWithLineBreak.GetValueOrDefault())))
 		{
 			// Settled but incomplete: more may be coming. A writer that never finishes its file gets
 			// a bounded grace before the file is taken anyway.

@@ -1,5 +1,4 @@
 using System;
-using ZaltaNor.Engine.Diagnostics;
 
 namespace ZaltaNor.Automation.Core.Triggers;
 

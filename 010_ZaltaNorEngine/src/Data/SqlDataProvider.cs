@@ -26,9 +26,12 @@ public sealed class SqlDataProvider : IDataProvider
         _factory = factory;
     }
 
-    public async Task<DataTable> GetDataAsync(DataSourceDefinition definition)
+    public Task<DataTable> GetDataAsync(DataSourceDefinition definition) => GetDataAsync(definition, null);
+
+    /// <summary>Runs the query with its parameters (e.g. "@code") bound by name, never pasted in.</summary>
+    public async Task<DataTable> GetDataAsync(DataSourceDefinition definition, IReadOnlyDictionary<string, object?>? parameters)
     {
-        EngineLicense.Require(Feature.DataSourceSql);
+        EngineLicense.Require(Feature.DatabaseSource);
         ValidateDefinition(definition);
 
         await using DbConnection connection = CreateConnection(definition.ConnectionString);
@@ -37,6 +40,13 @@ public sealed class SqlDataProvider : IDataProvider
         await using DbCommand command = connection.CreateCommand();
         command.CommandText = definition.Query;
         command.CommandType = CommandType.Text;
+        foreach (var (name, value) in parameters ?? new Dictionary<string, object?>())
+        {
+            DbParameter parameter = command.CreateParameter();
+            parameter.ParameterName = name;
+            parameter.Value = value ?? DBNull.Value;
+            command.Parameters.Add(parameter);
+        }
 
         DataTable table = new DataTable();
 
@@ -63,7 +73,7 @@ public sealed class SqlDataProvider : IDataProvider
 
     public async Task<IReadOnlyList<string>> GetColumnNamesAsync(DataSourceDefinition definition)
     {
-        EngineLicense.Require(Feature.DataSourceSql);
+        EngineLicense.Require(Feature.DatabaseSource);
         ValidateDefinition(definition);
 
         await using DbConnection connection = CreateConnection(definition.ConnectionString);

@@ -220,8 +220,9 @@ public static class TransformationEngine
             {
                 long result = n + r.Amount;
                 int width = value.Length;
-                string s = result.ToString(CultureInfo.InvariantCulture);
-                return (width > s.Length) ? s.PadLeft(width, '0') : s;
+                // The sign stays in front of the zeros: "003" - 10 gives "-07", not "0-7".
+                string digits = Math.Abs(result).ToString(CultureInfo.InvariantCulture).PadLeft(width - (result < 0 ? 1 : 0), '0');
+                return result < 0 ? "-" + digits : digits;
             }
             return value;
         }

@@ -98,7 +98,7 @@ public static class SheetComposer
                 renderer.RenderLabel(document, target, data, addWatermark, false);
                 target.RestoreState();
 
-                if (counterMode == SheetCounterMode.PerPageAtEnd)
+                if (counterMode == SheetCounterMode.AdvanceAfterEachLabel)
                 {
                     AdvanceCounters(document);
                 }

@@ -14,5 +14,9 @@ namespace ZaltaNor.Engine.Printing {
         /// The counter is advanced by a callback for each label.
         /// </summary>
         PerLabelCallback,
+        /// <summary>
+        /// The counter is left alone.
+        /// </summary>
+        None,
     }
 }

@@ -53,6 +53,5 @@ public static class PrintOrientation
     {
         ArgumentNullException.ThrowIfNull(target);
         target.RestoreState();
-        target.RestoreState();
     }
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using SkiaSharp;
 using ZaltaNor.Core.Interfaces;
+using ZaltaNor.Core.Models;
 
 namespace ZaltaNor.Engine.Rendering;
 
@@ -494,6 +495,13 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
     {
         ArgumentNullException.ThrowIfNull(imageData);
 
+        // A dither preview shows the image as its printed dots, already laid out in the box.
+        if (DitherPreviewDpi is > 0 && ImageDithering.PreviewPng(imageData, width, height, stretch, DitherPreviewDpi.Value, ImageDitherPattern.Diffusion) is { } dots)
+        {
+            DrawDeviceImage(dots, x, y, width, height);
+            return;
+        }
+
         using var bitmap = SKBitmap.Decode(imageData);
         // Data that cannot be decoded is silently skipped.
         if (bitmap is null) return;
@@ -539,9 +547,8 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
         _canvas.Translate(MmToPixels(dx), MmToPixels(dy));
     public void Rotate(double degrees, double centerX, double centerY)
     {
-        // The canvas state is saved here and not restored. The caller must pair each Rotate with
-        // RestoreState, or the rotation leaks into later drawing.
-        _canvas.Save();
+        // The canvas state is not saved here: the caller brackets Rotate with SaveState and
+        // RestoreState, so each rotation is undone by exactly one restore.
         // Rotation happens about the given centre in mm: move the centre to the origin, rotate,
         // then move back.
         _canvas.Translate(MmToPixels(centerX), MmToPixels(centerY));

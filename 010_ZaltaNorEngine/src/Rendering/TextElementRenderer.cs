@@ -48,7 +48,8 @@ public sealed class TextElementRenderer : IElementRenderer<TextElement>
             element.FontWeight, element.FontStyle,
             element.Color,
             element.HorizontalAlignment.ToString(),
-            element.VerticalAlignment.ToString());
+            element.VerticalAlignment.ToString(),
+            wrapText: false);
 
         if (element.Rotation != 0)
             target.RestoreState();

@@ -1,0 +1,56 @@
+using ZaltaNor.Automation.Core.Ledger;
+using ZaltaNor.Automation.Core.Running;
+using ZaltaNor.Automation.Core.Triggers;
+using ZaltaNor.Tests.TestSupport;
+using static ZaltaNor.Tests.AutomationCore.AutomationTestKit;
+
+namespace ZaltaNor.Tests.AutomationCore;
+
+public class AutomationServiceTests
+{
+    [Fact]
+    public async Task A_profile_starts_stops_and_restarts()
+    {
+        var root = TestEnvironment.NewTempFolder("service");
+        var inbox = Directory.CreateDirectory(Path.Combine(root, "in")).FullName;
+        var printer = new RecordingPrinter();
+        var profile = Profile(Folder(inbox));
+        using var ledger = new SqliteJobLedger(Path.Combine(root, "ledger.db"));
+        await using var service = new AutomationService(ledger,
+            new TriggerFactory(ledger, root, folderScanInterval: TimeSpan.FromMilliseconds(100)), printer);
+        ProfileState State() => service.Statuses().SingleOrDefault()?.State ?? ProfileState.Stopped;
+
+        service.Start(profile);
+        File.WriteAllText(Path.Combine(inbox, "one.csv"), "Template,Printer,Copies\nA.lpx,P1,1\n");
+        await Eventually(() => printer.Jobs.Count == 1);
+        Assert.Equal(ProfileState.Running, State());
+
+        await service.StopAsync(profile.Id);
+        File.WriteAllText(Path.Combine(inbox, "two.csv"), "Template,Printer,Copies\nB.lpx,P1,1\n");
+        await Task.Delay(700);
+        Assert.Single(printer.Jobs);
+        Assert.Empty(service.Statuses());
+
+        service.Start(profile);
+        await Eventually(() => printer.Jobs.Count == 2);
+        Assert.Equal("B.lpx", printer.Jobs.Last().TemplateReference);
+    }
+
+    [Fact]
+    public async Task Recovery_quarantines_rows_a_previous_run_left_in_progress()
+    {
+        var root = TestEnvironment.NewTempFolder("service");
+        using var ledger = new SqliteJobLedger(Path.Combine(root, "ledger.db"));
+        var row = new TriggerRow("1", new Dictionary<string, string> { ["Name"] = "Anna" });
+        await ledger.TryClaimAsync("p", "b", row);
+        await ledger.TryClaimAsync("p", "b2", new TriggerRow("2", new Dictionary<string, string>()));
+        await ledger.MarkPrintedAsync("p", "b2", "2", new PrintReceipt("P1", 1, "fp", DateTimeOffset.UtcNow));
+        await using var service = new AutomationService(ledger, new TriggerFactory(ledger, root), new RecordingPrinter());
+
+        Assert.Equal(1, await service.RecoverAsync());
+        var quarantined = await ledger.GetRowAsync("p", "b", "1");
+        Assert.Equal((RowState.Quarantined, "LP-1900"), (quarantined!.State, quarantined.ErrorCode));
+        Assert.Equal(RowState.Printed, (await ledger.GetRowAsync("p", "b2", "2"))!.State);
+        Assert.False(await ledger.TryClaimAsync("p", "b", row));
+    }
+}
