@@ -135,6 +135,16 @@ public partial class App : Application
         var store = new ProfileStore(profilesFolder);
         var drafts = new WizardDraftStore(draftsFolder);
 
+        // Checked before the headless start and before any window is shown; a refusal exits
+        // with code 3.
+        var refusal = AutomationLicense.Refusal(EngineLicense.Current.Status);
+        if (refusal is not null)
+        {
+            MessageBox.Show(refusal, Strings.Get("App_Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            Shutdown(3);
+            return;
+        }
+
         // Started before the window is shown: a service reads these files while
         // no user is logged on at all.
         if (e.Args.Contains("--service"))
@@ -166,16 +176,6 @@ public partial class App : Application
             providers, language, action => Dispatcher.BeginInvoke(action), reprint, renderCheck,
             heartbeat, serviceLog, liveTest);
         viewModel.PdfArchiveFolder = Path.Combine(DataRoot, "PdfArchive");
-
-        // Checked after the view model is built but before any window is shown; a refusal exits
-        // with code 3.
-        var refusal = AutomationLicense.Refusal(EngineLicense.Current.Status);
-        if (refusal is not null)
-        {
-            MessageBox.Show(refusal, Strings.Get("App_Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
-            Shutdown(3);
-            return;
-        }
 
         var trialNotice = AutomationLicense.TrialNotice(EngineLicense.Current.Status);
         if (trialNotice is not null)

@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public IReadOnlyList<LanguageOption> LanguageOptions { get; } =
         LanguageService.AvailableLanguages
-            .Select(l => new LanguageOption(l.Code, l.DisplayName))
+            .Select(l => new LanguageOption(l.Code, l.Name))
             .ToArray();
 
     public LanguageOption SelectedLanguageOption
@@ -436,7 +436,7 @@ public sealed partial class MainViewModel : ObservableObject
         string exported = String.Format(Strings.Notice_ProfileExported, row.Profile.Name, dialog.FileName);
         // Only SQL Server triggers add the warning; other trigger kinds get the plain exported
         // notice.
-        if (row.Profile.Trigger.Kind == TriggerKind.SqlServer)
+        if (row.Profile.Trigger.Kind == TriggerKind.Database)
         {
             // Say so: the export carries a working credential, and people move these files.
             exported += " " + Strings.Notice_ExportContainsConnectionString;
@@ -790,9 +790,9 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Paused counts as active along with Printing and Retrying.
+    /// Starting and Waiting count as active along with Running.
     /// </summary>
-    private static bool IsActive(ProfileState state) => state is ProfileState.Printing or ProfileState.Retrying or ProfileState.Paused;
+    private static bool IsActive(ProfileState state) => state is ProfileState.Running or ProfileState.Waiting or ProfileState.Starting;
 
     public async Task RefreshLiveAsync()
     {
@@ -837,9 +837,9 @@ public sealed partial class MainViewModel : ObservableObject
                 row.Events = 0;
                 continue;
             }
-            // A state name this enum does not know is shown as Idle rather than failing the
+            // A state name this enum does not know is shown as Stopped rather than failing the
             // refresh.
-            ProfileState parsed = Enum.TryParse(state.State, out ProfileState p) ? p : ProfileState.Idle;
+            ProfileState parsed = Enum.TryParse(state.State, out ProfileState p) ? p : ProfileState.Stopped;
             row.Live = parsed;
             row.LastError = state.LastError;
             row.StartedUtc = state.StartedUtc;

@@ -540,7 +540,7 @@ public sealed class WindowsPrintService : IPrintService
         }
 
         // Other destinations get the XPS sheet composition.
-        WriteSheetJob(document, layout, labels, printerName, addWatermark, 0, SheetCounterMode.PerLabel, onBeforeLabel, copiesPerPage);
+        WriteSheetJob(document, layout, labels, printerName, addWatermark, 0, SheetCounterMode.PerLabelCallback, onBeforeLabel, copiesPerPage);
         return true;
     }
 
@@ -593,13 +593,13 @@ public sealed class WindowsPrintService : IPrintService
             System.Windows.Media.TextOptions.SetTextFormattingMode(visual, System.Windows.Media.TextFormattingMode.Display);
             using (var dc = visual.RenderOpen())
             {
-                var target = new WpfRenderTarget(dc, printerDpi, forPrint: true);
+                var target = new WpfRenderTarget(dc, printerDpi, binaryRaster: true);
                 // The white fill must come first. Uncovered areas would otherwise stay transparent
                 // zero pixels, which convert to dark gray values and would print as solid black.
                 target.DrawRectangle(0, 0, pageWidthMm, pageHeightMm, "#FFFFFF", null, 0);
 
                 SheetComposer.PaintPage(_labelRenderer, target, document, layout, labels, ref index, 0, addWatermark,
-                    SheetCounterMode.PerLabel, onBeforeLabel, copiesPerPage);
+                    SheetCounterMode.PerLabelCallback, onBeforeLabel, copiesPerPage);
             }
 
             AppendRasterLabel(zpl, visual, widthDots, heightDots, printerDpi, "^LH0,0");
@@ -967,7 +967,7 @@ public sealed class WindowsPrintService : IPrintService
             System.Windows.Media.TextOptions.SetTextFormattingMode(visual, System.Windows.Media.TextFormattingMode.Display);
             using (var dc = visual.RenderOpen())
             {
-                var target = new WpfRenderTarget(dc, dpiScale: printerDpi, forPrint: true);
+                var target = new WpfRenderTarget(dc, dpi: printerDpi, binaryRaster: true);
                 // The white background is drawn at the label size in millimetres, and the renderer
                 // then paints over it on the same visual.
                 target.DrawRectangle(0, 0, document.Metadata.PrintWidth, document.Metadata.PrintHeight, "#FFFFFF", null, 0);
@@ -1590,9 +1590,9 @@ public sealed class WindowsPrintService : IPrintService
         // itself.
         if (string.Equals(origPort, outputFilePath, StringComparison.OrdinalIgnoreCase))
         {
-            // When the port already is the output file, the job prints normally with no
+            // When the port already is the output file, the job prints through the driver with no
             // redirection and no restore step.
-            ExecutePrintJob(document, placeholders, printerName, copies, onBeforePage, addWatermark, copiesPerPage);
+            ExecutePrintJobDirect(document, placeholders, printerName, copies, onBeforePage, addWatermark, copiesPerPage);
             return;
         }
         // For drivers that ignore user-chosen output paths: temporarily point the printer's own port at the
@@ -1614,7 +1614,7 @@ public sealed class WindowsPrintService : IPrintService
             // This is set only after the port has actually been switched, so the finally block
             // restores only a port that was changed.
             redirected = true;
-            ExecutePrintJob(document, placeholders, printerName, copies, onBeforePage, addWatermark, copiesPerPage);
+            ExecutePrintJobDirect(document, placeholders, printerName, copies, onBeforePage, addWatermark, copiesPerPage);
             // Wait until the spooler has finished writing, but never past the deadline.
             WaitForSpoolerDrain(printerName, 15_000);
         }

@@ -300,7 +300,7 @@ namespace ZaltaNor.Printing.Windows
         }
 
         public void DrawRichText(
-            IEnumerable<(string Text, string FontFamily, double FontSize, string? FontWeight, string? FontStyle, string? Color, bool IsUnderline)> runs,
+            IEnumerable<(string Text, string FontFamily, double FontSize, string? FontWeight, string? FontStyle, string? Color, bool Underline)> runs,
             double x, double y, double maxWidth, double maxHeight)
         {
             double xWpf = MmToWpf(x), yWpf = MmToWpf(y);
@@ -427,7 +427,7 @@ namespace ZaltaNor.Printing.Windows
 
         private FormattedText BuildRichRunFormattedText(
             string text,
-            (string Text, string FontFamily, double FontSize, string? FontWeight, string? FontStyle, string? Color, bool IsUnderline) run)
+            (string Text, string FontFamily, double FontSize, string? FontWeight, string? FontStyle, string? Color, bool Underline) run)
         {
             var typeface = new Typeface(
                 new FontFamily(run.FontFamily),
@@ -447,7 +447,7 @@ namespace ZaltaNor.Printing.Windows
                 new SolidColorBrush(ParseColor(run.Color)),
                 TextLayoutPixelsPerDip);
 
-            if (run.IsUnderline)
+            if (run.Underline)
                 ft.SetTextDecorations(TextDecorations.Underline);
 
             return ft;

@@ -95,11 +95,11 @@ public static class AutomationLicense
             return null;
 
         // The arms are checked in order. A non-empty validation message is shown only for invalid
-        // statuses other than NoToken. A valid status reaching here must hold the wrong edition.
+        // statuses other than NotActivated. A valid status reaching here must hold the wrong edition.
         // Null and every other case fall to not activated.
         return status switch
         {
-            { IsValid: false, State: not LicenseState.NoToken, Message.Length: > 0 } =>
+            { IsValid: false, State: not LicenseState.NotActivated, Message.Length: > 0 } =>
                 CoreText.Format("License_Invalid", status.Message),
             { IsValid: true, Token: { } token } =>
                 CoreText.Format("License_WrongEdition", token.Edition ?? "?", RequiredEdition),

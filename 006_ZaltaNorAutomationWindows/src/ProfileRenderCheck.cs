@@ -44,9 +44,9 @@ public sealed class ProfileRenderCheck
             foreach (var row in rows)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // Rows that did not run Ok, or that name no template, are skipped without any
+                // Rows that were not mapped, or that name no template, are skipped without any
                 // issue.
-                if (row.Outcome != ProfileTestRunOutcome.Ok || string.IsNullOrWhiteSpace(row.Template)) continue;
+                if (row.Outcome != ProfileTestRunOutcome.Mapped || string.IsNullOrWhiteSpace(row.Template)) continue;
 
                 ResolvedTemplate template;
                 try

@@ -139,7 +139,7 @@ public sealed class WindowsJobPrinter : IJobPrinter
         var (fingerprint, queuedBefore) = await SubmitAsync(
             job, perLabel, reportStage, cancellationToken).ConfigureAwait(false);
 
-        await reportStage(JobStage.Confirming, null).ConfigureAwait(false);
+        await reportStage(JobStage.Spooled, null).ConfigureAwait(false);
         if (queuedBefore is not null)
         {
             await WaitForQueueAsync(
@@ -231,7 +231,7 @@ public sealed class WindowsJobPrinter : IJobPrinter
         var (fingerprint, queuedBefore) = await SubmitAsync(
             envelope, perLabel, reportStage, cancellationToken).ConfigureAwait(false);
 
-        await reportStage(JobStage.Confirming, null).ConfigureAwait(false);
+        await reportStage(JobStage.Spooled, null).ConfigureAwait(false);
         if (queuedBefore is not null)
         {
             await WaitForQueueAsync(
@@ -259,14 +259,14 @@ public sealed class WindowsJobPrinter : IJobPrinter
     {
         await EnsurePrinterKnownAsync(job.PrinterName, cancellationToken).ConfigureAwait(false);
 
-        await reportStage(JobStage.Resolving, job.PrinterName).ConfigureAwait(false);
+        await reportStage(JobStage.PrinterResolved, job.PrinterName).ConfigureAwait(false);
         var resolved = await _templateResolver.ResolveAsync(
             job.TemplateReference, job.TemplateRoot, cancellationToken).ConfigureAwait(false);
 
         // Stored before anything is sent to the printer.
         var fingerprint = await _templateArchive.StoreAsync(resolved.FilePath, cancellationToken)
             .ConfigureAwait(false);
-        await reportStage(JobStage.Submitting, resolved.FilePath).ConfigureAwait(false);
+        await reportStage(JobStage.TemplateResolved, resolved.FilePath).ConfigureAwait(false);
         HashSet<int>? queuedBefore = null;
         // A counter range forces the shared instance even on a template without counters, so the
         // seed below lands on the document that is printed.
@@ -318,9 +318,9 @@ public sealed class WindowsJobPrinter : IJobPrinter
 
             // Snapshot immediately before the hand-off: only a job queued after this
             // snapshot can be one this run created.
-            if (job.Confirmation is not PrintConfirmation.Unconfirmed)
+            if (job.Confirmation is not PrintConfirmation.Handover)
             {
-                // With Unconfirmed, no snapshot is taken. SubmitAsync then returns null, and the
+                // With Handover, no snapshot is taken. SubmitAsync then returns null, and the
                 // callers skip the queue wait.
                 queuedBefore = SnapshotOwnJobs(job.PrinterName);
             }
@@ -350,8 +350,8 @@ public sealed class WindowsJobPrinter : IJobPrinter
                             AdvanceElementCounters(document);
                         }
                     },
-                    simulate: false,
-                    copies: 1).ConfigureAwait(false);
+                    addWatermark: false,
+                    copiesPerPage: 1).ConfigureAwait(false);
             }
             catch
             {
@@ -451,7 +451,7 @@ public sealed class WindowsJobPrinter : IJobPrinter
                 return;
             }
             // In this mode the run counts as confirmed once none of our jobs is still spooling.
-            if (confirmation == PrintConfirmation.Required &&
+            if (confirmation == PrintConfirmation.Spooled &&
                 ours.All(static j => !j.IsSpooling))
             {
                 return;
@@ -679,7 +679,7 @@ public sealed class WindowsJobPrinter : IJobPrinter
         var text = start.ToString(CultureInfo.InvariantCulture);
         foreach (var element in document.Elements)
         {
-            if (element is TextElement { CounterActive: true } text2)
+            if (element is TextElement { CounterEnabled: true } text2)
             {
                 text2.CounterCurrentValue = start;
             }
@@ -707,7 +707,7 @@ public sealed class WindowsJobPrinter : IJobPrinter
     {
         foreach (var element in document.Elements)
         {
-            if (element is TextElement { CounterActive: true } text)
+            if (element is TextElement { CounterEnabled: true } text)
             {
                 // A step of zero would never move the counter, so it is treated as 1. Negative
                 // steps are applied as they are.
@@ -720,7 +720,7 @@ public sealed class WindowsJobPrinter : IJobPrinter
 
     private static bool HasCounters(LabelDocument document)
         => document.Elements.Any(element =>
-            element is TextElement { CounterActive: true }
+            element is TextElement { CounterEnabled: true }
             || (DataSourceOf(element)?.Segments.Any(s => s.Kind == ContentSegmentKind.Counter) ?? false));
 
     private static ContentSource? DataSourceOf(ElementBase element) => element switch

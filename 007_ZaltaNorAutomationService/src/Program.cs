@@ -92,7 +92,8 @@ var jobPrinter = new WindowsJobPrinter(
     imageStore,
     new WindowsSpoolMonitor());
 
-var triggerFactory = new TriggerFactory(ledger, AutomationPaths.StateDirectory);
+// Database profiles get the SQL Server provider the automation app uses.
+var triggerFactory = new TriggerFactory(ledger, AutomationPaths.StateDirectory, _ => Microsoft.Data.SqlClient.SqlClientFactory.Instance);
 // The ledger is shared by the trigger factory, the automation engine and the host.
 var automation = new AutomationService(ledger, triggerFactory, jobPrinter);
 // The host is given instances that are already built; the event-log writer is the real one only

@@ -11,6 +11,7 @@ using ZaltaNor.Engine.Barcodes;
 using ZaltaNor.Engine.Rendering;
 using ZaltaNor.Engine.Printing;
 using ZaltaNor.Licensing;
+using ZaltaNor.Printing.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Strings = ZaltaNor.Designer.Resources.Strings;
 

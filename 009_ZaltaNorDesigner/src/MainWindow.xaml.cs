@@ -855,7 +855,7 @@ public partial class MainWindow : Window
         vm is BarcodeElementViewModel
         {
             BarcodeType: Core.Models.BarcodeType.QRCode or Core.Models.BarcodeType.DataMatrix
-                or Core.Models.BarcodeType.Aztec or Core.Models.BarcodeType.MicroQRCode
+                or Core.Models.BarcodeType.Aztec or Core.Models.BarcodeType.MicroQR
         };
 
     private static void OnAdornerResizeDelta(ResizeDeltaEventArgs args, ElementViewModelBase vm, double zoom)

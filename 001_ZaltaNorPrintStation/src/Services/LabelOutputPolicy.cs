@@ -45,7 +45,7 @@ public class LabelOutputPolicy
         {
             // Only read, access and format failures are caught; any other exception still
             // propagates to the caller.
-            return LabelOrigin.Unknown;
+            return LabelOrigin.None;
         }
     }
 }

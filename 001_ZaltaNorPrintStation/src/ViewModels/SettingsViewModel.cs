@@ -222,7 +222,7 @@ public sealed partial class SettingsViewModel(
 	/// </summary>
 	private DataSourceDefinition _loadedDataSource = new();
 
-	public IReadOnlyList<LanguageOption> Languages => LanguageService.AvailableLanguages;
+	public IReadOnlyList<LanguageOption> Languages => [.. LanguageService.AvailableLanguages.Select(l => new LanguageOption(l.Code, l.Name))];
 
 	/// <summary>
 	/// Each flag compares InvalidField with a name written by ValidateScan; the InvalidField

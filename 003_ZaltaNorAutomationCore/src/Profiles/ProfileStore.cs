@@ -10,7 +10,8 @@ namespace ZaltaNor.Automation.Core.Profiles;
 /// </summary>
 public sealed class ProfileStore
 {
-    private static readonly JsonSerializerOptions Options = new()
+    /// <summary>The form of a profile file; the console's export and drafts write the same.</summary>
+    public static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,

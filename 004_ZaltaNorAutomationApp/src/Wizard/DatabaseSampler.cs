@@ -32,7 +32,7 @@ public sealed class DatabaseSampler
     /// A provider's <see cref="DbException"/>, an <see cref="InvalidOperationException"/> or a
     /// <see cref="TimeoutException"/> is reported as its message.
     /// </remarks>
-    public async Task<string?> TestConnectionAsync(string connectionString, CancellationToken cancellationToken)
+    public async Task<string?> TestConnectionAsync(string connectionString, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -51,7 +51,7 @@ public sealed class DatabaseSampler
     /// <summary>Runs <paramref name="settings"/>'s <c>SelectSql</c> and reads back what it returns.</summary>
     /// <param name="settings">The connection and query being configured.</param>
     /// <param name="rowLimit">The most rows to keep — a query can return anything, and the wizard shows a handful.</param>
-    public async Task<DatabaseSampleResult> SampleAsync(TriggerSettings settings, int rowLimit, CancellationToken cancellationToken)
+    public async Task<DatabaseSampleResult> SampleAsync(TriggerSettings settings, int rowLimit, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(settings);
         ArgumentException.ThrowIfNullOrWhiteSpace(settings.ConnectionString);

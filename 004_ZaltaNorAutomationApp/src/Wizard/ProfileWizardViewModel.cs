@@ -92,8 +92,8 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
         TemplateBinding = new BindingEditorViewModel(Strings.BindingSlot_Template, DetectedColumns, TemplateFiles) { HostsTemplateFolder = true };
         PrinterBinding = new BindingEditorViewModel(Strings.BindingSlot_Printer, DetectedColumns, InstalledPrinters);
         CopiesBinding = new BindingEditorViewModel(Strings.BindingSlot_Copies, DetectedColumns) { Mode = BindingSourceMode.Const, ConstValue = "1" };
-        CounterFromBinding = new BindingEditorViewModel(Strings.BindingSlot_CounterFrom, DetectedColumns, numeric: true) { IsEnabled = false };
-        CounterToBinding = new BindingEditorViewModel(Strings.BindingSlot_CounterTo, DetectedColumns, numeric: true) { IsEnabled = false };
+        CounterFromBinding = new BindingEditorViewModel(Strings.BindingSlot_CounterFrom, DetectedColumns, isOptional: true) { IsEnabled = false };
+        CounterToBinding = new BindingEditorViewModel(Strings.BindingSlot_CounterTo, DetectedColumns, isOptional: true) { IsEnabled = false };
 
         // Each binding editor refreshes the step's validation when it changes.
         foreach (var editor in MappingEditors)
@@ -341,7 +341,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
         Port = TcpPort,
         Framing = TcpFraming,
         FramingValue = NullIfBlank(TcpFramingValue),
-        Encoding = TriggerKind == TriggerKind.TcpConnection ? NullIfBlank(TcpEncoding) : NullIfBlank(FolderEncoding)
+        Encoding = TriggerKind == TriggerKind.Tcp ? NullIfBlank(TcpEncoding) : NullIfBlank(FolderEncoding)
     };
 
     private JobMapping BuildMapping()
@@ -368,7 +368,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
             MaxCopies = MaxCopies
         };
 
-        if (DataMode == DataMode.PerRowData)
+        if (DataMode == DataMode.Listed)
         {
             // DataColumns is filled only in per-row mode; in other modes it keeps the value a new
             // JobMapping gives it.
@@ -504,7 +504,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
 
     public IReadOnlyList<TriggerKind> TriggerKindChoices { get; } = new[]
     {
-        TriggerKind.FolderOfFiles, TriggerKind.NeutralTableOrView, TriggerKind.TcpConnection
+        TriggerKind.Folder, TriggerKind.Database, TriggerKind.Tcp
     };
 
     [ObservableProperty] private TriggerKind _triggerKind;
@@ -624,13 +624,13 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
         {
             switch (TriggerKind)
             {
-                case TriggerKind.FolderOfFiles:
+                case TriggerKind.Folder:
                     await LoadFolderSampleAsync().ConfigureAwait(true);
                     break;
-                case TriggerKind.NeutralTableOrView:
+                case TriggerKind.Database:
                     await LoadDatabaseSampleAsync().ConfigureAwait(true);
                     break;
-                case TriggerKind.TcpConnection:
+                case TriggerKind.Tcp:
                     await LoadTcpSampleAsync().ConfigureAwait(true);
                     break;
             }
@@ -785,9 +785,9 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
         {
             var (ok, message) = TriggerKind switch
             {
-                TriggerKind.FolderOfFiles => await Task.Run(TestFolder).ConfigureAwait(true),
-                TriggerKind.NeutralTableOrView => await TestDatabaseAsync().ConfigureAwait(true),
-                TriggerKind.TcpConnection => await Task.Run(TestTcpPort).ConfigureAwait(true),
+                TriggerKind.Folder => await Task.Run(TestFolder).ConfigureAwait(true),
+                TriggerKind.Database => await TestDatabaseAsync().ConfigureAwait(true),
+                TriggerKind.Tcp => await Task.Run(TestTcpPort).ConfigureAwait(true),
                 _ => (false, string.Format(Strings.TriggerUnsupportedFormat, TriggerKind))
             };
 
@@ -1271,7 +1271,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
                 return filterError;
         }
 
-        if (DataMode == DataMode.PerRowData)
+        if (DataMode == DataMode.Listed)
         {
             if (DataColumnRows.Count == 0)
                 return Strings.ValidateMapping_NoListedColumns;
@@ -1315,12 +1315,12 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
     [ObservableProperty] private bool _requireReprintComment = true;
 
     /// <summary>Whether the wait range below means anything at all.</summary>
-    public bool WaitApplies => PrintConfirmation != PrintConfirmation.None;
+    public bool WaitApplies => PrintConfirmation != PrintConfirmation.Handover;
 
     private string? ValidatePrintingStep()
     {
         // Without print confirmation the wait is not used, so any value is accepted.
-        if (PrintConfirmation == PrintConfirmation.None)
+        if (PrintConfirmation == PrintConfirmation.Handover)
             return null;
 
         // The wait must be between 5 and 3600 seconds inclusive; the default 600 passes.
@@ -1413,11 +1413,11 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
             var kind = Strings.Get("Enum_TriggerKind_" + TriggerKind);
             return TriggerKind switch
             {
-                TriggerKind.FolderOfFiles => string.Format(Strings.Summary_FolderFormat, kind,
+                TriggerKind.Folder => string.Format(Strings.Summary_FolderFormat, kind,
                     string.IsNullOrWhiteSpace(FolderPath) ? Strings.Summary_NotSet : FolderPath, FolderFilePattern),
-                TriggerKind.NeutralTableOrView => string.Format(Strings.Summary_DatabaseFormat, kind,
+                TriggerKind.Database => string.Format(Strings.Summary_DatabaseFormat, kind,
                     Strings.Get("Enum_ClaimMode_" + DatabaseClaim)),
-                TriggerKind.TcpConnection => string.Format(Strings.Summary_TcpFormat, kind, TcpPort),
+                TriggerKind.Tcp => string.Format(Strings.Summary_TcpFormat, kind, TcpPort),
                 _ => kind
             };
         }
@@ -1435,7 +1435,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
     {
         get
         {
-            if (DataMode != DataMode.PerRowData)
+            if (DataMode != DataMode.Listed)
                 return string.Format(Strings.Summary_DataRemainingFormat, RemainingColumnsPreview);
 
             var pairs = DataColumnRows.Where(row => !string.IsNullOrWhiteSpace(row.Placeholder))
@@ -1474,9 +1474,9 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
 
     public string TestNote => TriggerKind switch
     {
-        TriggerKind.FolderOfFiles => Strings.TestNote_Folder,
-        TriggerKind.NeutralTableOrView => Strings.TestNote_Database,
-        TriggerKind.TcpConnection => Strings.TestNote_Tcp,
+        TriggerKind.Folder => Strings.TestNote_Folder,
+        TriggerKind.Database => Strings.TestNote_Database,
+        TriggerKind.Tcp => Strings.TestNote_Tcp,
         _ => string.Empty
     };
 
@@ -1492,9 +1492,9 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
         {
             var rows = TriggerKind switch
             {
-                TriggerKind.FolderOfFiles => await LoadFolderTestBatchAsync().ConfigureAwait(true),
-                TriggerKind.NeutralTableOrView => await LoadDatabaseTestBatchAsync().ConfigureAwait(true),
-                TriggerKind.TcpConnection => LoadTcpTestBatch(),
+                TriggerKind.Folder => await LoadFolderTestBatchAsync().ConfigureAwait(true),
+                TriggerKind.Database => await LoadDatabaseTestBatchAsync().ConfigureAwait(true),
+                TriggerKind.Tcp => LoadTcpTestBatch(),
                 _ => null
             };
 

@@ -36,6 +36,9 @@ public sealed class Strings : INotifyPropertyChanged
 
     public string this[string key] => Get(key);
 
+    /// <summary>The text of <paramref name="key"/> with its {0}, {1}... filled in.</summary>
+    public static string Format(string key, params object?[] args) => string.Format(_currentCulture, Get(key), args);
+
     public static string App_Title => Get(nameof(App_Title));
     public static string Menu_ExportZpl => Get(nameof(Menu_ExportZpl));
     public static string Menu_ExportDriverData => Get(nameof(Menu_ExportDriverData));

@@ -17,6 +17,19 @@ public static class AppInfo
     /// <summary>Full version string used for the window title (e.g. "ZaltaNor Designer 1.6.0").</summary>
     public static string TitleSuffix => $"ZaltaNor Designer {Version}";
 
+    /// <summary>
+    /// When the running build was made: the last-write time (UTC) of the entry assembly, as the
+    /// About dialog shows it; the maintenance gate compares it with the licence's maintenance end.
+    /// </summary>
+    public static DateTime BuildDateUtc { get; } = ResolveBuildDateUtc();
+
+    private static DateTime ResolveBuildDateUtc()
+    {
+        var asm = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+        var path = string.IsNullOrEmpty(asm.Location) ? Environment.ProcessPath : asm.Location;
+        return !string.IsNullOrEmpty(path) && File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.UtcNow;
+    }
+
     private static string ResolveVersion()
     {
         var asm = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();

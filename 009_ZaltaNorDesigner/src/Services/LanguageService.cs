@@ -1,12 +1,13 @@
 using System;
 using System.Globalization;
 using System.IO;
-using ZaltaNor.Designer.Resources;
 
 namespace ZaltaNor.Designer.Services;
 
 /// <summary>
 /// Manages the UI language of the Designer. Supported languages: cs, en, de, sk. Czech (cs) is the default.
+/// PrintStation and the automation console compile this same file; <c>Strings</c> is each program's own
+/// resource facade (a global using in its project).
 /// </summary>
 public sealed class LanguageService
 {
@@ -24,6 +25,22 @@ public sealed class LanguageService
 
     public string CurrentLanguage { get; private set; } = "cs";
 
+    /// <summary>A language file another program reads (the automation service); null when none.</summary>
+    public static string? SharedPreferencePath { get; set; }
+
+    /// <summary>Writes the current language where <see cref="SharedPreferencePath"/> points.</summary>
+    public void PublishForService()
+    {
+        if (SharedPreferencePath is null) return;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SharedPreferencePath)!);
+            File.WriteAllText(SharedPreferencePath, CurrentLanguage);
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+
     /// <summary>Loads the persisted language (or Czech) and applies it to the resources and UI culture.</summary>
     public void Initialize()
     {
@@ -39,6 +56,7 @@ public sealed class LanguageService
         CurrentLanguage = code;
         Apply(code);
         SavePreference(code);
+        PublishForService();
         Strings.NotifyLanguageChanged();
         return true;
     }

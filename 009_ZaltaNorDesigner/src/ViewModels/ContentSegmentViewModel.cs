@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using ZaltaNor.Core.Models;
 using ZaltaNor.Designer.Services;
 using ZaltaNor.Engine.Data;
-using ZaltaNor.Engine.Barcode.Normalization;
 
 namespace ZaltaNor.Designer.ViewModels;
 

@@ -26,7 +26,7 @@ public sealed partial class DataSourceDialogViewModel : ObservableObject
 
     public bool IsCsvVisible => SelectedType is DataSourceType.Csv;
     public bool IsExcelVisible => SelectedType is DataSourceType.Excel;
-    public bool IsSqlVisible => SelectedType is DataSourceType.SqlQuery;
+    public bool IsSqlVisible => SelectedType is DataSourceType.Sql;
 
     [ObservableProperty]
     private string _filePath = string.Empty;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ZaltaNor.Core.GS1;
 using ZaltaNor.Core.Models;
 using ZaltaNor.Designer.Services;
-using ZaltaNor.Engine.Barcode;
 
 namespace ZaltaNor.Designer.ViewModels;
 

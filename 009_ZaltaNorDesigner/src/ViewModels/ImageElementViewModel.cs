@@ -6,8 +6,7 @@ using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using ZaltaNor.Core.Models;
-using ZaltaNor.Core.Models.Base;
-using ZaltaNor.Designer.Services;
+using ZaltaNor.Printing.Windows;
 
 namespace ZaltaNor.Designer.ViewModels;
 

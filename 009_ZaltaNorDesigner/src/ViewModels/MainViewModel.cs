@@ -17,6 +17,7 @@ using ZaltaNor.Designer.Services;
 using ZaltaNor.Designer.Services.Commands;
 using ZaltaNor.Designer.Views;
 using ZaltaNor.Licensing;
+using ZaltaNor.Printing.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -1020,7 +1021,7 @@ public sealed partial class MainViewModel : ObservableObject
         ILpxFileService lpxFileService,
         IPdfExportService pdfExportService,
         IPrintService printService,
-        ZaltaNor.Designer.Services.InMemoryImageAssetProvider imageAssetProvider,
+        InMemoryImageAssetProvider imageAssetProvider,
         ILabelRenderer labelRenderer,
         ZaltaNor.Licensing.TrialLicenseService trialService,
         ZaltaNor.Licensing.ILicenseService licenseService,
@@ -1245,9 +1246,9 @@ public sealed partial class MainViewModel : ObservableObject
             var name = string.IsNullOrWhiteSpace(tab.Document?.Metadata?.Name) ? "Bez názvu" : tab.Document!.Metadata.Name;
             var result = SavePromptDialog.Show(string.Format(Strings.Get("SavePrompt_DocMessage"), name)
                 .Replace("\\n", "\n"));
-            // Cancel keeps the tab open. Yes saves and then closes; No closes without saving.
+            // Cancel keeps the tab open. Save saves and then closes; Discard closes without saving.
             if (result == PromptResult.Cancel) return;
-            if (result == PromptResult.Yes)
+            if (result == PromptResult.Save)
             {
                 // Saving always works on the active document, so an inactive tab is activated
                 // before the save command runs.
@@ -1824,7 +1825,7 @@ public sealed partial class MainViewModel : ObservableObject
                 // The copy count is at least 1 even if the dialog reports 0.
                 var copies = Math.Max(1, dialog.Copies);
                 await _printService.PrintAsync(CurrentDocument, placeholders, dialog.SelectedPrinter, copies,
-                    onLabelDispatched: pageIndex =>
+                    onBeforePage: pageIndex =>
                     {
                         // The callback advances counters before every label after the first, and
                         // one more advance follows the job. With 3 copies a counter at 10 with
@@ -1832,7 +1833,7 @@ public sealed partial class MainViewModel : ObservableObject
                         // next print.
                         if (pageIndex > 0) AdvanceElementCounters(CurrentDocument);
                     },
-                    licenseExpired: _trialService.IsExpired).ConfigureAwait(true);
+                    addWatermark: _trialService.IsExpired).ConfigureAwait(true);
                 AdvanceElementCounters(CurrentDocument);
                 RefreshElementPreviews();
                 MarkModified();
@@ -1886,11 +1887,11 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var placeholders = new Dictionary<string, string>(rowsToPrint[i], StringComparer.OrdinalIgnoreCase);
             await _printService.PrintAsync(CurrentDocument, placeholders, dialog.SelectedPrinter, copiesPerRow,
-                onLabelDispatched: pageIndex =>
+                onBeforePage: pageIndex =>
                 {
                     if (pageIndex > 0) AdvanceElementCounters(CurrentDocument);
                 },
-                licenseExpired: _trialService.IsExpired).ConfigureAwait(true);
+                addWatermark: _trialService.IsExpired).ConfigureAwait(true);
             // Advance counter after each row so the whole sequence runs without repeats.
             AdvanceElementCounters(CurrentDocument);
         }
@@ -2653,7 +2654,16 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             StatusText = Strings.Status_Saving;
-            await _lpxFileService.SaveAsync(CurrentDocument, filePath);
+            // The images the document shows (built-in pictograms aside) go into the archive with it.
+            await _lpxFileService.SaveAsync(CurrentDocument, filePath, CurrentDocument.Elements.OfType<ImageElement>()
+                .Select(e => e.AssetFileName).Where(n => !BuiltinPictogramService.IsBuiltin(n)).Distinct(StringComparer.OrdinalIgnoreCase)
+                .Select(n => (Name: n, Data: _imageAssetProvider.GetImageData(n))).Where(a => a.Data is not null)
+                .ToDictionary(a => a.Name, a => a.Data!, StringComparer.OrdinalIgnoreCase));
+            // The label's origin stamp, bound to the content just written.
+            var origin = LicenseMode.SaveOrigin(_licenseService, _trialService);
+            if (origin != LabelOrigin.None)
+                await ZaltaNor.Core.FileFormat.LpxIntegrityFile.WriteStampAsync(filePath,
+                    LabelStamp.Create(origin, await ZaltaNor.Core.FileFormat.LpxIntegrityFile.ComputeContentHashAsync(filePath)));
             _currentFilePath = filePath;
             IsModified = false;
             if (ActiveTab is not null)
@@ -2674,12 +2684,12 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private bool ConfirmDiscardChanges()
     {
-        // No prompt when nothing changed. Cancel returns false; Yes starts the save and returns
-        // true, as does No.
+        // No prompt when nothing changed. Cancel returns false; Save starts the save and returns
+        // true, as does Discard.
         if (!IsModified) return true;
         var result = SavePromptDialog.Show(Strings.Get("SavePrompt_GenericMessage").Replace("\\n", "\n"));
         if (result == PromptResult.Cancel) return false;
-        if (result == PromptResult.Yes) SaveCommand.Execute(null);
+        if (result == PromptResult.Save) SaveCommand.Execute(null);
         return true;
     }
 
@@ -2706,7 +2716,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 return false;
             }
-            if (result == PromptResult.Yes)
+            if (result == PromptResult.Save)
             {
                 // Saving works on the active tab, so activate this one first.
                 ActiveTab = tab;
@@ -2723,6 +2733,16 @@ public sealed partial class MainViewModel : ObservableObject
     private void MarkModified()
     {
         IsModified = true;
+    }
+
+    /// <summary>
+    /// Records an edit made outside the commands (a text box committed on focus loss) as one undo
+    /// step; running it again sets the value it already holds.
+    /// </summary>
+    public void PushUndoableCommand(IUndoableCommand command)
+    {
+        _undoRedo.Execute(command);
+        MarkModified();
     }
 
     private static void ShowError(string message, Exception ex)

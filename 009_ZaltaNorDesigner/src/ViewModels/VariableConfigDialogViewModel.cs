@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZaltaNor.Core.Models;
-using ZaltaNor.Core.Printing;
 using ZaltaNor.Designer.Views;
 using ZaltaNor.Engine.Data;
-using ZaltaNor.Engine.Data.Sql;
 using ZaltaNor.Printing.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;

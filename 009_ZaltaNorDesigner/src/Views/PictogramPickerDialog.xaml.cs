@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZaltaNor.Designer.Services;
 using ZaltaNor.Designer.Resources;
+using BuiltinPictogramService = ZaltaNor.Designer.Services.BuiltinPictogramService;
 
 namespace ZaltaNor.Designer.Views;
 
@@ -96,7 +97,7 @@ public partial class PictogramPickerDialog : Window
             {
                 Entry = entry,
                 Label = entry.DisplayLabel(_locale),
-                Thumbnail = _service.Rasterize(entry.BuiltinUri!, size: 96, monochrome: monochrome),
+                Thumbnail = _service.Rasterize(entry.BuiltinUri!, pixelSize: 96, monochrome: monochrome),
             })
             .Where(t => t.Thumbnail is not null)
             .ToList();

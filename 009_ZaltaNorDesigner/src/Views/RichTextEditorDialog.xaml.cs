@@ -9,6 +9,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using ZaltaNor.Core.Models;
+using TextElement = System.Windows.Documents.TextElement;
 
 namespace ZaltaNor.Designer.Views;
 

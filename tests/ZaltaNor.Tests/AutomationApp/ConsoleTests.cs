@@ -1,0 +1,139 @@
+using System.Reflection;
+using Microsoft.Extensions.Logging;
+using ZaltaNor.Automation.App;
+using ZaltaNor.Automation.App.Resources;
+using ZaltaNor.Automation.App.Services;
+using ZaltaNor.Automation.App.Wizard;
+using ZaltaNor.Automation.Core.Ledger;
+using ZaltaNor.Automation.Core.Mapping;
+using ZaltaNor.Automation.Core.Profiles;
+using ZaltaNor.Automation.Core.Running;
+using ZaltaNor.Automation.Service.Heartbeat;
+using ZaltaNor.Automation.Service.Logging;
+using ZaltaNor.Tests.TestSupport;
+
+namespace ZaltaNor.Tests.AutomationApp;
+
+/// <summary>What the main window shows: live state, the service log, export, search, drafts and its texts.</summary>
+public class ConsoleTests
+{
+    private sealed class Clock(DateTimeOffset now) : TimeProvider
+    {
+        public DateTimeOffset Now { get; set; } = now;
+
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    private static AutomationProfile Profile(string folder, string name) => new()
+    {
+        Name = name,
+        Trigger = new TriggerSettings { Kind = TriggerKind.Folder, Path = folder },
+        Mapping = new JobMapping
+        {
+            Template = new Binding { Const = "a.lpx" },
+            Printer = new Binding { Const = "Zebra" },
+            Copies = new Binding { Column = "Qty" },
+        },
+    };
+
+    [Fact]
+    public async Task Heartbeat_written_by_the_service_shows_the_running_profile_until_it_goes_stale()
+    {
+        string path = Path.Combine(TestEnvironment.NewTempFolder("hb"), "heartbeat.json");
+        var clock = new Clock(new DateTimeOffset(2026, 3, 2, 8, 0, 0, TimeSpan.Zero));
+        var status = new ProfileStatus("p1", "Boxes", ProfileState.Running, null, 4, 1, null, clock.Now.AddMinutes(-5));
+        await new HeartbeatWriter(path, clock).WriteAsync(new[] { status });
+        var reader = new HeartbeatReader(path, clock);
+
+        var live = await reader.ReadAsync();
+        ServiceProfileState state = live["p1"];
+        Assert.True(Enum.TryParse(state.State, out ProfileState parsed));
+        Assert.Equal(ProfileState.Running, parsed);
+        Assert.Equal((4, 1), (state.Printed, state.Failed));
+        Assert.Equal(status.StartedUtc, state.StartedUtc);
+
+        clock.Now = clock.Now.AddMinutes(4);
+        Assert.Empty(await reader.ReadAsync());
+    }
+
+    [Fact]
+    public void Service_log_reader_returns_only_the_lines_written_since_the_last_read()
+    {
+        string folder = TestEnvironment.NewTempFolder("logs");
+        using var provider = new RollingFileLoggerProvider(folder);
+        ILogger log = provider.CreateLogger("Automation");
+        log.LogInformation("before the console opened");
+        var reader = new ServiceLogReader(folder);
+
+        Assert.Empty(reader.ReadNew());
+        log.LogWarning("first");
+        log.LogError(new InvalidOperationException("boom"), "second");
+        var entries = reader.ReadNew();
+        Assert.Equal(2, entries.Count);
+        Assert.Equal("WARN", entries[0].Level);
+        Assert.Equal("Automation: first", entries[0].Message);
+        Assert.Equal("ERROR", entries[1].Level);
+        Assert.Contains("boom", entries[1].Message);
+        Assert.True((DateTime.Now - entries[0].At).Duration() < TimeSpan.FromMinutes(1));
+        Assert.Empty(reader.ReadNew());
+        log.LogInformation("third");
+        Assert.Equal("Automation: third", Assert.Single(reader.ReadNew()).Message);
+    }
+
+    [Fact]
+    public async Task Exported_profile_loads_back_through_the_store()
+    {
+        string folder = TestEnvironment.NewTempFolder("export");
+        AutomationProfile profile = Profile(folder, "Boxes: night/shift");
+        Assert.DoesNotContain('/', ProfileTransfer.SuggestedFileName(profile));
+        string path = Path.Combine(folder, ProfileTransfer.SuggestedFileName(profile));
+
+        await ProfileTransfer.ExportAsync(profile, path);
+
+        AutomationProfile loaded = Assert.Single(await new ProfileStore(folder).LoadAllAsync());
+        Assert.Equal(profile.Name, loaded.Name);
+        Assert.Equal("Qty", loaded.Mapping.Copies.Column);
+        loaded.Validate();
+    }
+
+    [Fact]
+    public void Row_search_needs_every_term_in_some_field_whatever_the_case()
+    {
+        Assert.True(RowSearch.Matches(null, "anything"));
+        Assert.True(RowSearch.Matches("  ", (string?)null));
+        Assert.True(RowSearch.Matches("zebra FAILED", "Zebra ZT410", null, "Failed"));
+        Assert.False(RowSearch.Matches("zebra printed", "Zebra ZT410", "Failed"));
+    }
+
+    [Fact]
+    public async Task Draft_store_saves_lists_and_deletes_an_unfinished_profile()
+    {
+        var drafts = new WizardDraftStore(Path.Combine(TestEnvironment.NewTempFolder("drafts"), "Drafts"));
+        Assert.Empty(await drafts.LoadAllAsync());
+        drafts.Delete("nothing-here");
+
+        var unfinished = new AutomationProfile { Name = "" };
+        await drafts.SaveAsync(unfinished);
+        Assert.Equal(unfinished.Id, Assert.Single(await drafts.LoadAllAsync()).Id);
+
+        drafts.Delete(unfinished.Id);
+        Assert.Empty(await drafts.LoadAllAsync());
+    }
+
+    [Fact]
+    public void Every_text_the_console_asks_for_is_in_its_resources()
+    {
+        var missing = typeof(Strings).GetProperties(BindingFlags.Public | BindingFlags.Static)
+            .Where(p => p.PropertyType == typeof(string))
+            .Select(p => (string)p.GetValue(null)!)
+            .Concat(Enumerable.Range(1, 7).Select(step => Strings.Get("Help_Step" + step)))
+            .Concat(Enum.GetNames<BindingSourceMode>().Select(mode => Strings.Get("BindingEditor_Hint_" + mode)))
+            .Concat(new[] { typeof(TriggerKind), typeof(ClaimMode), typeof(FileOrder), typeof(MessageFraming), typeof(PrintConfirmation),
+                    typeof(ConditionOperator), typeof(BindingSourceMode), typeof(RowState), typeof(JobStage) }
+                .SelectMany(type => Enum.GetNames(type).Select(name => Strings.Get("Enum_" + type.Name + "_" + name))))
+            .Where(text => text.StartsWith('['))
+            .ToArray();
+
+        Assert.Empty(missing);
+    }
+}
