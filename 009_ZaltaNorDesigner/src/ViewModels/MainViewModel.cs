@@ -1858,7 +1858,7 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task PrintBatchAsync(PrintDialog dialog)
     {
         // Batch print: one label per datasource row, optionally limited to the rows selected in the dialog.
-        var provider = new ZaltaNor.Engine.Data.DataProviderFactory().CreateProvider(_currentDataSource!.Type);
+        var provider = new ZaltaNor.Engine.Data.DataProviderFactory(Microsoft.Data.SqlClient.SqlClientFactory.Instance).CreateProvider(_currentDataSource!.Type);
         var dataTable = await provider.GetDataAsync(_currentDataSource!).ConfigureAwait(true);
 
         var allRows = new List<IReadOnlyDictionary<string, string>>(dataTable.Rows.Count);
@@ -1911,7 +1911,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (dialog.UseDataSource && _currentDataSource is not null && _currentDataSource.Type != DataSourceType.None)
         {
-            var providerS = new ZaltaNor.Engine.Data.DataProviderFactory().CreateProvider(_currentDataSource.Type);
+            var providerS = new ZaltaNor.Engine.Data.DataProviderFactory(Microsoft.Data.SqlClient.SqlClientFactory.Instance).CreateProvider(_currentDataSource.Type);
             var dataTableS = await providerS.GetDataAsync(_currentDataSource).ConfigureAwait(true);
 
             var allRows = new List<IReadOnlyDictionary<string, string>>(dataTableS.Rows.Count);
@@ -2810,7 +2810,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         try
         {
-            var factory = new ZaltaNor.Engine.Data.DataProviderFactory();
+            var factory = new ZaltaNor.Engine.Data.DataProviderFactory(Microsoft.Data.SqlClient.SqlClientFactory.Instance);
             var provider = factory.CreateProvider(definition.Type);
 
             // Column names from the provider are appended after the system variables.

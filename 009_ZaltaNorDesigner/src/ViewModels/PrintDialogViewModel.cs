@@ -111,7 +111,7 @@ public sealed partial class PrintDialogViewModel : ObservableObject
         IsLoadingRows = true;
         try
         {
-            var provider = new DataProviderFactory().CreateProvider(def.Type);
+            var provider = new DataProviderFactory(Microsoft.Data.SqlClient.SqlClientFactory.Instance).CreateProvider(def.Type);
             DataTable table = await provider.GetDataAsync(def).ConfigureAwait(true);
 
             var previewCols = table.Columns.Cast<DataColumn>().Take(3).ToList();

@@ -19,7 +19,7 @@ namespace ZaltaNor.Designer.Views
             try
             {
                 TxtHeader.Text = "Načítám data…";
-                var provider = new DataProviderFactory().CreateProvider(dataSource.Type);
+                var provider = new DataProviderFactory(Microsoft.Data.SqlClient.SqlClientFactory.Instance).CreateProvider(dataSource.Type);
                 var table = await provider.GetDataAsync(dataSource).ConfigureAwait(true);
                 DataGridView.ItemsSource = table.DefaultView;
                 TxtHeader.Text = dataSource.Type switch

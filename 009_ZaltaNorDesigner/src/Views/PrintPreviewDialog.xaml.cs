@@ -301,7 +301,7 @@ namespace ZaltaNor.Designer.Views
 
             try
             {
-                var factory = new DataProviderFactory();
+                var factory = new DataProviderFactory(Microsoft.Data.SqlClient.SqlClientFactory.Instance);
                 var provider = factory.CreateProvider(_dataSource.Type);
 
                 var table = await provider.GetDataAsync(_dataSource).ConfigureAwait(true);
