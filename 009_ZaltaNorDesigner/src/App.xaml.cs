@@ -49,6 +49,8 @@ public partial class App : Application
         trial.EnsureTrialStarted();
         Engine.Licensing.EngineLicense.ConfigureTrialBypass(() => trial.IsActive);
 
+        // The trial notice is a window of its own: closing it must not end the app.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         if (!licenseService.Status.IsValid)
             ShowTrialNotice(trial);
 
@@ -58,6 +60,7 @@ public partial class App : Application
             vm.SuppressStartupNewLabelDialog = true;
 
         var mainWindow = new MainWindow { DataContext = vm };
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         mainWindow.Show();
 
         if (launchFile is not null)

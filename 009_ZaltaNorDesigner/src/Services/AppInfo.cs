@@ -18,17 +18,12 @@ public static class AppInfo
     public static string TitleSuffix => $"ZaltaNor Designer {Version}";
 
     /// <summary>
-    /// When the running build was made: the last-write time (UTC) of the entry assembly, as the
-    /// About dialog shows it; the maintenance gate compares it with the licence's maintenance end.
+    /// When the running build was made, stamped into the assembly at build time (see the project
+    /// file), so the maintenance gate compares the licence's maintenance end with the build itself.
     /// </summary>
-    public static DateTime BuildDateUtc { get; } = ResolveBuildDateUtc();
-
-    private static DateTime ResolveBuildDateUtc()
-    {
-        var asm = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-        var path = string.IsNullOrEmpty(asm.Location) ? Environment.ProcessPath : asm.Location;
-        return !string.IsNullOrEmpty(path) && File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.UtcNow;
-    }
+    public static DateTime BuildDateUtc { get; } = DateTime.Parse(
+        typeof(AppInfo).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "BuildDateUtc").Value!,
+        System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
 
     private static string ResolveVersion()
     {

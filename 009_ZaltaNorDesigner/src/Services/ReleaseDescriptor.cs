@@ -1,4 +1,4 @@
 namespace ZaltaNor.Designer.Services;
 
 /// <summary>A published release an update check compares the running build against.</summary>
-public sealed record ReleaseDescriptor(string Version, DateTime BuildDateUtc);
+public sealed record ReleaseDescriptor;
