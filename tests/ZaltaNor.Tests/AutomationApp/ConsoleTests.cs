@@ -17,13 +17,6 @@ namespace ZaltaNor.Tests.AutomationApp;
 /// <summary>What the main window shows: live state, the service log, export, search, drafts and its texts.</summary>
 public class ConsoleTests
 {
-    private sealed class Clock(DateTimeOffset now) : TimeProvider
-    {
-        public DateTimeOffset Now { get; set; } = now;
-
-        public override DateTimeOffset GetUtcNow() => Now;
-    }
-
     private static AutomationProfile Profile(string folder, string name) => new()
     {
         Name = name,
@@ -40,7 +33,7 @@ public class ConsoleTests
     public async Task Heartbeat_written_by_the_service_shows_the_running_profile_until_it_goes_stale()
     {
         string path = Path.Combine(TestEnvironment.NewTempFolder("hb"), "heartbeat.json");
-        var clock = new Clock(new DateTimeOffset(2026, 3, 2, 8, 0, 0, TimeSpan.Zero));
+        var clock = new ManualClock(new DateTimeOffset(2026, 3, 2, 8, 0, 0, TimeSpan.Zero));
         var status = new ProfileStatus("p1", "Boxes", ProfileState.Running, null, 4, 1, null, clock.Now.AddMinutes(-5));
         await new HeartbeatWriter(path, clock).WriteAsync(new[] { status });
         var reader = new HeartbeatReader(path, clock);
