@@ -758,7 +758,7 @@ public sealed partial class MainViewModel : ObservableObject
         _ => String.Format(Strings.Notice_ElevationFailed, result.Detail ?? result.FailureKind),
     };
 
-    private void RefreshServiceState()
+    public void RefreshServiceState()
     {
         ServiceState queried = _serviceControl.State();
         // Any state other than NotInstalled, including unknown ones, counts as installed.

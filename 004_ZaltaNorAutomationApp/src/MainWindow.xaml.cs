@@ -4,8 +4,9 @@ using System.Windows.Threading;
 namespace ZaltaNor.Automation.App;
 
 /// <summary>
-/// The console's main window over <see cref="MainViewModel"/>. Its timer keeps the live state of the
-/// profiles, their tallies, the history and the service log current while the window is open.
+/// The console's main window over <see cref="MainViewModel"/>. Its timer keeps the service's state, the
+/// live state of the profiles, their tallies and the service log current while the window is open; the
+/// history is refreshed by its own button, so its selection stays.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -33,7 +34,8 @@ public partial class MainWindow : Window
         _refreshing = true;
         try
         {
-            await viewModel.RefreshHistoryAsync();
+            viewModel.RefreshServiceState();
+            await viewModel.RefreshLiveAsync();
         }
         finally
         {

@@ -561,7 +561,7 @@ public sealed class AutomationService : IAsyncDisposable
 
         public Task? Task { get; set; }
 
-        public ProfileState State { get; set; }
+        public ProfileState State { get; set; } = ProfileState.Starting;
 
         public DateTimeOffset? StartedUtc { get; set; }
 

@@ -8,8 +8,10 @@ using ZaltaNor.Automation.Core.Ledger;
 using ZaltaNor.Automation.Core.Mapping;
 using ZaltaNor.Automation.Core.Profiles;
 using ZaltaNor.Automation.Core.Running;
+using ZaltaNor.Automation.Core.Triggers;
 using ZaltaNor.Automation.Service.Heartbeat;
 using ZaltaNor.Automation.Service.Logging;
+using ZaltaNor.Tests.AutomationCore;
 using ZaltaNor.Tests.TestSupport;
 
 namespace ZaltaNor.Tests.AutomationApp;
@@ -30,15 +32,21 @@ public class ConsoleTests
     };
 
     [Fact]
-    public async Task Heartbeat_written_by_the_service_shows_the_running_profile_until_it_goes_stale()
+    public async Task Heartbeat_written_by_the_service_shows_started_and_running_profiles_until_it_goes_stale()
     {
-        string path = Path.Combine(TestEnvironment.NewTempFolder("hb"), "heartbeat.json");
+        string root = TestEnvironment.NewTempFolder("hb");
+        string path = Path.Combine(root, "heartbeat.json");
         var clock = new ManualClock(new DateTimeOffset(2026, 3, 2, 8, 0, 0, TimeSpan.Zero));
+        using var ledger = new SqliteJobLedger(Path.Combine(root, "ledger.db"));
+        await using var service = new AutomationService(ledger, new TriggerFactory(ledger, root), new RecordingPrinter());
+        AutomationProfile idle = Profile(Directory.CreateDirectory(Path.Combine(root, "in")).FullName, "Idle");
+        service.Start(idle);
         var status = new ProfileStatus("p1", "Boxes", ProfileState.Running, null, 4, 1, null, clock.Now.AddMinutes(-5));
-        await new HeartbeatWriter(path, clock).WriteAsync(new[] { status });
+        await new HeartbeatWriter(path, clock).WriteAsync(service.Statuses().Append(status).ToArray());
         var reader = new HeartbeatReader(path, clock);
 
         var live = await reader.ReadAsync();
+        Assert.Equal(nameof(ProfileState.Starting), live[idle.Id].State);
         ServiceProfileState state = live["p1"];
         Assert.True(Enum.TryParse(state.State, out ProfileState parsed));
         Assert.Equal(ProfileState.Running, parsed);
