@@ -20,6 +20,7 @@ namespace ZaltaNor.Designer;
 public partial class App : Application
 {
     private ServiceProvider? _serviceProvider;
+    private SingleInstance? _singleInstance;
 
     [DllImport("user32.dll")]
     private static extern int GetSystemMetrics(int nIndex);
@@ -35,11 +36,22 @@ public partial class App : Application
             return;
         }
 
+        // A later start hands its file (an empty message when it has none) to the first one and ends.
+        string? launchFile = ResolveLaunchFile(e.Args);
+        if (!SingleInstance.TryBecomeFirst(out _singleInstance))
+        {
+            SingleInstance.Send(launchFile ?? string.Empty);
+            Shutdown();
+            return;
+        }
+
         _serviceProvider = BuildServiceProvider();
 
         // Restore saved language before any window renders
         _serviceProvider.GetRequiredService<LanguageService>().Initialize();
         _serviceProvider.GetRequiredService<Services.ThemeService>().Initialize();
+        var viewSettings = new ViewSettingsService();
+        var view = viewSettings.Load();
 
         var licenseService = _serviceProvider.GetRequiredService<ILicenseService>();
 
@@ -54,14 +66,34 @@ public partial class App : Application
         if (!licenseService.Status.IsValid)
             ShowTrialNotice(trial);
 
-        string? launchFile = ResolveLaunchFile(e.Args);
+        var gate = new MaintenanceGate(trial, licenseService).Evaluate();
+        if (gate.State == MaintenanceGateState.Blocked)
+        {
+            ThemedMessageBox.Show(string.Format(Strings.Get("Maintenance_Blocked"), gate.MaintenanceEnd, gate.BuildDate), "ZaltaNor", MessageBoxButton.OK, MessageBoxImage.Stop);
+            Shutdown();
+            return;
+        }
+        if (gate.State == MaintenanceGateState.Grace)
+            ThemedMessageBox.Show(string.Format(Strings.Get("Maintenance_Grace"), gate.MaintenanceEnd, gate.BuildDate, Math.Ceiling(gate.GraceRemaining!.Value.TotalDays)), "ZaltaNor", MessageBoxButton.OK, MessageBoxImage.Warning);
+
         var vm = _serviceProvider.GetRequiredService<MainViewModel>();
         if (launchFile is not null)
             vm.SuppressStartupNewLabelDialog = true;
+        (vm.ShowGrid, vm.ShowRulers, vm.SnapToGrid) = (view.ShowGrid, view.ShowRulers, view.SnapToGrid);
+        vm.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName is nameof(vm.ShowGrid) or nameof(vm.ShowRulers) or nameof(vm.SnapToGrid))
+                viewSettings.Save(view with { ShowGrid = vm.ShowGrid, ShowRulers = vm.ShowRulers, SnapToGridLines = vm.SnapToGrid, SnapToObjects = vm.SnapToGrid });
+        };
 
         var mainWindow = new MainWindow { DataContext = vm };
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         mainWindow.Show();
+        _singleInstance!.StartListening(path => mainWindow.Dispatcher.BeginInvoke(new Action(async () =>
+        {
+            mainWindow.Activate();
+            await vm.OpenFromCommandLineAsync(path);
+        })));
 
         if (launchFile is not null)
             mainWindow.Dispatcher.BeginInvoke(new Action(async () => await vm.OpenFromCommandLineAsync(launchFile)), DispatcherPriority.ApplicationIdle);
@@ -103,6 +135,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         _serviceProvider?.Dispose();
+        _singleInstance?.Dispose();
         base.OnExit(e);
     }
 

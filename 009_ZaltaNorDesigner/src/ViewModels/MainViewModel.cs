@@ -1824,16 +1824,26 @@ public sealed partial class MainViewModel : ObservableObject
                     foreach (var kvp in promptValues) placeholders[kvp.Key] = kvp.Value;
                 // The copy count is at least 1 even if the dialog reports 0.
                 var copies = Math.Max(1, dialog.Copies);
-                await _printService.PrintAsync(CurrentDocument, placeholders, dialog.SelectedPrinter, copies,
-                    onBeforePage: pageIndex =>
-                    {
-                        // The callback advances counters before every label after the first, and
-                        // one more advance follows the job. With 3 copies a counter at 10 with
-                        // step 1 is advanced twice during the job and ends at 13, ready for the
-                        // next print.
-                        if (pageIndex > 0) AdvanceElementCounters(CurrentDocument);
-                    },
-                    addWatermark: _trialService.IsExpired).ConfigureAwait(true);
+                var progress = new PrintProgressWindow(copies) { Owner = Application.Current.MainWindow };
+                progress.Show();
+                try
+                {
+                    await _printService.PrintAsync(CurrentDocument, placeholders, dialog.SelectedPrinter, copies,
+                        onBeforePage: pageIndex =>
+                        {
+                            progress.SetCurrent(pageIndex);
+                            // The callback advances counters before every label after the first, and
+                            // one more advance follows the job. With 3 copies a counter at 10 with
+                            // step 1 is advanced twice during the job and ends at 13, ready for the
+                            // next print.
+                            if (pageIndex > 0) AdvanceElementCounters(CurrentDocument);
+                        },
+                        addWatermark: _trialService.IsExpired).ConfigureAwait(true);
+                }
+                finally
+                {
+                    progress.Close();
+                }
                 AdvanceElementCounters(CurrentDocument);
                 RefreshElementPreviews();
                 MarkModified();
@@ -1883,17 +1893,28 @@ public sealed partial class MainViewModel : ObservableObject
         // One print job per row with N copies. Counters advance within the row as in the
         // single-label path and once more after each row: 2 rows × 2 copies starting at 1 with
         // step 1 end at 5.
-        for (int i = 0; i < rowsToPrint.Count; i++)
+        var progress = new PrintProgressWindow(rowsToPrint.Count * copiesPerRow) { Owner = Application.Current.MainWindow };
+        progress.Show();
+        try
         {
-            var placeholders = new Dictionary<string, string>(rowsToPrint[i], StringComparer.OrdinalIgnoreCase);
-            await _printService.PrintAsync(CurrentDocument, placeholders, dialog.SelectedPrinter, copiesPerRow,
-                onBeforePage: pageIndex =>
-                {
-                    if (pageIndex > 0) AdvanceElementCounters(CurrentDocument);
-                },
-                addWatermark: _trialService.IsExpired).ConfigureAwait(true);
-            // Advance counter after each row so the whole sequence runs without repeats.
-            AdvanceElementCounters(CurrentDocument);
+            for (int i = 0; i < rowsToPrint.Count; i++)
+            {
+                var placeholders = new Dictionary<string, string>(rowsToPrint[i], StringComparer.OrdinalIgnoreCase);
+                var pagesBefore = i * copiesPerRow;
+                await _printService.PrintAsync(CurrentDocument, placeholders, dialog.SelectedPrinter, copiesPerRow,
+                    onBeforePage: pageIndex =>
+                    {
+                        progress.SetCurrent(pagesBefore + pageIndex);
+                        if (pageIndex > 0) AdvanceElementCounters(CurrentDocument);
+                    },
+                    addWatermark: _trialService.IsExpired).ConfigureAwait(true);
+                // Advance counter after each row so the whole sequence runs without repeats.
+                AdvanceElementCounters(CurrentDocument);
+            }
+        }
+        finally
+        {
+            progress.Close();
         }
         RefreshElementPreviews();
         MarkModified();
