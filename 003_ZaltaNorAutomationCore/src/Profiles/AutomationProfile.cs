@@ -69,8 +69,8 @@ public sealed class AutomationProfile
         Mapping.Validate();
         OnError.Validate();
 
-        // The wait range, 5 to 3600 seconds, is enforced only when confirmation is on; with None
-        // any value, even negative, passes.
+        // The wait range, 5 to 3600 seconds, is enforced only when confirmation is on; with
+        // Handover any value, even negative, passes.
         if (PrintConfirmation != PrintConfirmation.Handover)
         {
             if (PrintWaitSeconds < MinimumPrintWaitSeconds || PrintWaitSeconds > MaximumPrintWaitSeconds)

@@ -87,7 +87,7 @@ public sealed class BarcodeElementRenderer : IElementRenderer<BarcodeElement>
                 var text = element is Gs1BarcodeElement gs1
                     ? Gs1Parser.FormatHumanReadable(gs1.Fields.Select(f => (f.AI, f.Value)))
                     : content;
-                target.DrawText(text, element.X, textY, Math.Max(element.Width, result.TotalWidth), textHeight,
+                target.DrawText(text, element.X, textY, result.TotalWidth, textHeight,
                     "Arial", fontSize, "Normal", "Normal", Ink, "Center", "Top", false);
             }
         }

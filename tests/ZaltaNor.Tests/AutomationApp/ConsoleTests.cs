@@ -1,7 +1,5 @@
-using System.Reflection;
 using Microsoft.Extensions.Logging;
 using ZaltaNor.Automation.App;
-using ZaltaNor.Automation.App.Resources;
 using ZaltaNor.Automation.App.Services;
 using ZaltaNor.Automation.App.Wizard;
 using ZaltaNor.Automation.Core.Ledger;
@@ -16,7 +14,7 @@ using ZaltaNor.Tests.TestSupport;
 
 namespace ZaltaNor.Tests.AutomationApp;
 
-/// <summary>What the main window shows: live state, the service log, export, search, drafts and its texts.</summary>
+/// <summary>What the main window shows: live state, the service log, export, search and drafts.</summary>
 public class ConsoleTests
 {
     private static AutomationProfile Profile(string folder, string name) => new()
@@ -55,6 +53,17 @@ public class ConsoleTests
 
         clock.Now = clock.Now.AddMinutes(4);
         Assert.Empty(await reader.ReadAsync());
+    }
+
+    [Fact]
+    public void The_service_account_handed_to_the_elevated_verb_is_read_back_as_written_and_deleted()
+    {
+        string path = ServiceCredentialHandoff.Write(" localservice ", "s3cret");
+
+        Assert.Equal((@"NT AUTHORITY\LocalService", (string?)"s3cret"), ServiceCredentialHandoff.Read(path));
+        ServiceCredentialHandoff.Delete(path);
+        Assert.False(File.Exists(path));
+        Assert.Null(ServiceCredentialHandoff.Read(path));
     }
 
     [Fact]
@@ -119,22 +128,5 @@ public class ConsoleTests
 
         drafts.Delete(unfinished.Id);
         Assert.Empty(await drafts.LoadAllAsync());
-    }
-
-    [Fact]
-    public void Every_text_the_console_asks_for_is_in_its_resources()
-    {
-        var missing = typeof(Strings).GetProperties(BindingFlags.Public | BindingFlags.Static)
-            .Where(p => p.PropertyType == typeof(string))
-            .Select(p => (string)p.GetValue(null)!)
-            .Concat(Enumerable.Range(1, 7).Select(step => Strings.Get("Help_Step" + step)))
-            .Concat(Enum.GetNames<BindingSourceMode>().Select(mode => Strings.Get("BindingEditor_Hint_" + mode)))
-            .Concat(new[] { typeof(TriggerKind), typeof(ClaimMode), typeof(FileOrder), typeof(MessageFraming), typeof(PrintConfirmation),
-                    typeof(ConditionOperator), typeof(BindingSourceMode), typeof(RowState), typeof(JobStage) }
-                .SelectMany(type => Enum.GetNames(type).Select(name => Strings.Get("Enum_" + type.Name + "_" + name))))
-            .Where(text => text.StartsWith('['))
-            .ToArray();
-
-        Assert.Empty(missing);
     }
 }

@@ -22,7 +22,7 @@ public class AutomationServiceTests
 
         service.Start(profile);
         File.WriteAllText(Path.Combine(inbox, "one.csv"), "Template,Printer,Copies\nA.lpx,P1,1\n");
-        await Eventually(() => printer.Jobs.Count == 1);
+        await Wait.UntilAsync(() => printer.Jobs.Count == 1);
         Assert.Equal(ProfileState.Running, State());
 
         await service.StopAsync(profile.Id);
@@ -32,7 +32,7 @@ public class AutomationServiceTests
         Assert.Empty(service.Statuses());
 
         service.Start(profile);
-        await Eventually(() => printer.Jobs.Count == 2);
+        await Wait.UntilAsync(() => printer.Jobs.Count == 2);
         Assert.Equal("B.lpx", printer.Jobs.Last().TemplateReference);
     }
 

@@ -55,16 +55,6 @@ internal static class AutomationTestKit
         ScanIntervalSeconds = 1,
     };
 
-    public static async Task Eventually(Func<bool> condition, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "The condition was not met in time.");
-            await Task.Delay(50);
-        }
-    }
-
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -22,7 +22,7 @@ public class FolderTriggerTests
         {
             service.Start(profile);
             File.WriteAllText(Path.Combine(inbox, "orders.csv"), Csv);
-            await Eventually(() => Files(Path.Combine(inbox, settledIn)).Length == 1);
+            await Wait.UntilAsync(() => Files(Path.Combine(inbox, settledIn)).Length == 1);
         }
 
         var rows = (await ledger.RecentAsync(profile.Id)).OrderBy(r => r.RowKey).ToList();

@@ -27,7 +27,7 @@ public class TcpTriggerTests
 
         service.Start(profile);
         TcpClient? client = null;
-        await Eventually(() =>
+        await Wait.UntilAsync(() =>
         {
             var attempt = new TcpClient();
             try { attempt.Connect("127.0.0.1", port); client = attempt; return true; }

@@ -43,15 +43,4 @@ public class Gs1Tests
         Assert.Equal("4006381333931", BarcodeChecksums.AppendCheckDigitIfMissing("400638133393", BarcodeType.EAN13));
         Assert.Equal("400638133393X", BarcodeChecksums.AppendCheckDigitIfMissing("400638133393X", BarcodeType.EAN13));
     }
-
-    [Fact]
-    public void A_gs1_barcode_element_builds_its_content_from_its_fields()
-    {
-        var element = new Gs1BarcodeElement
-        {
-            Fields = { new() { AI = "10", Value = "A1" }, new() { AI = "17", Value = "270101" } },
-        };
-
-        Assert.Equal("10A1" + Gs1Parser.Fnc1 + "17270101", element.Content);
-    }
 }

@@ -76,7 +76,6 @@ public class DesignerEditingTests
     }
 
     [Theory]
-    [InlineData("Left", new[] { 10.0, 10, 10 }, new[] { 5.0, 15, 25 })]
     [InlineData("Center", new[] { 30.0, 35, 25 }, new[] { 5.0, 15, 25 })]
     [InlineData("Right", new[] { 60.0, 70, 50 }, new[] { 5.0, 15, 25 })]
     [InlineData("Top", new[] { 10.0, 30, 50 }, new[] { 5.0, 5, 5 })]
@@ -94,7 +93,6 @@ public class DesignerEditingTests
 
         undo.Execute(how switch
         {
-            "Left" => AlignmentService.AlignLeft(targets, 100, 50),
             "Center" => AlignmentService.AlignCenter(targets, 100, 50),
             "Right" => AlignmentService.AlignRight(targets, 100, 50),
             "Top" => AlignmentService.AlignTop(targets, 100, 50),

@@ -103,6 +103,19 @@ public class RenderingTests
     }
 
     [Fact]
+    public void A_code128_in_a_wider_box_prints_its_text_under_its_bars()
+    {
+        var code = new BarcodeElement { BarcodeType = BarcodeType.Code128, Content = "A17", X = 2, Y = 2, Width = 60, Height = 15, ModuleWidth = 0.3 };
+        var doc = new LabelDocument { Metadata = { Width = 64, Height = 20 }, Elements = { code } };
+        var bars = new BarcodeGenerator().Generate("A17", BarcodeType.Code128, 0.3, 12).TotalWidth;
+
+        using var bitmap = Paint(64, 20, t => Renderer().RenderLabel(doc, t, null));
+        // The text line is the bottom 3 mm of the box.
+        Assert.True(Ink(bitmap, 2, 14, bars, 3) > 0.02);
+        Assert.Equal(0, Ink(bitmap, 2 + bars, 14, 60 - bars, 3));
+    }
+
+    [Fact]
     public void Sheet_cells_land_at_their_origins_after_a_rotated_element_and_counters_advance_per_label()
     {
         var counter = new TextElement { X = 10, Y = 2, Width = 16, Height = 6, Rotation = 90, Content = "{_Counter}", CounterEnabled = true, CounterCurrentValue = 1 };

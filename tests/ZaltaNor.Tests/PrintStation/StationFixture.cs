@@ -50,13 +50,6 @@ internal sealed class StationFixture
         File.WriteAllLines(path, lines);
         return path;
     }
-
-    /// <summary>Waits for work the view models start without handing back a task.</summary>
-    public static async Task UntilAsync(Func<bool> condition)
-    {
-        for (int i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
-        Assert.True(condition());
-    }
 }
 
 internal sealed class RecordingPrintService(params string[] printers) : IPrintService

@@ -2,6 +2,7 @@ using ZaltaNor.Core.Models;
 using ZaltaNor.PrintStation.Models;
 using ZaltaNor.PrintStation.Services;
 using ZaltaNor.PrintStation.ViewModels;
+using ZaltaNor.Tests.TestSupport;
 
 namespace ZaltaNor.Tests.PrintStation;
 
@@ -21,7 +22,7 @@ public class WorkflowAndGalleryTests
         var vm = new PrintWorkflowViewModel(_station.Lpx, _station.Renderer, _station.Printer, _station.Assets, _station.Policy);
 
         vm.Initialize(new TemplateInfo { FilePath = path, DisplayName = "Rows" }, new AppSettings());
-        await StationFixture.UntilAsync(() => !vm.IsLoading && vm.Document is not null);
+        await Wait.UntilAsync(() => !vm.IsLoading && vm.Document is not null);
 
         Assert.Equal(3, vm.DataRows.Count);
         Assert.Equal(["Code", "Name"], vm.ColumnFilters.Select(f => f.ColumnName));
@@ -29,7 +30,7 @@ public class WorkflowAndGalleryTests
         Assert.Equal("P1", vm.SelectedPrinter);
 
         vm.ColumnFilters[1].FilterText = "NU";
-        await StationFixture.UntilAsync(() => vm.DataRows.Count == 1);
+        await Wait.UntilAsync(() => vm.DataRows.Count == 1);
         Assert.Equal(1, vm.SelectedRowCount);
 
         // The print command itself can't run here (its warnings open WPF windows); it merges the

@@ -23,15 +23,6 @@ namespace ZaltaNor.Tests.Service;
 /// <summary>The service's own parts, run as its Program joins them (the host itself needs Windows).</summary>
 public class ServiceTests
 {
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-        {
-            await Task.Delay(50);
-        }
-        Assert.True(condition());
-    }
-
     [Fact]
     public void Rolling_log_continues_in_a_numbered_file_once_the_day_file_is_past_its_size()
     {
@@ -70,7 +61,7 @@ public class ServiceTests
             setExitCode: code => exitCode = code);
 
         await watch.StartAsync(CancellationToken.None);
-        await WaitUntilAsync(() => lifetime.ApplicationStopping.IsCancellationRequested);
+        await Wait.UntilAsync(() => lifetime.ApplicationStopping.IsCancellationRequested);
         await watch.StopAsync(CancellationToken.None);
 
         Assert.Equal(LicenceWatchService.RefusedExitCode, exitCode);
@@ -143,17 +134,17 @@ public class ServiceTests
         try
         {
             string[] Running() => automation.Statuses().Select(s => s.Name).ToArray();
-            await WaitUntilAsync(() => Running().SequenceEqual(["Shipping"]));
-            await WaitUntilAsync(() => File.Exists(heartbeat));
+            await Wait.UntilAsync(() => Running().SequenceEqual(["Shipping"]));
+            await Wait.UntilAsync(() => File.Exists(heartbeat));
 
             await store.SaveAsync(Folder("shipping", "Shipping v2", true));
-            await WaitUntilAsync(() => Running().SequenceEqual(["Shipping v2"]));
+            await Wait.UntilAsync(() => Running().SequenceEqual(["Shipping v2"]));
 
             await store.SaveAsync(Folder("returns", "Returns", true));
-            await WaitUntilAsync(() => Running().SequenceEqual(["Returns", "Shipping v2"]));
+            await Wait.UntilAsync(() => Running().SequenceEqual(["Returns", "Shipping v2"]));
 
             File.Delete(store.PathFor("shipping"));
-            await WaitUntilAsync(() => Running().SequenceEqual(["Returns"]));
+            await Wait.UntilAsync(() => Running().SequenceEqual(["Returns"]));
         }
         finally
         {
