@@ -11,7 +11,7 @@ public enum ProfileState
     /// <summary>Not running. The resting state.</summary>
     Stopped,
 
-    /// <summary>Between <c>StartAsync</c> and the watch loop's first poll.</summary>
+    /// <summary>Between <c>StartAsync</c> and the first batch of the watch loop.</summary>
     Starting,
 
     /// <summary>Polling its source normally.</summary>

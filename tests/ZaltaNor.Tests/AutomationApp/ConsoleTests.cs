@@ -14,7 +14,7 @@ using ZaltaNor.Tests.TestSupport;
 
 namespace ZaltaNor.Tests.AutomationApp;
 
-/// <summary>What the main window shows: live state, the service log, export, search and drafts.</summary>
+/// <summary>What the main window shows (live state, the service log, export, search, drafts) and the service account hand-off.</summary>
 public class ConsoleTests
 {
     private static AutomationProfile Profile(string folder, string name) => new()
