@@ -119,7 +119,7 @@ public partial class App : Application
             "$1<user>", RegexOptions.IgnoreCase);
         // UNC form: \\server\share\Users\name becomes \\server\share\Users\<user>, with the server
         // prefix kept.
-        text = Regex.Replace(text, @"(\\\\[^\\]+\\Users\\)([^\\/""'<>|:*?\r\n]+)",
+        text = Regex.Replace(text, @"(\\\\[^\\]+(?:\\[^\\]+)*?\\Users\\)([^\\/""'<>|:*?\r\n]+)",
             "$1<user>", RegexOptions.IgnoreCase);
         return text;
     }

@@ -209,7 +209,7 @@ public partial class GlobalErrorDialog : Window
         // "\\srv\Users\<user>"; the server name is kept.
         text = System.Text.RegularExpressions.Regex.Replace(
             text,
-            @"(\\\\[^\\]+\\Users\\)([^\\/""'<>|:*?\r\n]+)",
+            @"(\\\\[^\\]+(?:\\[^\\]+)*?\\Users\\)([^\\/""'<>|:*?\r\n]+)",
             "$1<user>",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
