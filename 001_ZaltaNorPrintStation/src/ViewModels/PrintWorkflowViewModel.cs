@@ -290,7 +290,7 @@ public sealed partial class PrintWorkflowViewModel : ObservableObject
         if (settings.Printer != null)
             SelectedPrinter = settings.Printer;
         else if (settings.LockPrinter && !IsPrinterLocked)
-            SelectedPrinter = _document?.Metadata.PrinterName ?? SelectedPrinter;
+            SelectedPrinter = SelectedPrinter ?? _document?.Metadata.PrinterName;
 
         // The lock is updated after the selection so that _lockedPrinter captures the printer
         // chosen just above.
@@ -353,7 +353,9 @@ public sealed partial class PrintWorkflowViewModel : ObservableObject
             }
             HasPromptFields = PromptFields.Count > 0;
 
-            StatusText = Strings.Get(Watermark ? "Workflow_ReadyWatermark" : "Workflow_Ready");
+            // A data source that failed to load keeps its error in the status line.
+            if (_effectiveDataSource == null || _dataTable != null)
+                StatusText = Strings.Get(Watermark ? "Workflow_ReadyWatermark" : "Workflow_Ready");
             PreviewRequested?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex)
