@@ -446,7 +446,7 @@ public sealed partial class ScanViewModel : ObservableObject
             if (await ShowRowAsync(rows[0]) && rows.Count > 1)
                 Message = Strings.Format("Scan_RowsSelected", rows.Count);
         }
-        finally { IsBusy = false; }
+        finally { IsBusy = false; await RunQueuedAsync(); }
     }
 
     /// <summary>
@@ -800,7 +800,10 @@ public sealed partial class ScanViewModel : ObservableObject
         // Any change to the file on disk forces a reload and re-reads the watermark policy.
         var stamp = File.GetLastWriteTimeUtc(path);
         if (_templates.TryGetValue(path, out var cached) && cached.Stamp == stamp)
+        {
+            await EnsureAssetsAsync(path, cached.Document);
             return (cached.Document, cached.Watermark);
+        }
 
         var document = await _lpxService.LoadAsync(path);
         bool watermark = await _outputPolicy.ShouldWatermarkAsync(path);
@@ -821,6 +824,7 @@ public sealed partial class ScanViewModel : ObservableObject
 
         // The provider holds one template's images at a time, so switching templates drops the
         // previous set first.
+        _assetsFor = null;
         _imageAssets.Clear();
         foreach (string name in document.Elements.OfType<ImageElement>()
                      .Select(e => e.AssetFileName)
