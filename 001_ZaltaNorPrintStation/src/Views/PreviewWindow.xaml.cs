@@ -71,7 +71,7 @@ public partial class PreviewWindow : Window
             {
                 DitherPreviewDpi = doc.Metadata.DPI > 0 ? doc.Metadata.DPI : 203
             };
-            // Any exception during drawing or conversion is swallowed below, which leaves the
+            // Any exception during drawing or conversion is reported below, which leaves the
             // window without an image.
             renderer.RenderLabel(doc, target, placeholders, watermark, true);
 
@@ -104,8 +104,10 @@ public partial class PreviewWindow : Window
             // Fits once the image exists; later fits come from SizeChanged until the user zooms.
             FitToWindow();
         }
-        catch
+        catch (Exception ex)
         {
+            System.Diagnostics.Debug.WriteLine(ex);
+            MessageWindow.Show(ex.Message, Title, MessageKind.Error);
         }
     }
 
