@@ -32,8 +32,8 @@ public partial class PrintWorkflowView : UserControl
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         // Restores the split before rendering, so the first render already uses the final preview
-        // size.
-        Loaded += (_, _) => { Services.LayoutMemory.RestoreSplit(SplitKey, DataColumn, PreviewColumn); RenderPreview(); };
+        // size; the view model dropped on Unloaded is attached again.
+        Loaded += (_, _) => { Services.LayoutMemory.RestoreSplit(SplitKey, DataColumn, PreviewColumn); OnDataContextChanged(this, default); };
         Unloaded += (_, _) =>
         {
             // Source-window events (ColumnFilters, PreviewRequested) must not stay

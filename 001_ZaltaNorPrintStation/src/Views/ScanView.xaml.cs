@@ -38,7 +38,7 @@ public partial class ScanView : UserControl
         DataContextChanged += (_, _) => Attach(DataContext as ScanViewModel);
         // Focus goes to the scan box as soon as the view shows, so a scanner can type into it
         // straight away.
-        Loaded += (_, _) => { Services.LayoutMemory.RestoreSplit(SplitKey, RecordsColumn, PreviewColumn); FocusScanBox(); RenderPreview(); };
+        Loaded += (_, _) => { Attach(DataContext as ScanViewModel); Services.LayoutMemory.RestoreSplit(SplitKey, RecordsColumn, PreviewColumn); FocusScanBox(); RenderPreview(); };
         // Attach(null) removes the view model handlers, so an unloaded view does not keep
         // listening.
         Unloaded += (_, _) => { Attach(null); _resizeTimer.Stop(); };
