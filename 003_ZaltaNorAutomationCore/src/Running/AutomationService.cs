@@ -199,7 +199,7 @@ public sealed class AutomationService : IAsyncDisposable
 
                     // One BatchLanes per pass through the source; a retry after a wait starts with
                     // fresh lanes and a fresh stop token.
-                    using var lanes = new BatchLanes(process, running.Cancellation.Token);
+                    await using var lanes = new BatchLanes(process, running.Cancellation.Token);
 
                     // A profile that routes its batches to several printers must interleave
                     // batches that want different printers, or its printers take turns and a
@@ -242,6 +242,12 @@ public sealed class AutomationService : IAsyncDisposable
                             continue;
                         }
 
+                        // A lane that stopped the profile or failed ends reading the source.
+                        if (lanes.Token.IsCancellationRequested)
+                        {
+                            break;
+                        }
+
                         // One lane per printer; see UsesLanes.
                         lanes.Post(LaneFor(running.Profile, batch), batch);
                     }
@@ -278,9 +284,9 @@ public sealed class AutomationService : IAsyncDisposable
 
                     if (!await WaitForResourceAsync(running, ex, attempt).ConfigureAwait(false))
                     {
-                        // Cancelled while waiting: rethrowing the resource error, not a cancel,
-                        // means the outer catch does not match it and the error leaves the task.
-                        throw;
+                        // Cancelled while waiting: a cancel, not the resource error, so the outer
+                        // catch treats it as a requested stop.
+                        throw new OperationCanceledException(running.Cancellation.Token);
                     }
 
                     // Counted after the wait, so the first wait uses attempt 0 (10 s by default),
@@ -591,6 +597,10 @@ public sealed class AutomationService : IAsyncDisposable
                 {
                     // Expected on stop.
                 }
+                catch (Exception)
+                {
+                    // The loop already reported this error through the profile's status.
+                }
             }
 
             // Disposed only after the task finished, so the loop never sees a disposed token
@@ -609,7 +619,7 @@ public sealed class AutomationService : IAsyncDisposable
 /// waits for the remaining queued batches: a batch that printed stays done, one that did not
 /// stays unfinished, and the next run reads exactly that from the ledger.
 /// </summary>
-internal sealed class BatchLanes : IDisposable
+internal sealed class BatchLanes : IDisposable, IAsyncDisposable
 {
     private readonly Func<TriggerBatch, CancellationToken, Task<bool>> _process;
     private readonly CancellationTokenSource _stop;
@@ -722,4 +732,11 @@ internal sealed class BatchLanes : IDisposable
     }
 
     public void Dispose() => _stop.Dispose();
+
+    public async ValueTask DisposeAsync()
+    {
+        await _stop.CancelAsync().ConfigureAwait(false);
+        await Task.WhenAll(_workers).ConfigureAwait(false);
+        _stop.Dispose();
+    }
 }

@@ -1,4 +1,5 @@
 using ZaltaNor.Automation.Core.Ledger;
+using ZaltaNor.Automation.Core.Profiles;
 using ZaltaNor.Automation.Core.Running;
 using ZaltaNor.Automation.Core.Triggers;
 using ZaltaNor.Tests.TestSupport;
@@ -34,6 +35,25 @@ public class AutomationServiceTests
         service.Start(profile);
         await Wait.UntilAsync(() => printer.Jobs.Count == 2);
         Assert.Equal("B.lpx", printer.Jobs.Last().TemplateReference);
+    }
+
+    [Fact]
+    public async Task A_profile_waiting_for_its_port_stops_when_asked()
+    {
+        var root = TestEnvironment.NewTempFolder("service");
+        var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, 0);
+        taken.Start();
+        var port = ((System.Net.IPEndPoint)taken.LocalEndpoint).Port;
+        var profile = Profile(new TriggerSettings { Kind = TriggerKind.Tcp, Port = port, Framing = MessageFraming.Newline });
+        using var ledger = new SqliteJobLedger(Path.Combine(root, "ledger.db"));
+        await using var service = new AutomationService(ledger, new TriggerFactory(ledger, root), new RecordingPrinter());
+
+        service.Start(profile);
+        await Wait.UntilAsync(() => service.Statuses().SingleOrDefault()?.State == ProfileState.Waiting);
+        await service.StopAsync(profile.Id);
+
+        Assert.Empty(service.Statuses());
+        taken.Stop();
     }
 
     [Fact]
