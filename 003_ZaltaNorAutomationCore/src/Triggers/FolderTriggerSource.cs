@@ -355,7 +355,8 @@ public sealed class FolderTriggerSource : ITriggerSource, IDisposable
 
 		// Arrange works on names only, so this map leads each queued name back to its candidate;
 		// an unknown name is skipped.
-		var byRelative = candidates.ToDictionary(c => c.RelativePath, StringComparer.OrdinalIgnoreCase);
+		var byRelative = candidates.GroupBy(c => c.RelativePath, StringComparer.OrdinalIgnoreCase)
+			.ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 		// Arrange receives the order setting, the stale threshold and the current time, and
 		// returns each file with a disposition; Review files are set aside below.
 		var ordered = FileQueue.Arrange(
@@ -558,7 +559,7 @@ public sealed class FolderTriggerSource : ITriggerSource, IDisposable
 		string fileName, string subfolder)
 	{
 		// All rows of one batch share a single UTC received stamp, formatted to the second.
-		var received = _time.GetUtcNow().ToString("yyyy-MM-ddTHH:mm:ssZ");
+		var received = _time.GetUtcNow().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 		// The field always uses forward slashes; on Windows a\b becomes a/b.
 		var subfolderField = subfolder.Replace(Path.DirectorySeparatorChar, '/');
 		var rows = new List<TriggerRow>(table.Rows.Count);
@@ -595,7 +596,8 @@ public sealed class FolderTriggerSource : ITriggerSource, IDisposable
 		var ordered = FileQueue.Arrange(
 			candidates.Select(c => new PendingFile(c.RelativePath, c.LastWriteUtc)),
 			_settings.Order, 0, _time.GetUtcNow());
-		var byRelative = candidates.ToDictionary(c => c.RelativePath, StringComparer.OrdinalIgnoreCase);
+		var byRelative = candidates.GroupBy(c => c.RelativePath, StringComparer.OrdinalIgnoreCase)
+			.ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
 		foreach (var queued in ordered)
 		{

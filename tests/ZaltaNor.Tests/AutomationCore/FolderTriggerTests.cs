@@ -60,6 +60,28 @@ public class FolderTriggerTests
     }
 
     [Fact]
+    public async Task Two_files_whose_names_differ_only_in_case_are_both_taken()
+    {
+        var inbox = TestEnvironment.NewTempFolder("folder");
+        using var source = new FolderTriggerSource("p", "Profile", Folder(inbox));
+        var stamp = DateTime.UtcNow.AddMinutes(-1);
+        foreach (var name in new[] { "orders.csv", "ORDERS.csv" })
+        {
+            File.WriteAllText(Path.Combine(inbox, name), Csv);
+            File.SetLastWriteTimeUtc(Path.Combine(inbox, name), stamp);
+        }
+
+        var batches = new List<TriggerBatch>();
+        for (var pass = 0; pass < 6; pass++)
+        {
+            batches.AddRange(await source.ScanOnceAsync());
+        }
+
+        Assert.Equal(2, batches.Count);
+        Assert.Empty(Files(inbox));
+    }
+
+    [Fact]
     public async Task A_file_still_open_for_writing_is_not_taken()
     {
         var inbox = TestEnvironment.NewTempFolder("folder");
