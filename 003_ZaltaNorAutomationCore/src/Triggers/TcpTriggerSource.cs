@@ -136,7 +136,15 @@ public sealed class TcpTriggerSource : ITriggerSource
     public async IAsyncEnumerable<TriggerBatch> WatchAsync([EnumeratorCancellation] CancellationToken cancellationToken)
     {
         _listener = new TcpListener(IPAddress.Any, _settings.Port);
-        _listener.Start();
+        try
+        {
+            _listener.Start();
+        }
+        catch (Exception ex)
+        {
+            _ready.TrySetException(ex);
+            throw;
+        }
         // Read back the real port so BoundPort is correct when port 0 was configured.
         BoundPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
         // Ready completes only after the listener has started, so awaiting it guarantees BoundPort
@@ -145,7 +153,8 @@ public sealed class TcpTriggerSource : ITriggerSource
 
         // Unbounded, so connection handlers never wait on a slow consumer when writing batches.
         var channel = Channel.CreateUnbounded<TriggerBatch>(new UnboundedChannelOptions { SingleReader = true });
-        var acceptLoop = AcceptLoopAsync(channel.Writer, cancellationToken);
+        using var connections = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var acceptLoop = AcceptLoopAsync(channel.Writer, connections.Token);
 
         try
         {
@@ -158,6 +167,7 @@ public sealed class TcpTriggerSource : ITriggerSource
         {
             // Stopping the listener makes the pending accept fail, which ends the accept loop and
             // completes the channel writer.
+            connections.Cancel();
             _listener.Stop();
         }
 
