@@ -152,9 +152,14 @@ public partial class App : Application
             // With no window, the default shutdown mode would never end the process cleanly; only
             // an explicit Shutdown stops it.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            // Not awaited: a fault in the headless run surfaces as an unobserved task exception,
-            // handled above.
-            _ = RunHeadlessAsync(store);
+            // Not awaited: a fault in the headless run is written to the crash log and ends the
+            // process with exit code 1.
+            _ = RunHeadlessAsync(store).ContinueWith(task =>
+            {
+                Console.WriteLine(task.Exception);
+                ErrorReport.From(task.Exception!, "Service").TryWriteTo(CrashLogPath);
+                Dispatcher.InvokeAsync(() => Shutdown(1));
+            }, TaskContinuationOptions.OnlyOnFaulted);
             return;
         }
 
