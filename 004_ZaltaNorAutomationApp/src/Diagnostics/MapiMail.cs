@@ -70,13 +70,17 @@ public static class MapiMail
         {
             try
             {
-                // Send catches nothing itself; only the three exceptions below become Unsupported,
-                // and any other leaves the task never completed.
+                // Send catches nothing itself; every exception below becomes Unsupported, so the
+                // task always completes.
                 done.SetResult(Send(owner, to, subject, body, attachmentPath));
             }
             catch (Exception ex) when (ex is DllNotFoundException
                                               or EntryPointNotFoundException
                                               or SEHException)
+            {
+                done.SetResult(MapiMailResult.Unsupported);
+            }
+            catch (Exception)
             {
                 done.SetResult(MapiMailResult.Unsupported);
             }
