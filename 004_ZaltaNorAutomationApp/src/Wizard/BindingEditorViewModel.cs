@@ -91,7 +91,7 @@ public sealed partial class BindingEditorViewModel : ObservableObject
             // Changed) with nothing new to say. ModeHint and AdjustmentsExpanded
             // are view-facing only, and HasChanged never changes.
             if (e.PropertyName is nameof(PreviewText) or nameof(PreviewIsProblem) or nameof(ModeHint)
-                or nameof(AdjustmentsExpanded) or nameof(HasChanged))
+                or nameof(AdjustmentsExpanded) or nameof(HasChanged) or nameof(Summary))
             {
                 return;
             }
