@@ -29,8 +29,8 @@ public sealed class DatabaseSampler
 
     /// <summary>Opens <paramref name="connectionString"/> and returns the error message, or <c>null</c> on success.</summary>
     /// <remarks>
-    /// A provider's <see cref="DbException"/>, an <see cref="InvalidOperationException"/> or a
-    /// <see cref="TimeoutException"/> is reported as its message.
+    /// A provider's <see cref="DbException"/>, an <see cref="InvalidOperationException"/>, an
+    /// <see cref="ArgumentException"/> or a <see cref="TimeoutException"/> is reported as its message.
     /// </remarks>
     public async Task<string?> TestConnectionAsync(string connectionString, CancellationToken cancellationToken = default)
     {
@@ -42,7 +42,7 @@ public sealed class DatabaseSampler
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
             return null;
         }
-        catch (Exception exception) when (exception is DbException or InvalidOperationException or TimeoutException)
+        catch (Exception exception) when (exception is DbException or InvalidOperationException or TimeoutException or ArgumentException)
         {
             return exception.Message;
         }
@@ -123,7 +123,16 @@ public sealed class DatabaseSampler
         DbConnection connection = _providerFactory.CreateConnection()
             ?? throw new InvalidOperationException(Resources.Strings.Database_NoConnectionFromFactory);
 
-        connection.ConnectionString = connectionString;
+        try
+        {
+            connection.ConnectionString = connectionString;
+        }
+        catch
+        {
+            connection.Dispose();
+            throw;
+        }
+
         return connection;
     }
 

@@ -636,7 +636,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
             }
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException
-            or DbException or SocketException or TimeoutException)
+            or DbException or SocketException or TimeoutException or ArgumentException)
         {
             DataStepMessage = string.Format(Strings.DataStep_ReadFailedFormat, ex.Message);
         }

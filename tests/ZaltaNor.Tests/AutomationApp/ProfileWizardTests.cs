@@ -157,6 +157,7 @@ public class ProfileWizardTests
         var settings = new TriggerSettings { Kind = TriggerKind.Database, ConnectionString = connection, BatchLimit = 10 };
 
         Assert.Null(await sampler.TestConnectionAsync(connection));
+        Assert.NotNull(await sampler.TestConnectionAsync("Data Source=x;Bogus=1"));
         // Even a query that writes is rolled back: the sample never changes the source.
         settings.SelectSql = "UPDATE jobs SET done = 1 WHERE @batchSize > 0 RETURNING id, sku";
         var sample = await sampler.SampleAsync(settings, 2);
