@@ -905,7 +905,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
             profile = BuildProfile();
             profile.Validate();
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
             LiveTestMessage = string.Format(Strings.TestRun_MappingInvalidFormat, ex.Message);
             return;
@@ -1069,10 +1069,16 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException)
         {
+            if (root != TemplateRoot)
+                return;
+
             TemplateFiles.Clear();
             TemplateFilesMessage = string.Format(Strings.Get("Step3_TemplatesUnreadable"), ex.Message);
             return;
         }
+
+        if (root != TemplateRoot)
+            return;
 
         TemplateFiles.Clear();
         foreach (var file in relative)
@@ -1540,7 +1546,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
             TestMappedCount = result.MappedCount;
             TestHasRun = true;
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
             TestMessage = string.Format(Strings.TestRun_MappingInvalidFormat, ex.Message);
         }
