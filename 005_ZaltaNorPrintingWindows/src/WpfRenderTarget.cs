@@ -160,7 +160,7 @@ namespace ZaltaNor.Printing.Windows
                 new SolidColorBrush(ParseColor(color)),
                 null,
                 TextFormattingMode.Ideal,
-                TextLayoutPixelsPerDip)
+                DPI / TextLayoutPixelsPerDip)
             {
                 MaxTextWidth = maxWidthWpf,
                 TextAlignment = alignment
@@ -445,7 +445,7 @@ namespace ZaltaNor.Printing.Windows
                 typeface,
                 emSize,
                 new SolidColorBrush(ParseColor(run.Color)),
-                TextLayoutPixelsPerDip);
+                DPI / TextLayoutPixelsPerDip);
 
             if (run.Underline)
                 ft.SetTextDecorations(TextDecorations.Underline);
