@@ -130,7 +130,18 @@ public sealed class ReprintService
 		// A file already present under this fingerprint's name is reused rather than rewritten, so
 		// repeated reprints of one template write it only once.
 		if (!File.Exists(path))
-			await File.WriteAllBytesAsync(path, bytes, cancellationToken).ConfigureAwait(false);
+		{
+			var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+			try
+			{
+				await File.WriteAllBytesAsync(temp, bytes, cancellationToken).ConfigureAwait(false);
+				File.Move(temp, path, true);
+			}
+			finally
+			{
+				File.Delete(temp);
+			}
+		}
 		return path;
 	}
 
