@@ -49,6 +49,8 @@ public sealed class AutomationHostedService : BackgroundService
     /// differ only in case apart.
     /// </summary>
     private readonly ConcurrentDictionary<string, CancellationTokenSource> _pendingReloads = new(StringComparer.Ordinal);
+    /// <summary>Debounce-and-reload tasks that have not finished yet; StopAsync waits for them.</summary>
+    private readonly ConcurrentDictionary<Task, bool> _runningReloads = new();
 
     public AutomationHostedService(
         AutomationService automation,
@@ -141,6 +143,9 @@ public sealed class AutomationHostedService : BackgroundService
         // Watching stops before the engine does, so no new file event can schedule a restart
         // during shutdown.
         StopWatchingProfiles();
+        // Reloads already past their debounce finish before the profiles are stopped, so none
+        // restarts a profile after StopAllAsync.
+        await Task.WhenAll(_runningReloads.Keys).ConfigureAwait(false);
 
         // The heartbeat loop keeps running while the profiles stop, because the stopping token is
         // cancelled only by base.StopAsync below.
@@ -275,7 +280,9 @@ public sealed class AutomationHostedService : BackgroundService
 
         // The reload is not awaited, so a watcher event handler returns without waiting for the
         // debounce.
-        _ = DebounceAndReloadAsync(profileId, cts);
+        Task reload = DebounceAndReloadAsync(profileId, cts);
+        _runningReloads.TryAdd(reload, true);
+        _ = reload.ContinueWith(t => _runningReloads.TryRemove(t, out _), TaskScheduler.Default);
     }
 
     private async Task DebounceAndReloadAsync(string profileId, CancellationTokenSource cts)
@@ -295,7 +302,14 @@ public sealed class AutomationHostedService : BackgroundService
         // newer source stored in the meantime stays in place.
         _pendingReloads.TryRemove(new KeyValuePair<string, CancellationTokenSource>(profileId, cts));
         cts.Dispose();
-        await ReloadProfileAsync(profileId).ConfigureAwait(false);
+        try
+        {
+            await ReloadProfileAsync(profileId).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, CoreText.Get("Service_ProfileReloadFailed"), profileId);
+        }
     }
 
     private async Task ReloadProfileAsync(string profileId)
