@@ -635,6 +635,13 @@ public partial class MainWindow : Window
         if (multiSelect)
         {
             vm.ToggleElementSelection(elementVm);
+            if (!vm.SelectedElements.Contains(elementVm))
+            {
+                DetachAdorner();
+                DesignSurface.Focus();
+                e.Handled = true;
+                return;
+            }
         }
         else
         {
@@ -697,6 +704,8 @@ public partial class MainWindow : Window
         var eH = _dragElement.Height;
         var xCandidates = new[] { newXMm, newXMm + eW / 2, newXMm + eW };
         var yCandidates = new[] { newYMm, newYMm + eH / 2, newYMm + eH };
+        var snappedX = false;
+        var snappedY = false;
 
         foreach (var other in vm.Elements)
         {
@@ -712,13 +721,12 @@ public partial class MainWindow : Window
             double[] otherXs = [oL, oCx, oR];
             double[] otherYs = [oT, oCy, oB];
 
-            // Only the first match per axis is applied for each other element.
-            var snappedX = false;
+            // Only the first match per axis is applied.
             foreach (var ox in otherXs)
             {
                 for (var i = 0; i < xCandidates.Length; i++)
                 {
-                    if (Math.Abs(xCandidates[i] - ox) >= SnapThresholdMm) continue;
+                    if (snappedX || Math.Abs(xCandidates[i] - ox) >= SnapThresholdMm) continue;
                     newXMm = i == 0 ? ox : (i == 1 ? ox - eW / 2 : ox - eW);
                     snapGuidesList.Add((ox, false));
                     snappedX = true;
@@ -728,12 +736,11 @@ public partial class MainWindow : Window
                 if (snappedX) break;
             }
 
-            var snappedY = false;
             foreach (var oy in otherYs)
             {
                 for (var i = 0; i < yCandidates.Length; i++)
                 {
-                    if (Math.Abs(yCandidates[i] - oy) >= SnapThresholdMm) continue;
+                    if (snappedY || Math.Abs(yCandidates[i] - oy) >= SnapThresholdMm) continue;
                     newYMm = i == 0 ? oy : (i == 1 ? oy - eH / 2 : oy - eH);
                     snapGuidesList.Add((oy, true));
                     snappedY = true;
