@@ -38,7 +38,7 @@ public static class AlignmentService
         if (elements.Count == 1)
             return BuildBatch("Align Center", elements, e => (canvasWidth > 0 ? (canvasWidth - e.Width) / 2 : e.X, e.Y));
 
-        var anchor = elements.Average(e => e.X + e.Width / 2);
+        var anchor = (elements.Min(e => e.X) + elements.Max(e => e.X + e.Width)) / 2;
         return BuildBatch("Align Center", elements, e => (anchor - e.Width / 2, e.Y));
     }
 
@@ -83,7 +83,7 @@ public static class AlignmentService
         if (elements.Count == 1)
             return BuildBatch("Align Middle", elements, e => (e.X, canvasHeight > 0 ? (canvasHeight - e.Height) / 2 : e.Y));
 
-        var anchor = elements.Average(e => e.Y + e.Height / 2);
+        var anchor = (elements.Min(e => e.Y) + elements.Max(e => e.Y + e.Height)) / 2;
         return BuildBatch("Align Middle", elements, e => (e.X, anchor - e.Height / 2));
     }
 

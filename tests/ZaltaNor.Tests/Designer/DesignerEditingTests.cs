@@ -76,7 +76,7 @@ public class DesignerEditingTests
     }
 
     [Theory]
-    [InlineData("Center", new[] { 30.0, 35, 25 }, new[] { 5.0, 15, 25 })]
+    [InlineData("Center", new[] { 35.0, 40, 30 }, new[] { 5.0, 15, 25 })]
     [InlineData("Right", new[] { 60.0, 70, 50 }, new[] { 5.0, 15, 25 })]
     [InlineData("Top", new[] { 10.0, 30, 50 }, new[] { 5.0, 5, 5 })]
     [InlineData("Middle", new[] { 10.0, 30, 50 }, new[] { 15.0, 15, 15 })]
