@@ -236,27 +236,23 @@ public sealed class WindowsPrintService : IPrintService
 
         // Case-insensitive: the port as reported by the spooler and the path handed in can differ in case
         // while naming the same file — a literal compare would then repoint the port at itself.
-        if (string.Equals(origPort, outputFilePath, StringComparison.OrdinalIgnoreCase))
-        {
-            ExecuteBatchPrintJob(document, perLabelPlaceholders, printerName, onBeforeLabel, addWatermark);
-            return;
-        }
+        var portAlreadySet = string.Equals(origPort, outputFilePath, StringComparison.OrdinalIgnoreCase);
 
         var redirected = false;
         try
         {
             // This uses the same registration rule as the single-label export. Errors containing
             // "183" are tolerated, and anything else aborts before the port changes.
-            if (!TryAddLocalPort(outputFilePath, out var regErr) && regErr is not null && !regErr.Contains("183"))
+            if (!portAlreadySet && !TryAddLocalPort(outputFilePath, out var regErr) && regErr is not null && !regErr.Contains("183"))
             {
                 throw new InvalidOperationException(PrintingText.Format("PortRegisterFailed", regErr));
             }
 
-            if (!TryWritePortName(printerName, outputFilePath, out var redirErr))
+            if (!portAlreadySet && !TryWritePortName(printerName, outputFilePath, out var redirErr))
             {
                 throw new InvalidOperationException(PrintingText.Format("PortRedirectFailed", redirErr));
             }
-            redirected = true;
+            redirected = !portAlreadySet;
 
             ExecuteBatchPrintJob(document, perLabelPlaceholders, printerName, onBeforeLabel, addWatermark);
             // The job must drain before the port is restored. Otherwise the remaining spool data
@@ -1253,6 +1249,35 @@ public sealed class WindowsPrintService : IPrintService
         finally
         {
             try { File.Delete(tmpPath); } catch { }
+            DeleteLocalPort(tmpPath);
+        }
+    }
+
+    // "DeletePort" removes the local port the RFID export registered for its temporary file.
+    private static void DeleteLocalPort(string portName)
+    {
+        var defaults = new PrinterDefaults { pDatatype = null, pDevMode = IntPtr.Zero, DesiredAccess = SERVER_ACCESS_ADMINISTER };
+        if (!OpenPrinterW(",XcvMonitor Local Port", out var hXcv, ref defaults))
+        {
+            return;
+        }
+        try
+        {
+            var nameUtf16 = System.Text.Encoding.Unicode.GetBytes(portName + "\0");
+            var p = Marshal.AllocHGlobal(nameUtf16.Length);
+            try
+            {
+                Marshal.Copy(nameUtf16, 0, p, nameUtf16.Length);
+                XcvDataW(hXcv, "DeletePort", p, (uint)nameUtf16.Length, IntPtr.Zero, 0, out _, out _);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(p);
+            }
+        }
+        finally
+        {
+            ClosePrinter(hXcv);
         }
     }
 
@@ -1588,13 +1613,9 @@ public sealed class WindowsPrintService : IPrintService
         // Ordinal, case-insensitive: the port as the spooler reports it and the path we pass in are the SAME
         // port when they differ only in case. A literal == would miss that and repoint the printer's port at
         // itself.
-        if (string.Equals(origPort, outputFilePath, StringComparison.OrdinalIgnoreCase))
-        {
-            // When the port already is the output file, the job prints through the driver with no
-            // redirection and no restore step.
-            ExecutePrintJobDirect(document, placeholders, printerName, copies, onBeforePage, addWatermark, copiesPerPage);
-            return;
-        }
+        // When the port already is the output file, the job prints through the driver with no
+        // redirection and no restore step.
+        var portAlreadySet = string.Equals(origPort, outputFilePath, StringComparison.OrdinalIgnoreCase);
         // For drivers that ignore user-chosen output paths: temporarily point the printer's own port at the
         // export file (XcvData "AddPort" on the local port monitor + SetPrinter pPortName), print normally,
         // then restore the original port.
@@ -1603,17 +1624,17 @@ public sealed class WindowsPrintService : IPrintService
         {
             // A failed registration whose error text contains "183" does not stop the export, and
             // the redirect is still tried. Any other error throws before the printer is changed.
-            if (!TryAddLocalPort(outputFilePath, out var regErr) && regErr is not null && !regErr.Contains("183"))
+            if (!portAlreadySet && !TryAddLocalPort(outputFilePath, out var regErr) && regErr is not null && !regErr.Contains("183"))
             {
                 throw new InvalidOperationException(PrintingText.Format("PortRegisterFailed", regErr));
             }
-            if (!TryWritePortName(printerName, outputFilePath, out var redirErr))
+            if (!portAlreadySet && !TryWritePortName(printerName, outputFilePath, out var redirErr))
             {
                 throw new InvalidOperationException(PrintingText.Format("PortRedirectFailedTip", redirErr));
             }
             // This is set only after the port has actually been switched, so the finally block
             // restores only a port that was changed.
-            redirected = true;
+            redirected = !portAlreadySet;
             ExecutePrintJobDirect(document, placeholders, printerName, copies, onBeforePage, addWatermark, copiesPerPage);
             // Wait until the spooler has finished writing, but never past the deadline.
             WaitForSpoolerDrain(printerName, 15_000);

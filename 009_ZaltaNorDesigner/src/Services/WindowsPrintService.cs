@@ -406,7 +406,7 @@ public sealed class WindowsPrintService : IPrintService
             fixedDocument.Pages.Add(content);
         }
 
-        PrintQueue queue = ResolveQueue(printerName);
+        using PrintQueue queue = ResolveQueue(printerName);
         XpsDocumentWriter writer = PrintQueue.CreateXpsDocumentWriter(queue);
         writer.Write(fixedDocument.DocumentPaginator);
     }
@@ -426,6 +426,35 @@ public sealed class WindowsPrintService : IPrintService
         finally
         {
             try { File.Delete(tempFilePath); } catch { }
+            DeleteLocalPort(tempFilePath);
+        }
+    }
+
+    private static void DeleteLocalPort(string portName)
+    {
+        var defaults = new PrinterDefaults { pDatatype = null, pDevMode = IntPtr.Zero, DesiredAccess = SERVER_ACCESS_ADMINISTER };
+        if (!OpenPrinterW(",XcvMonitor Local Port", out IntPtr hXcv, ref defaults))
+        {
+            return;
+        }
+
+        try
+        {
+            byte[] nameBytes = System.Text.Encoding.Unicode.GetBytes(portName + "\0");
+            IntPtr pIn = Marshal.AllocHGlobal(nameBytes.Length);
+            try
+            {
+                Marshal.Copy(nameBytes, 0, pIn, nameBytes.Length);
+                XcvDataW(hXcv, "DeletePort", pIn, (uint)nameBytes.Length, IntPtr.Zero, 0, out _, out _);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pIn);
+            }
+        }
+        finally
+        {
+            ClosePrinter(hXcv);
         }
     }
 
@@ -616,12 +645,8 @@ public sealed class WindowsPrintService : IPrintService
                 $"Nepodařilo se přečíst aktuální port tiskárny „{printerName}\". Spusť aplikaci jako správce.");
         }
 
-        if (string.Equals(originalPort, outputFilePath, StringComparison.OrdinalIgnoreCase))
-        {
-            // Už tiskárna míří na požadovanou cestu — jen tiskni, nemusíme redirectovat.
-            ExecutePrintJobDirect(document, placeholders, printerName, copies, onBeforePage);
-            return;
-        }
+        // Pokud už tiskárna míří na požadovanou cestu, nemusíme redirectovat.
+        bool portAlreadySet = string.Equals(originalPort, outputFilePath, StringComparison.OrdinalIgnoreCase);
 
         // Redirect — tiskni do souboru a v finally vrať původní port.
         bool redirected = false;
@@ -630,19 +655,19 @@ public sealed class WindowsPrintService : IPrintService
             // Zaregistruj výstupní cestu jako Local port pod "Local Port" monitorem, pokud ještě neexistuje.
             // (XcvData "AddPort" vrací 183 "Alias already exists" pokud port je k dispozici — to je OK.)
             string? addPortError;
-            if (!TryAddLocalPort(outputFilePath, out addPortError) && addPortError != null && !addPortError.Contains("183"))
+            if (!portAlreadySet && !TryAddLocalPort(outputFilePath, out addPortError) && addPortError != null && !addPortError.Contains("183"))
             {
                 throw new InvalidOperationException(
                     $"Nepodařilo se zaregistrovat výstupní port: {addPortError}");
             }
 
             string? writeError;
-            if (!TryWritePortName(printerName, outputFilePath, out writeError))
+            if (!portAlreadySet && !TryWritePortName(printerName, outputFilePath, out writeError))
             {
                 throw new InvalidOperationException(
                     $"Přesměrování portu selhalo: {writeError}\n\nTip: spusť aplikaci jako správce nebo ručně vytvoř ve Windows duplikát tiskárny s portem FILE: a tiskni do něj.");
             }
-            redirected = true;
+            redirected = !portAlreadySet;
 
             // Tiskni na standardním XPS pipeline.
             ExecutePrintJobDirect(document, placeholders, printerName, copies, onBeforePage, addWatermark);
