@@ -42,7 +42,7 @@ public sealed class WpfRenderTarget : IRenderTarget
     /// </summary>
     /// <param name="dc">The WPF drawing context (obtained from <see cref="DrawingVisual"/>).</param>
     /// <param name="dpi">
-    /// Rendering resolution in dots per inch, used as the pixels-per-DIP value for text.
+    /// Rendering resolution in dots per inch; divided by 96 to give the pixels-per-DIP value for text.
     /// </param>
     public WpfRenderTarget(DrawingContext dc, double dpi)
     {
@@ -178,7 +178,7 @@ public sealed class WpfRenderTarget : IRenderTarget
             typeface,
             fontSizeWpf,
             new SolidColorBrush(ParseColor(color)),
-            DPI)
+            DPI / 96.0)
         {
             MaxTextWidth = maxWidthWpf,
             TextAlignment = alignment
@@ -441,7 +441,7 @@ public sealed class WpfRenderTarget : IRenderTarget
             typeface,
             fontSizeWpf,
             new SolidColorBrush(ParseColor(run.run_Color)),
-            DPI);
+            DPI / 96.0);
 
         if (run.run_Underline)
             ft.SetTextDecorations(TextDecorations.Underline);
