@@ -333,6 +333,7 @@ public sealed class ContentSegmentViewModel : ObservableObject
             DateTime.Format = value;
             OnPropertyChanged(nameof(DateFormatPresetDisplay));
             OnPropertyChanged(nameof(DateFormat));
+            OnPropertyChanged(nameof(DisplayLabel));
             _owner.RefreshPreview();
         }
     }
