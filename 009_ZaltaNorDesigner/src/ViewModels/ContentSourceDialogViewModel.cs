@@ -111,6 +111,7 @@ public sealed partial class ContentSourceDialogViewModel : ObservableObject
         AvailableColumns.Clear();
         foreach (var name in columns)
             AvailableColumns.Add(name);
+        RefreshPreview();
     }
 
 
