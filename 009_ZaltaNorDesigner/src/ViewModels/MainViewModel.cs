@@ -161,8 +161,7 @@ public sealed partial class MainViewModel : ObservableObject
     #region Label properties
 
     /// <summary>
-    /// Not notified automatically; AddElementAtCenter and SyncElementsFromDocument raise it by hand
-    /// after changing Elements.
+    /// Raised by the Elements change handler whenever the collection changes.
     /// </summary>
     public bool HasNoElements => Elements.Count == 0;
 
@@ -364,8 +363,9 @@ public sealed partial class MainViewModel : ObservableObject
     {
         try
         {
+            var document = CurrentDocument;
             var dpi = await _printService.GetPrinterDpiAsync(printerName).ConfigureAwait(true);
-            if (dpi is > 0)
+            if (dpi is > 0 && ReferenceEquals(document, CurrentDocument))
                 LabelDpi = dpi.Value;
         }
         catch
@@ -981,6 +981,12 @@ public sealed partial class MainViewModel : ObservableObject
     // Datový zdroj — prvně načtený řádek datové tabulky (case-insensitive).
     private Dictionary<string, string> _dataSourceFirstRow = new(StringComparer.OrdinalIgnoreCase);
 
+    // Names of the columns loaded from the current data source.
+    private readonly HashSet<string> _dataSourceColumnNames = new(StringComparer.OrdinalIgnoreCase);
+
+    // Values entered in the prompt dialog for the print job in progress.
+    private Dictionary<string, string>? _printPromptValues;
+
     // Zoom multiplikátor (1 = 100 %)
     [ObservableProperty]
     private double _zoomLevel = ZoomFitDefault;
@@ -1057,6 +1063,7 @@ public sealed partial class MainViewModel : ObservableObject
         Elements.CollectionChanged += (_, _) =>
         {
             RefreshElementPlaceholderColumns();
+            OnPropertyChanged(nameof(HasNoElements));
         };
         // Subscribing before the first sync means prompt fields loaded by SyncElementsFromDocument
         // get their rename handlers attached.
@@ -1254,7 +1261,9 @@ public sealed partial class MainViewModel : ObservableObject
                 // before the save command runs.
                 if (!wasActive)
                     ActiveTab = tab;
-                SaveCommand.Execute(null);
+                // The tab is closed only after the save has finished and left it unmodified.
+                _ = SaveThenCloseTabAsync(tab);
+                return;
             }
         }
 
@@ -1278,6 +1287,13 @@ public sealed partial class MainViewModel : ObservableObject
             var newIndex = Math.Clamp(index, 0, Tabs.Count - 1);
             ActiveTab = Tabs[newIndex];
         }
+    }
+
+    private async Task SaveThenCloseTabAsync(DocumentTab tab)
+    {
+        await SaveDocumentAsync().ConfigureAwait(true);
+        if (!IsModified && ReferenceEquals(ActiveTab, tab))
+            CloseTab(tab);
     }
 
     #endregion
@@ -1352,12 +1368,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// After a rename, DataSourceColumns is pruned to system variables, text and barcode element
-    /// names and current prompt names, so the old prompt name disappears; any other entry,
-    /// data-source columns included, is dropped too. The new name is then appended if missing.
+    /// names, data-source columns and current prompt names, so the old prompt name disappears; any
+    /// other entry is dropped too. The new name is then appended if missing.
     /// </summary>
     private void OnPromptFieldPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Promenna prejmenovana: ponechat jen systemove promenne, jmena prvku a jmena promennych.
+        // Promenna prejmenovana: ponechat jen systemove promenne, jmena prvku, sloupce datoveho zdroje a jmena promennych.
         if (e.PropertyName == nameof(PromptFieldViewModel.Name))
         {
             var systemVarNames = GetSystemVariableNames();
@@ -1370,7 +1386,7 @@ public sealed partial class MainViewModel : ObservableObject
                 .Select(p => p.Name)
                 .Where(n => !string.IsNullOrWhiteSpace(n))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var keep = systemVarNames.Concat(elementColumns).Concat(promptNames).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var keep = systemVarNames.Concat(elementColumns).Concat(_dataSourceColumnNames).Concat(promptNames).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var c in DataSourceColumns.Where(c => !keep.Contains(c)).ToList())
                 DataSourceColumns.Remove(c);
             // Add prompt names which are just renamed
@@ -1792,6 +1808,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (promptDialog.ShowDialog() != true) return;
             promptValues = promptDialog.Values;
         }
+        _printPromptValues = promptValues;
 
         // Persist printer chosen in print dialog to document metadata.
         if (!string.IsNullOrWhiteSpace(dialog.SelectedPrinter)
@@ -1900,6 +1917,8 @@ public sealed partial class MainViewModel : ObservableObject
             for (int i = 0; i < rowsToPrint.Count; i++)
             {
                 var placeholders = new Dictionary<string, string>(rowsToPrint[i], StringComparer.OrdinalIgnoreCase);
+                if (_printPromptValues is not null)
+                    foreach (var kvp in _printPromptValues) placeholders[kvp.Key] = kvp.Value;
                 var pagesBefore = i * copiesPerRow;
                 await _printService.PrintAsync(CurrentDocument, placeholders, dialog.SelectedPrinter, copiesPerRow,
                     onBeforePage: pageIndex =>
@@ -1956,7 +1975,7 @@ public sealed partial class MainViewModel : ObservableObject
             foreach (var row in rowsToPrint)
             {
                 for (var i = 0; i < copies; i++)
-                    labelDataList.Add(row);
+                    labelDataList.Add(WithPromptValues(row));
             }
         }
         else
@@ -1965,7 +1984,7 @@ public sealed partial class MainViewModel : ObservableObject
             var copies = Math.Max(1, dialog.Copies);
             // Without data the copy count is the number of positions filled with the same label.
             for (var i = 0; i < copies; i++)
-                labelDataList.Add(null);
+                labelDataList.Add(WithPromptValues(null));
         }
 
         await _printService.PrintSheetAsync(CurrentDocument, layout, labelDataList, dialog.SelectedPrinter, _trialService.IsExpired, dialog.StartColumn, dialog.StartRow).ConfigureAwait(true);
@@ -1973,6 +1992,16 @@ public sealed partial class MainViewModel : ObservableObject
         // Re-render previews of text elements
         RefreshElementPreviews();
         MarkModified();
+    }
+
+    private IReadOnlyDictionary<string, string>? WithPromptValues(IReadOnlyDictionary<string, string>? row)
+    {
+        if (_printPromptValues is null) return row;
+        var merged = row is null
+            ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            : new Dictionary<string, string>(row, StringComparer.OrdinalIgnoreCase);
+        foreach (var kvp in _printPromptValues) merged[kvp.Key] = kvp.Value;
+        return merged;
     }
 
     /// <summary>
@@ -2550,6 +2579,7 @@ public sealed partial class MainViewModel : ObservableObject
             IsModified = newValue.IsModified;
             ZoomLevel = newValue.ZoomLevel;
             // Cleared before the sync, so no view model from the previous document stays selected.
+            SelectedElements.Clear();
             SelectedElement = null;
             SyncElementsFromDocument();
             UndoCommand.NotifyCanExecuteChanged();
@@ -2567,6 +2597,7 @@ public sealed partial class MainViewModel : ObservableObject
             // No data source: drop any first-row values left from the previous tab before
             // rebuilding the placeholders.
             _dataSourceFirstRow.Clear();
+            _dataSourceColumnNames.Clear();
             RefreshElementPlaceholderColumns();
         }
         finally
@@ -2821,6 +2852,7 @@ public sealed partial class MainViewModel : ObservableObject
         AddSystemVariablesToColumns();
 
         _dataSourceFirstRow.Clear();
+        _dataSourceColumnNames.Clear();
         // The first-row values are cleared first, so a definition of Type None leaves no stale
         // design-time data.
         if (definition.Type == DataSourceType.None)
@@ -2835,11 +2867,17 @@ public sealed partial class MainViewModel : ObservableObject
             var provider = factory.CreateProvider(definition.Type);
 
             // Column names from the provider are appended after the system variables.
-            foreach (var n in await provider.GetColumnNamesAsync(definition).ConfigureAwait(true))
+            var columnNames = await provider.GetColumnNamesAsync(definition).ConfigureAwait(true);
+            if (!ReferenceEquals(definition, _currentDataSource)) return;
+            foreach (var n in columnNames)
+            {
                 DataSourceColumns.Add(n);
+                _dataSourceColumnNames.Add(n);
+            }
 
             // Preview: load first record values for placeholder substitution.
             var dt = await provider.GetDataAsync(definition).ConfigureAwait(true);
+            if (!ReferenceEquals(definition, _currentDataSource)) return;
             // Only the first record is read for design-time placeholders; DBNull and null become
             // empty strings, and an empty table leaves the dictionary empty.
             if (dt.Rows.Count > 0)
