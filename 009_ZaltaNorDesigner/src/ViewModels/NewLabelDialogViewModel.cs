@@ -216,7 +216,7 @@ public sealed partial class NewLabelDialogViewModel : ObservableObject
         }
 
         var dpi = await _printService.GetPrinterDpiAsync(printerName).ConfigureAwait(true);
-        if (dpi.HasValue && dpi.Value > 0)
+        if (dpi.HasValue && dpi.Value > 0 && string.Equals(printerName, SelectedPrinter, StringComparison.Ordinal))
         {
             DetectedDpi = dpi.Value;
         }
