@@ -66,7 +66,7 @@ public sealed partial class PrintDialogViewModel : ObservableObject
 
     partial void OnUseDataSourceChanged(bool value)
     {
-        if (value && DataRows.Count == 0 && _dataSourceDefinition is not null)
+        if (value && !IsLoadingRows && DataRows.Count == 0 && _dataSourceDefinition is not null)
             _ = LoadRowsAsync(_dataSourceDefinition);
     }
 
