@@ -80,7 +80,6 @@ public sealed partial class RichTextElementViewModel : ElementViewModelBase
 
         Runs[index].PropertyChanged -= OnRunPropertyChanged;
         Runs[index] = updatedRun;
-        updatedRun.PropertyChanged += OnRunPropertyChanged;
     }
 
     // ─────────────────────────────────────────────
@@ -100,13 +99,13 @@ public sealed partial class RichTextElementViewModel : ElementViewModelBase
     {
         // Attaching to incoming items and detaching from outgoing ones keeps only runs in the list
         // driving syncs.
-        if (e.NewItems != null)
-            foreach (RichTextRunViewModel vm in e.NewItems)
-                vm.PropertyChanged += OnRunPropertyChanged;
-
         if (e.OldItems != null)
             foreach (RichTextRunViewModel vm in e.OldItems)
                 vm.PropertyChanged -= OnRunPropertyChanged;
+
+        if (e.NewItems != null)
+            foreach (RichTextRunViewModel vm in e.NewItems)
+                vm.PropertyChanged += OnRunPropertyChanged;
 
         SyncRunsToModel();
         OnPropertyChanged(nameof(PreviewText));
