@@ -49,6 +49,10 @@ public sealed partial class SqlConnectionWizardViewModel : ObservableObject
     [ObservableProperty]
     private bool _isBusy;
 
+    // Number of the latest table load and whether that load is still running.
+    private int _tablesLoadVersion;
+    private bool _tablesLoading;
+
     /// <summary>Final connection string (includes database) — available after the user clicks "Finish".</summary>
     public string ResultConnectionString { get; private set; } = string.Empty;
 
@@ -158,7 +162,7 @@ public sealed partial class SqlConnectionWizardViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            IsBusy = _tablesLoading;
         }
     }
 
@@ -173,10 +177,12 @@ public sealed partial class SqlConnectionWizardViewModel : ObservableObject
 
     /// <summary>
     /// Started without awaiting from OnSelectedDatabaseChanged and NextStepAsync, so all errors are
-    /// caught here and shown through ErrorMessage.
+    /// caught here, and those of the latest load are shown through ErrorMessage.
     /// </summary>
     private async Task LoadTablesAsync(string database)
     {
+        var version = ++_tablesLoadVersion;
+        _tablesLoading = true;
         ErrorMessage = string.Empty;
         IsBusy       = true;
         try
@@ -201,16 +207,22 @@ public sealed partial class SqlConnectionWizardViewModel : ObservableObject
                     names.Add(reader.GetString(0));
             }
 
+            if (version != _tablesLoadVersion) return;
             Tables.Clear();
             foreach (var n in names) Tables.Add(n);
         }
         catch (Exception ex)
         {
-            ErrorMessage = Strings.Format("Sql_ErrTables", ex.Message);
+            if (version == _tablesLoadVersion)
+                ErrorMessage = Strings.Format("Sql_ErrTables", ex.Message);
         }
         finally
         {
-            IsBusy = false;
+            if (version == _tablesLoadVersion)
+            {
+                _tablesLoading = false;
+                IsBusy = false;
+            }
         }
     }
 
