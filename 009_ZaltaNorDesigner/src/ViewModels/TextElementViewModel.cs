@@ -197,6 +197,7 @@ public sealed class TextElementViewModel : ElementViewModelBase
             TextModel.FontWeight = resolved;
             OnPropertyChanged(nameof(FontWeightDisplay));
             OnPropertyChanged(nameof(FontWeight));
+            OnPropertyChanged(nameof(IsBold));
         }
     }
 
@@ -210,6 +211,7 @@ public sealed class TextElementViewModel : ElementViewModelBase
             TextModel.FontStyle = resolved;
             OnPropertyChanged(nameof(FontStyleDisplay));
             OnPropertyChanged(nameof(FontStyle));
+            OnPropertyChanged(nameof(IsItalic));
         }
     }
 
@@ -314,6 +316,9 @@ public sealed class TextElementViewModel : ElementViewModelBase
             TextModel.HorizontalAlignment = val;
             OnPropertyChanged(nameof(HorizontalAlignmentDisplay));
             OnPropertyChanged(nameof(HorizontalAlignmentValue));
+            OnPropertyChanged(nameof(IsAlignLeft));
+            OnPropertyChanged(nameof(IsAlignCenter));
+            OnPropertyChanged(nameof(IsAlignRight));
         }
     }
 
@@ -327,6 +332,9 @@ public sealed class TextElementViewModel : ElementViewModelBase
             TextModel.VerticalAlignment = val;
             OnPropertyChanged(nameof(VerticalAlignmentDisplay));
             OnPropertyChanged(nameof(VerticalAlignmentValue));
+            OnPropertyChanged(nameof(IsVAlignTop));
+            OnPropertyChanged(nameof(IsVAlignCenter));
+            OnPropertyChanged(nameof(IsVAlignBottom));
         }
     }
 
@@ -459,6 +467,7 @@ public sealed class TextElementViewModel : ElementViewModelBase
             if (TextModel.DateFormat == value) return;
             TextModel.DateFormat = value;
             OnPropertyChanged(nameof(DateFormat));
+            OnPropertyChanged(nameof(DateFormatDisplay));
             OnPropertyChanged(nameof(PreviewContent));
         }
     }
