@@ -257,8 +257,9 @@ namespace ZaltaNor.Designer.Views
                 var availW = Math.Max(10, scrollViewer.ViewportWidth - 48);
                 var availH = Math.Max(10, scrollViewer.ViewportHeight - 48);
 
-                var baseW = _document.Metadata.Width * MmToInch * DefaultDpi;
-                var baseH = _document.Metadata.Height * MmToInch * DefaultDpi;
+                var sheet = _sheetView && _sheetLayout != null;
+                var baseW = (sheet ? _sheetLayout!.SheetWidthMm : _document.Metadata.Width) * MmToInch * DefaultDpi;
+                var baseH = (sheet ? _sheetLayout!.SheetHeightMm : _document.Metadata.Height) * MmToInch * DefaultDpi;
 
                 if (baseW > 0 && baseH > 0)
                 {
