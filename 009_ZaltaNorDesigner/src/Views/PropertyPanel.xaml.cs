@@ -243,6 +243,8 @@ public partial class PropertyPanel
     {
         if (DataContext is not MainViewModel vm) return;
         var counter = vm.PromptFields.Count + 1;
+        while (vm.PromptFields.Any(p => string.Equals(p.Name, $"Pole_{counter}", StringComparison.Ordinal)))
+            counter++;
         var newField = new PromptField
         {
             Name = $"Pole_{counter}",
