@@ -204,7 +204,7 @@ public partial class RichTextEditorDialog : Window
 
             var fsize = sel.GetPropertyValue(TextElement.FontSizeProperty);
             if (fsize is double px && px > 0)
-                FontSizeCombo.Text = Math.Round(px * 72.0 / 96.0).ToString(CultureInfo.InvariantCulture);
+                FontSizeCombo.Text = Math.Round(px * 72.0 / 96.0, 1).ToString(CultureInfo.InvariantCulture);
 
             if (sel.GetPropertyValue(TextElement.ForegroundProperty) is SolidColorBrush scb)
             {
