@@ -250,7 +250,17 @@ internal sealed class SimpleColorPickerWindow : Window
 		var okButton = CreateButton("OK", isAccent: true);
 		okButton.Click += (_, _) =>
 		{
-			SelectedHex = NormaliseHex(_hexBox.Text);
+			var hex = NormaliseHex(_hexBox.Text);
+			try
+			{
+				if (ColorConverter.ConvertFromString(hex) is not WinColor) return;
+			}
+			catch
+			{
+				_hexBox.Focus();
+				return;
+			}
+			SelectedHex = hex;
 			DialogResult = true;
 		};
 		buttonRow.Children.Add(okButton);
