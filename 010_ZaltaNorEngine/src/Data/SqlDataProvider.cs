@@ -83,7 +83,7 @@ public sealed class SqlDataProvider : IDataProvider
         command.CommandText = definition.Query;
         command.CommandType = CommandType.Text;
 
-        await using DbDataReader reader = await command.ExecuteReaderAsync(CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo).ConfigureAwait(false);
+        await using DbDataReader reader = await command.ExecuteReaderAsync(CommandBehavior.SchemaOnly).ConfigureAwait(false);
 
         string[] names = new string[reader.FieldCount];
         for (int i = 0; i < reader.FieldCount; i++)
