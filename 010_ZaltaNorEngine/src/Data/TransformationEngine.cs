@@ -251,7 +251,9 @@ public static class TransformationEngine
             _ => dt,
         };
 
-        return dt.ToString(CultureInfo.InvariantCulture);
+        return DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)
+            ? dt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+            : dt.ToString(CultureInfo.InvariantCulture);
     }
 
     private static string ApplyRangeCheck(string value, RangeCheckRule? r)

@@ -116,6 +116,10 @@ public class DataTests
         ContentSourceEvaluator.AdvanceCounters(source);
         Assert.Equal("0099", counter.CurrentValue);
         Assert.Equal("007" + "0099" + tomorrow + "/", ContentSourceEvaluator.Evaluate(source, null));
+
+        // A date offset keeps a date-only field in its ISO form.
+        var due = new ContentSource { Segments = { new() { Kind = ContentSegmentKind.DataField, FieldName = "Due", Transformations = { Offset = new() { Amount = 1, Unit = OffsetUnit.Days } } } } };
+        Assert.Equal("2024-02-01", ContentSourceEvaluator.Evaluate(due, new Dictionary<string, string> { ["Due"] = "2024-01-31" }));
     }
 
     [Fact]
