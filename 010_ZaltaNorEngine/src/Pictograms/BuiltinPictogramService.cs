@@ -275,8 +275,9 @@ public sealed class BuiltinPictogramService
         var stem = Path.GetFileNameWithoutExtension(file);
         var ext = Path.GetExtension(file);
         var resourceName = ResourcePrefix + (category + "-bw").Replace('-', '_') + "." + stem + ext;
-        // The stream is only tested for existence and is not disposed here.
-        return _assembly.GetManifestResourceStream(resourceName) != null;
+        // The stream is only tested for existence and is disposed right after.
+        using var stream = _assembly.GetManifestResourceStream(resourceName);
+        return stream != null;
     }
 
     /// <summary>
