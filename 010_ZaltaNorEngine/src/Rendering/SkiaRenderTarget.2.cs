@@ -313,25 +313,25 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
             if (paint.MeasureText(candidate.TrimEnd()) <= maxWidthPx || current.Length == 0)
             {
                 current.Append(token);
-                if (current.Length > 0 && paint.MeasureText(current.ToString().TrimEnd()) > maxWidthPx)
-                {
-                    var tooLong = current.ToString();
-                    current.Clear();
-                    var cut = 1;
-                    while (cut <= tooLong.Length && paint.MeasureText(tooLong[..cut]) <= maxWidthPx) cut++;
-                    cut = Math.Max(1, cut - 1);
-                    yield return tooLong[..cut];
-                    // The remainder stays in the buffer and is measured again only when the next
-                    // token arrives, so a remainder that is itself still too wide is split on that
-                    // later pass.
-                    current.Append(tooLong[cut..]);
-                }
             }
             else
             {
                 yield return current.ToString().TrimEnd();
                 current.Clear();
                 current.Append(token);
+            }
+            while (current.Length > 0 && paint.MeasureText(current.ToString().TrimEnd()) > maxWidthPx)
+            {
+                var tooLong = current.ToString();
+                current.Clear();
+                var cut = 1;
+                while (cut <= tooLong.Length && paint.MeasureText(tooLong[..cut]) <= maxWidthPx) cut++;
+                cut = Math.Max(1, cut - 1);
+                yield return tooLong[..cut];
+                // The remainder stays in the buffer and is measured again at once, so a
+                // remainder that is itself still too wide is split again before the next
+                // token arrives.
+                current.Append(tooLong[cut..]);
             }
         }
         if (current.Length > 0) yield return current.ToString().TrimEnd();
