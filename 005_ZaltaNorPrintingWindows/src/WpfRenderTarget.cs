@@ -33,7 +33,7 @@ namespace ZaltaNor.Printing.Windows
         /// in DIP as size_pt × 96/72 = size_pt × 4/3.
         /// All text measurements (width, height, baseline, trailing whitespace) are in DIP.
         /// </summary>
-        private const double TextLayoutPixelsPerDip = 96.0;
+        private const double DipsPerInch = 96.0;
 
         /// <summary>
         /// Large enough that an unwrapped line never reaches MaxTextWidth, so each hard line is
@@ -54,7 +54,7 @@ namespace ZaltaNor.Printing.Windows
         public bool IsBinaryRaster { get; }
 
         // 1 mm = 96 DIP / 25.4 mm/inch = 3.77952755905511811 DIP
-        private static double MmToWpf(double mm) => mm * TextLayoutPixelsPerDip / 25.4;
+        private static double MmToWpf(double mm) => mm * DipsPerInch / 25.4;
 
         // ── Colour helpers ──────────────────────────────────────────────────────
 
@@ -149,7 +149,7 @@ namespace ZaltaNor.Printing.Windows
             // Template font sizes are in ISO-style points (1 pt = 1/72 in), not DIP at 96/inch.
             // WPF FontSize (emSize) is authored in device-independent pixels; at 96 DIP per inch,
             // convert printer points to emSize: pt × (96/72) = pt × 4/3.
-            var emSize = fontSizePt * (TextLayoutPixelsPerDip / 72.0);
+            var emSize = fontSizePt * (DipsPerInch / 72.0);
 
             return new FormattedText(
                 text,
@@ -160,7 +160,7 @@ namespace ZaltaNor.Printing.Windows
                 new SolidColorBrush(ParseColor(color)),
                 null,
                 TextFormattingMode.Ideal,
-                DPI / TextLayoutPixelsPerDip)
+                DPI / DipsPerInch)
             {
                 MaxTextWidth = maxWidthWpf,
                 TextAlignment = alignment
@@ -437,7 +437,7 @@ namespace ZaltaNor.Printing.Windows
 
             // Same pt-to-DIP conversion as MakeFormattedText, so that plain and rich text of equal
             // size match. Example: 12 pt gives 16 DIP.
-            var emSize = run.FontSize * (TextLayoutPixelsPerDip / 72.0);
+            var emSize = run.FontSize * (DipsPerInch / 72.0);
             var ft = new FormattedText(
                 text,
                 System.Globalization.CultureInfo.CurrentUICulture,
@@ -445,7 +445,7 @@ namespace ZaltaNor.Printing.Windows
                 typeface,
                 emSize,
                 new SolidColorBrush(ParseColor(run.Color)),
-                DPI / TextLayoutPixelsPerDip);
+                DPI / DipsPerInch);
 
             if (run.Underline)
                 ft.SetTextDecorations(TextDecorations.Underline);
