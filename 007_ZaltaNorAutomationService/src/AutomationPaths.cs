@@ -16,7 +16,7 @@ public static class AutomationPaths
 	/// </summary>
 	public static string ProfilesDirectory => Path.Combine(DataRoot, "Profiles");
 
-	public static string ArchiveDirectory => Path.Combine(DataRoot, "Templates");
+	public static string TemplateArchiveDirectory => Path.Combine(DataRoot, "Templates");
 
 	public static string StateDirectory => Path.Combine(DataRoot, "State");
 

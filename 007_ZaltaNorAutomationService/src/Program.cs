@@ -45,7 +45,7 @@ ApplyPersistedLanguage();
 // operator's language.
 AutomationLicense.Configure();
 Directory.CreateDirectory(AutomationPaths.StateDirectory);
-Directory.CreateDirectory(AutomationPaths.ArchiveDirectory);
+Directory.CreateDirectory(AutomationPaths.TemplateArchiveDirectory);
 
 // .NET's default host also adds event-log and console providers, neither of
 // which a service wants — there is no console under the SCM.
@@ -86,7 +86,7 @@ var renderer = new LabelRenderer(ElementRenderers.CreateProvider(imageStore));
 var jobPrinter = new WindowsJobPrinter(
     new WindowsPrintService(renderer) { QueueFactsLifetime = TimeSpan.FromMinutes(10) },
     new LpxFileService(),
-    AutomationPaths.ArchiveDirectory,
+    AutomationPaths.TemplateArchiveDirectory,
     new SkiaPdfExportService(renderer),
     AutomationPaths.PdfArchiveDirectory,
     imageStore,
