@@ -70,15 +70,9 @@ public static class MapiMail
         {
             try
             {
-                // Send catches nothing itself; every exception below becomes Unsupported, so the
+                // Send catches nothing itself; any exception it throws becomes Unsupported, so the
                 // task always completes.
                 done.SetResult(Send(owner, to, subject, body, attachmentPath));
-            }
-            catch (Exception ex) when (ex is DllNotFoundException
-                                              or EntryPointNotFoundException
-                                              or SEHException)
-            {
-                done.SetResult(MapiMailResult.Unsupported);
             }
             catch (Exception)
             {
