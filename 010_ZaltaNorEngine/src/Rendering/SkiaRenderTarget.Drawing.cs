@@ -69,8 +69,7 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
 
         if (fillColor is not null)
         {
-            var fillPaint = new SKPaint { Color = ParseColor(fillColor), Style = SKPaintStyle.Fill, IsAntialias = true };
-            using var _ = fillPaint;
+            using var fillPaint = new SKPaint { Color = ParseColor(fillColor), Style = SKPaintStyle.Fill, IsAntialias = true };
             _canvas.DrawRect(rect, fillPaint);
         }
 
@@ -78,14 +77,13 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
         // drawn after the fill so it stays on top.
         if (strokeColor is not null && strokeThickness > 0)
         {
-            var strokePaint = new SKPaint
+            using var strokePaint = new SKPaint
             {
                 Color = ParseColor(strokeColor),
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = MmToPixels(strokeThickness),
                 IsAntialias = true,
             };
-            using var _ = strokePaint;
             _canvas.DrawRect(rect, strokePaint);
         }
     }
@@ -107,21 +105,19 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
 
         if (fillColor is not null)
         {
-            var fillPaint = new SKPaint { Color = ParseColor(fillColor), Style = SKPaintStyle.Fill, IsAntialias = true };
-            using var _ = fillPaint;
+            using var fillPaint = new SKPaint { Color = ParseColor(fillColor), Style = SKPaintStyle.Fill, IsAntialias = true };
             _canvas.DrawRoundRect(rect, radiusPx, radiusPx, fillPaint);
         }
 
         if (strokeColor is not null && strokeThickness > 0)
         {
-            var strokePaint = new SKPaint
+            using var strokePaint = new SKPaint
             {
                 Color = ParseColor(strokeColor),
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = MmToPixels(strokeThickness),
                 IsAntialias = true,
             };
-            using var _ = strokePaint;
             _canvas.DrawRoundRect(rect, radiusPx, radiusPx, strokePaint);
         }
     }
@@ -133,21 +129,19 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
 
         if (fillColor is not null)
         {
-            var fillPaint = new SKPaint { Color = ParseColor(fillColor), Style = SKPaintStyle.Fill, IsAntialias = true };
-            using var _ = fillPaint;
+            using var fillPaint = new SKPaint { Color = ParseColor(fillColor), Style = SKPaintStyle.Fill, IsAntialias = true };
             _canvas.DrawOval(rect, fillPaint);
         }
 
         if (strokeColor is not null && strokeThickness > 0)
         {
-            var strokePaint = new SKPaint
+            using var strokePaint = new SKPaint
             {
                 Color = ParseColor(strokeColor),
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = MmToPixels(strokeThickness),
                 IsAntialias = true,
             };
-            using var _ = strokePaint;
             _canvas.DrawOval(rect, strokePaint);
         }
     }
@@ -514,8 +508,7 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
         // Stretch moduna göre çizim kutusunu hesapla
         var destRect = ComputeDestRect(bitmap.Width, bitmap.Height, destX, destY, destW, destH, stretch);
 
-        var paint = new SKPaint { IsAntialias = true, FilterQuality = SKFilterQuality.High };
-        using var _ = paint;
+        using var paint = new SKPaint { IsAntialias = true, FilterQuality = SKFilterQuality.High };
         _canvas.DrawBitmap(bitmap, destRect, paint);
     }
 
@@ -562,10 +555,10 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
     public void ClipToEllipse(double x, double y, double width, double height)
     {
         var rect = new SKRect(
-            (float)MmToPixels(x),
-            (float)MmToPixels(y),
-            (float)MmToPixels(x + width),
-            (float)MmToPixels(y + height));
+            MmToPixels(x),
+            MmToPixels(y),
+            MmToPixels(x + width),
+            MmToPixels(y + height));
         using var path = new SKPath();
         path.AddOval(rect);
         _canvas.ClipPath(path, SKClipOperation.Intersect, antialias: true);
