@@ -93,8 +93,8 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
     {
         // The corner radius is capped at half the shorter side, so corners never overlap. Negative
         // radii are treated as 0.
-        var r = Math.Max(0, Math.Min(width, height) / 2);
-        var radiusMm = Math.Max(0, Math.Min(cornerRadius, r));
+        var maxRadiusMm = Math.Max(0, Math.Min(width, height) / 2);
+        var radiusMm = Math.Max(0, Math.Min(cornerRadius, maxRadiusMm));
         var radiusPx = MmToPixels(radiusMm);
 
         var rect = new SKRect(
@@ -339,7 +339,7 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
         var maxWPx = MmToPixels(maxWidth);
         var maxHPx = MmToPixels(maxHeight);
 
-        var disposables = new List<SKPaint>();
+        var paints = new List<SKPaint>();
         var typefaces = new List<SKTypeface>();
 
         try
@@ -364,7 +364,7 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
                     TextSize = pixelSize,
                     IsAntialias = true,
                 };
-                disposables.Add(paint);
+                paints.Add(paint);
 
                 var metrics = paint.FontMetrics;
                 var ascent = -metrics.Ascent;
@@ -409,12 +409,12 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
 
             // Satır biçimi
             var currentY = startY;
-            var i2 = 0;
-            while (i2 < segments.Count)
+            var nextSegment = 0;
+            while (nextSegment < segments.Count)
             {
                 float lineX = 0;
-                var lineStart = i2;
-                var j = i2;
+                var lineStart = nextSegment;
+                var j = nextSegment;
                 while (j < segments.Count)
                 {
                     var seg = segments[j];
@@ -460,27 +460,27 @@ public sealed partial class SkiaRenderTarget : IRenderTarget
                     {
                         // The underline sits 30% of the descent below the baseline. Its thickness
                         // is one twelfth of the text size, but never below 1 px.
-                        var uy = baselineY + seg.descent * 0.3f;
-                        using var up = new SKPaint
+                        var underlineY = baselineY + seg.descent * 0.3f;
+                        using var underlinePaint = new SKPaint
                         {
                             Color = seg.paint.Color,
                             Style = SKPaintStyle.Stroke,
                             StrokeWidth = Math.Max(1f, seg.paint.TextSize / 12f),
                             IsAntialias = true,
                         };
-                        _canvas.DrawLine(drawX, uy, drawX + seg.width, uy, up);
+                        _canvas.DrawLine(drawX, underlineY, drawX + seg.width, underlineY, underlinePaint);
                     }
                     drawX += seg.width;
                 }
                 currentY += lineHeight;
-                i2 = j;
+                nextSegment = j;
             }
         }
         finally
         {
             // Paints are disposed before the typefaces they reference. Both lists are filled as
             // each run is built, so a failure partway through still frees whatever was created.
-            foreach (var p in disposables) p.Dispose();
+            foreach (var p in paints) p.Dispose();
             foreach (var tf in typefaces) tf.Dispose();
         }
     }
