@@ -48,7 +48,7 @@ public static class ImageDithering
         }
 
         SKBitmap source = decoded;
-        using SKBitmap? surround = new();
+        using SKBitmap? cropped = new();
         double destinationX = x;
         double destinationY = y;
         double destinationWidth = width;
@@ -64,25 +64,25 @@ public static class ImageDithering
             case "UNIFORM":
                 // Contain scale: a 200 by 100 image in a 50 by 50 mm box gives 0.25, so 50 by 25
                 // mm centred vertically.
-                double contain = Math.Min(width / decoded.Width, height / decoded.Height);
-                destinationWidth = decoded.Width * contain;
-                destinationHeight = decoded.Height * contain;
+                double containScale = Math.Min(width / decoded.Width, height / decoded.Height);
+                destinationWidth = decoded.Width * containScale;
+                destinationHeight = decoded.Height * containScale;
                 destinationX = x + (width - destinationWidth) / 2;
                 destinationY = y + (height - destinationHeight) / 2;
                 break;
             case "UNIFORMTOFILL":
                 // Cover scale: the decoded image is cropped to the centred region that fills the
                 // box at that scale, and the box size is kept.
-                double coverage = Math.Max(width / decoded.Width, height / decoded.Height);
+                double coverScale = Math.Max(width / decoded.Width, height / decoded.Height);
                 // Clamping keeps the crop within the decoded bounds and at least one pixel wide
                 // when rounding lands outside.
-                int keptWidth = Math.Clamp((int)Math.Round(width / coverage), 1, decoded.Width);
-                int keptHeight = Math.Clamp((int)Math.Round(height / coverage), 1, decoded.Height);
+                int keptWidth = Math.Clamp((int)Math.Round(width / coverScale), 1, decoded.Width);
+                int keptHeight = Math.Clamp((int)Math.Round(height / coverScale), 1, decoded.Height);
                 // If the subset cannot be extracted, the whole decoded image is scaled into the
                 // box instead.
-                if (decoded.ExtractSubset(surround, SKRectI.Create((decoded.Width - keptWidth) / 2, (decoded.Height - keptHeight) / 2, keptWidth, keptHeight)))
+                if (decoded.ExtractSubset(cropped, SKRectI.Create((decoded.Width - keptWidth) / 2, (decoded.Height - keptHeight) / 2, keptWidth, keptHeight)))
                 {
-                    source = surround;
+                    source = cropped;
                 }
                 break;
         }
@@ -127,18 +127,18 @@ public static class ImageDithering
         int w = Math.Max(1, (int)Math.Round(width * dpi / 25.4));
         int h = Math.Max(1, (int)Math.Round(height * dpi / 25.4));
 
-        using SKBitmap canvas = new(w, h, SKColorType.Rgba8888, SKAlphaType.Premul);
-        using (SKCanvas skia = new(canvas))
+        using SKBitmap bitmap = new(w, h, SKColorType.Rgba8888, SKAlphaType.Premul);
+        using (SKCanvas canvas = new(bitmap))
         using (SKBitmap? printed = SKBitmap.Decode(prepared.Png))
         {
-            skia.Clear(SKColors.Transparent);
+            canvas.Clear(SKColors.Transparent);
             // Offset is rounded to whole pixels so the dithered dots are not resampled when drawn.
             float x = (float)Math.Round(prepared.X * dpi / 25.4);
             float y = (float)Math.Round(prepared.Y * dpi / 25.4);
-            skia.DrawBitmap(printed, x, y);
+            canvas.DrawBitmap(printed, x, y);
         }
 
-        using SKData data = canvas.Encode(SKEncodedImageFormat.Png, 100);
+        using SKData data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
         return data.ToArray();
     }
 
