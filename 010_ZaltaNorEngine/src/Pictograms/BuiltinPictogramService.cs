@@ -110,8 +110,8 @@ public sealed class BuiltinPictogramService
             // are rejected instead of drawn.
             if (bounds.Width <= 0 || bounds.Height <= 0) return null;
 
-            using var bitmap = SKSurface.Create(new SKImageInfo(pixelWidth, pixelHeight));
-            var canvas = bitmap.Canvas;
+            using var surface = SKSurface.Create(new SKImageInfo(pixelWidth, pixelHeight));
+            var canvas = surface.Canvas;
             // The background stays transparent so the pictogram can sit over any label background.
             canvas.Clear(SKColors.Transparent);
 
@@ -124,7 +124,7 @@ public sealed class BuiltinPictogramService
             canvas.DrawPicture(svg.Picture);
             canvas.Flush();
 
-            using var image = bitmap.Snapshot();
+            using var image = surface.Snapshot();
             using var data = image.Encode(SKEncodedImageFormat.Png, 100);
             return data.ToArray();
         }
