@@ -152,7 +152,7 @@ public sealed class ZplExporter
             .Append("^FH^FD").Append(Escape(text.Replace("\r\n", "\n").Replace("\n", "\\&"))).Append("^FS\n");
     }
 
-    private static void AppendBarcode(StringBuilder zpl, string origin, char o, BarcodeElement barcode, string content, int dpi)
+    private static void AppendBarcode(StringBuilder zpl, string origin, char orientation, BarcodeElement barcode, string content, int dpi)
     {
         if (string.IsNullOrWhiteSpace(content)) return;
         var module = Math.Max(1, Dots(barcode.ModuleWidth, dpi));
@@ -163,22 +163,22 @@ public sealed class ZplExporter
         var data = barcode switch
         {
             // Mode D writes the FNC1s of a GS1-128 code from its "(AI)value" form.
-            Gs1BarcodeElement fields when gs1 => Gs1Parser.FormatHumanReadable(fields.Fields.Select(f => (f.AI, f.Value))),
+            Gs1BarcodeElement gs1Barcode when gs1 => Gs1Parser.FormatHumanReadable(gs1Barcode.Fields.Select(f => (f.AI, f.Value))),
             _ when barcode.BarcodeType == BarcodeType.QRCode => "QA," + content,
             _ => content,
         };
         var command = barcode.BarcodeType switch
         {
-            BarcodeType.Code128 => $"^BC{o},{height},{hr},N,N" + (gs1 ? ",D" : ""),
-            BarcodeType.EAN13 or BarcodeType.ISBN => $"^BE{o},{height},{hr},N",
-            BarcodeType.EAN8 => $"^B8{o},{height},{hr},N",
-            BarcodeType.UPCA => $"^BU{o},{height},{hr},N,Y",
-            BarcodeType.UPCE => $"^B9{o},{height},{hr},N,Y",
-            BarcodeType.ITF14 => $"^B2{o},{height},{hr},N,N",
+            BarcodeType.Code128 => $"^BC{orientation},{height},{hr},N,N" + (gs1 ? ",D" : ""),
+            BarcodeType.EAN13 or BarcodeType.ISBN => $"^BE{orientation},{height},{hr},N",
+            BarcodeType.EAN8 => $"^B8{orientation},{height},{hr},N",
+            BarcodeType.UPCA => $"^BU{orientation},{height},{hr},N,Y",
+            BarcodeType.UPCE => $"^B9{orientation},{height},{hr},N,Y",
+            BarcodeType.ITF14 => $"^B2{orientation},{height},{hr},N,N",
             BarcodeType.QRCode => $"^BQN,2,{Math.Min(10, module)}",
-            BarcodeType.DataMatrix => $"^BX{o},{module},200",
-            BarcodeType.PDF417 => $"^B7{o},{module * 3},0",
-            BarcodeType.Aztec => $"^BO{o},{Math.Min(10, module)},N",
+            BarcodeType.DataMatrix => $"^BX{orientation},{module},200",
+            BarcodeType.PDF417 => $"^B7{orientation},{module * 3},0",
+            BarcodeType.Aztec => $"^BO{orientation},{Math.Min(10, module)},N",
             BarcodeType.MaxiCode => "^BD4,1,1",
             _ => throw new BarcodeGenerationException($"{barcode.BarcodeType} barcodes cannot be written as ZPL."),
         };
@@ -191,11 +191,11 @@ public sealed class ZplExporter
         var h = Math.Max(1, Dots(shape.Height, dpi));
         var t = Math.Max(1, Dots(shape.StrokeThickness, dpi));
         // A filled shape is drawn as a border as thick as the shape.
-        var filled = shape.FillColor is not null ? Math.Min(w, h) : t;
+        var borderThickness = shape.FillColor is not null ? Math.Min(w, h) : t;
         switch (shape.ShapeType)
         {
             case ShapeType.Ellipse:
-                zpl.Append(origin).Append("^GE").Append(w).Append(',').Append(h).Append(',').Append(filled).Append(",B^FS\n");
+                zpl.Append(origin).Append("^GE").Append(w).Append(',').Append(h).Append(',').Append(borderThickness).Append(",B^FS\n");
                 break;
             case ShapeType.Line when shape.Width > 0 && shape.Height > 0:
                 zpl.Append(origin).Append("^GD").Append(w).Append(',').Append(h).Append(',').Append(t).Append(",B,L^FS\n");
@@ -204,7 +204,7 @@ public sealed class ZplExporter
                 zpl.Append(origin).Append("^GB").Append(Math.Max(w, t)).Append(',').Append(shape.Height > 0 ? h : t).Append(',').Append(t).Append(",B,0^FS\n");
                 break;
             default:
-                zpl.Append(origin).Append("^GB").Append(w).Append(',').Append(h).Append(',').Append(filled).Append(",B,0^FS\n");
+                zpl.Append(origin).Append("^GB").Append(w).Append(',').Append(h).Append(',').Append(borderThickness).Append(",B,0^FS\n");
                 break;
         }
     }
