@@ -142,7 +142,7 @@ namespace ZaltaNor.Core.GS1
             ArgumentNullException.ThrowIfNull(value);
 
             // def stays null whenever TryGet reports no entry.
-            var def = Gs1Database.TryGet(ai, out var d) ? d : null;
+            Gs1Database.TryGet(ai, out var def);
 
             // 1. Unknown AI
             if (def == null)

@@ -17,17 +17,17 @@ public static class ElementRenderers
         ArgumentNullException.ThrowIfNull(imageAssets);
         // One barcode generator instance is shared by the barcode renderer and the provider's own
         // entry.
-        BarcodeGenerator barcodes = new();
+        BarcodeGenerator barcodeGenerator = new();
 
         return new FixedServiceProvider(new Dictionary<Type, object>
         {
             [typeof(IElementRenderer<TextElement>)] = new TextElementRenderer(),
             [typeof(IElementRenderer<RichTextElement>)] = new RichTextElementRenderer(),
-            [typeof(IElementRenderer<BarcodeElement>)] = new BarcodeElementRenderer(barcodes),
+            [typeof(IElementRenderer<BarcodeElement>)] = new BarcodeElementRenderer(barcodeGenerator),
             [typeof(IElementRenderer<ShapeElement>)] = new ShapeElementRenderer(),
             [typeof(IElementRenderer<ImageElement>)] = new ImageElementRenderer(imageAssets),
             [typeof(IImageAssetProvider)] = imageAssets,
-            [typeof(BarcodeGenerator)] = barcodes
+            [typeof(BarcodeGenerator)] = barcodeGenerator
         });
     }
 
