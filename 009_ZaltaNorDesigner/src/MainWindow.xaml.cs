@@ -433,10 +433,9 @@ public partial class MainWindow : Window
         if ((Keyboard.Modifiers & ModifierKeys.Control) != ModifierKeys.Control) return;
         if (DataContext is not MainViewModel vm) return;
 
-        var notches = e.Delta / 120;
+        var notches = e.Delta / Mouse.MouseWheelDeltaForOneLine;
         if (notches == 0) return;
-        var newZoom = vm.ZoomPercent + notches * 10;
-        vm.ZoomPercent = newZoom;
+        vm.ZoomPercent += notches * 10;
         e.Handled = true;
     }
 
@@ -981,7 +980,7 @@ public partial class MainWindow : Window
                  : LogicalTreeHelper.GetParent(current))
         {
             if (current is FrameworkElement fe && fe.DataContext is ElementViewModelBase vm) return vm;
-            if (current is FrameworkContentElement frameworkContentElement && frameworkContentElement.DataContext is ElementViewModelBase fce) return fce;
+            if (current is FrameworkContentElement contentElement && contentElement.DataContext is ElementViewModelBase contentVm) return contentVm;
         }
 
         return null;

@@ -134,9 +134,8 @@ public sealed class TextElementViewModel : ElementViewModelBase
                 return ContentSourceEvaluator.Evaluate(ds, DesignTimePlaceholders);
             }
 
-            var text = TextModel.Content;
-            var outText = PlaceholderHelper.Resolve(
-                text,
+            return PlaceholderHelper.Resolve(
+                TextModel.Content,
                 DesignTimePlaceholders,
                 TextModel.CounterEnabled ? TextModel.CounterCurrentValue : null,
                 TextModel.CounterPrefix,
@@ -147,7 +146,6 @@ public sealed class TextElementViewModel : ElementViewModelBase
                 TextModel.DateOffsetMonths,
                 TextModel.DateOffsetYears,
                 TextModel.DateFormat);
-            return outText;
         }
     }
 

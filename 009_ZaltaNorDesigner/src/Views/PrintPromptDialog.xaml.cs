@@ -68,7 +68,7 @@ public partial class PrintPromptDialog : Window
             return picker;
         }
 
-        var type = field.FieldType switch
+        var formatHint = field.FieldType switch
         {
             PromptFieldType.Number => Strings.Get("Data_Number"),
             PromptFieldType.Time => "HH:mm",
@@ -80,7 +80,7 @@ public partial class PrintPromptDialog : Window
         {
             Text = field.DefaultValue,
             Tag = field,
-            ToolTip = field.Hint.Length > 0 ? field.Hint : type,
+            ToolTip = field.Hint.Length > 0 ? field.Hint : formatHint,
             FontSize = 13,
             Padding = new Thickness(6, 5, 6, 5)
         };
