@@ -32,7 +32,7 @@ using System.Windows.Documents;
 namespace ZaltaNor.Automation.App.Wizard;
 
 /// <summary>
-/// The thin profile for one machine (Automation.md §8). Seven steps: choose how each batch arrives, sample
+/// The thin profile for one machine. Seven steps: choose how each batch arrives, sample
 /// the fields that arrive, map placeholders and print sources, choose the printing and error handling,
 /// optionally send the data as a test before saving. The wizard edits one <see cref="AutomationProfile"/>.
 /// </summary>
@@ -49,7 +49,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
 
     /// <summary>
     /// How long the live test waits for each job to finish. The wizard uses the short default; the profile
-    /// runner's "Test profile now" overrides it for a slow printer (Slice 8, step 7).
+    /// runner's "Test profile now" overrides it for a slow printer.
     /// </summary>
     internal TimeSpan LiveTestWait { get; set; } = DefaultLiveTestWait;
 
@@ -160,7 +160,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
     /// <summary>The profile's id; carried unchanged when the wizard edits an existing profile.</summary>
     public string Id { get; }
 
-    /// <summary>The format version to store; bumped only together with a profile migration (Automation.md §11).</summary>
+    /// <summary>The format version to store; bumped only together with a profile migration.</summary>
     public int Version { get; }
 
     /// <summary>
@@ -172,7 +172,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
     public event Action? Saved;
     public event Action? Cancelled;
 
-    /// <summary>The seven wizard steps, in order; the last is Finish (Automation.md §8).</summary>
+    /// <summary>The seven wizard steps, in order; the last is Finish.</summary>
     public IReadOnlyList<string> StepTitles { get; } =
     [
         Strings.WizardStep_1,
@@ -489,7 +489,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
             DetectedColumns.Add(column);
     }
 
-    /// <summary>The column names the sample found - the global dropdown options (Automation.md §4.8).</summary>
+    /// <summary>The column names the sample found - the global dropdown options.</summary>
     public ObservableCollection<string> DetectedColumns { get; } = new();
     [ObservableProperty] private DataView? _previewView;
     [ObservableProperty] private string? _sampleDescription;
@@ -500,7 +500,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
 
     [ObservableProperty] private bool _tcpListening;
 
-    // Detection step - how batches arrive (Automation.md §8 step 1, §9.1-§9.3).
+    // Detection step - how batches arrive.
 
     public IReadOnlyList<TriggerKind> TriggerKindChoices { get; } = new[]
     {
@@ -589,7 +589,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
     [ObservableProperty] private string? _connectionTestMessage;
     [ObservableProperty] private bool _connectionTestRunning;
 
-    // Live test - sends the whole batch to the printer from this step (user-requested, Slice 8).
+    // Live test - sends the whole batch to the printer from this step.
 
     private readonly ProfileLiveTest? _liveTest;
     private CancellationTokenSource? _liveTestCts;
@@ -776,7 +776,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
         RefreshValidation();
     }
 
-    /// <summary>Tests the configured connection or folder without starting the worker (Automation.md §9.1-§9.2).</summary>
+    /// <summary>Tests the configured connection or folder without starting the worker.</summary>
     [RelayCommand]
     private async Task TestConnectionAsync()
     {
@@ -887,7 +887,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
 
     /// <summary>
     /// Sends the WHOLE current batch to the printer, one row after another, through the same job assembly the
-    /// runner uses - the transport decides what "send" means (Slice 8, step 7). Asks first: this spends
+    /// runner uses - the transport decides what "send" means. Asks first: this spends
     /// labels on the printer the profile is built against.
     /// </summary>
     [RelayCommand]
@@ -1175,7 +1175,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
 
     /// <summary>
     /// The detected columns that no enabled binding takes from a column - the ones left over for the
-    /// template's placeholders (Automation.md §9.3).
+    /// template's placeholders.
     /// </summary>
     public string RemainingColumnsPreview
     {
@@ -1335,7 +1335,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
             : string.Format(Strings.Get("ValidateStep4PrintWait"), 5, 3600);
     }
 
-    // Step 5 - what happens when something goes wrong (Automation.md §8 step five).
+    // Step 5 - what happens when something goes wrong.
 
     [ObservableProperty] private int _retries = 3;
     [ObservableProperty] private int _retryDelaySeconds = 15;
@@ -1516,7 +1516,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
 
             var result = ProfileTestRun.Run(mapping, rows);
 
-            // The headless rendering check (Slice 8, step 7): the per-row survey's name binding only ever
+            // The headless rendering check: the per-row survey's name binding only ever
             // reads the first row, so a template that paints the NAMES on a second or third label would
             // otherwise sail through here - exactly when a deviation is about to cost several labels.
             var renderIssues = _renderCheck is null
@@ -1572,7 +1572,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
         return TestMappedCount == 0 ? Strings.Get("ValidateStep6NothingMapped") : null;
     }
 
-    /// <summary>The rendering-check line appended to the test summary (Slice 8, step 7).</summary>
+    /// <summary>The rendering-check line appended to the test summary.</summary>
     private string RenderSummary(int issueCount)
     {
         if (_renderCheck is null)
@@ -1587,7 +1587,7 @@ public sealed partial class ProfileWizardViewModel : ObservableObject
 
     /// <summary>
     /// One bounded batch of the configured folder's files - PeekAsync, never the runtime's TryClaimAsync, so
-    /// the test does not move a single file (Automation.md §9.1).
+    /// the test does not move a single file.
     /// </summary>
     private async Task<IReadOnlyList<TriggerRow>?> LoadFolderTestBatchAsync()
     {

@@ -11,8 +11,8 @@ using ZaltaNor.Engine.Data;
 namespace ZaltaNor.Designer.ViewModels;
 
 /// <summary>
-/// Zweispaltiger Editor für eine Feldkette (Paket 3.3): links die Segment-Editoren, rechts
-/// die Live-Vorschau. Eingebettet im Steuerungselement-Inspektor-Tab „Inhalt" (DEA-2170).
+/// Zweispaltiger Editor für eine Feldkette: links die Segment-Editoren, rechts
+/// die Live-Vorschau. Eingebettet im Steuerungselement-Inspektor-Tab „Inhalt".
 /// </summary>
 public sealed partial class ContentSourceDialogViewModel : ObservableObject
 {
@@ -27,7 +27,7 @@ public sealed partial class ContentSourceDialogViewModel : ObservableObject
 
     [ObservableProperty] private string _livePreview = string.Empty;
 
-    /// <summary>Callback, der ein neues Prompt-Feld anlegen lässt; gibt null bei Abbruch (DEA-2173).</summary>
+    /// <summary>Callback, der ein neues Prompt-Feld anlegen lässt; gibt null bei Abbruch.</summary>
     public Func<PromptFieldViewModel?>? CreatePromptFieldFactory { get; set; }
     public IReadOnlyList<string> PromptFieldTypeValues => PromptFieldViewModel.TypeValues;
 
@@ -35,7 +35,7 @@ public sealed partial class ContentSourceDialogViewModel : ObservableObject
     public IReadOnlyList<string> DateFormatPresets => ContentSegmentViewModel.DateFormatPresets;
 
     public event EventHandler? OpenDataSourceRequested;
-    /// <summary>Verfügbare Objekte für Objektvariable/Parameter-Segmente (DEA-2385 Phase 2): Renveza-Objekte + Schablonenparameter des aktuellen Dokuments.</summary>
+    /// <summary>Verfügbare Objekte für Objektvariable/Parameter-Segmente: Renveza-Objekte + Schablonenparameter des aktuellen Dokuments.</summary>
     public ObservableCollection<string> AvailableObjects { get; }
 
     public bool HasSelection => SelectedSegment is not null;
@@ -46,7 +46,7 @@ public sealed partial class ContentSourceDialogViewModel : ObservableObject
     public bool SelectedIsSystemVariable => SelectedSegment?.Kind == ContentSegmentKind.SystemVariable;
     public bool SelectedIsObjectValue => SelectedSegment?.Kind == ContentSegmentKind.ObjectValue;
 
-    /// <summary>DEA-2173: aktuelles Dokument-Prompt-Feld des gewählten Segments für den Listen-Editor. Bei Dubletten (mehrere Felder mit demselben Namen) gewinnt das erste.</summary>
+    /// <summary>Aktuelles Dokument-Prompt-Feld des gewählten Segments für den Listen-Editor. Bei Dubletten (mehrere Felder mit demselben Namen) gewinnt das erste.</summary>
     public PromptFieldViewModel? SelectedPromptFieldVM
     {
         get
@@ -89,7 +89,7 @@ public sealed partial class ContentSourceDialogViewModel : ObservableObject
     {
         if (AvailableColumns.Count == 0)
         {
-            // Keine Spalten vorhanden → Datenquelle öffnen lassen; bleibt die Liste danach leer, abbrechen (DEA-2175).
+            // Keine Spalten vorhanden → Datenquelle öffnen lassen; bleibt die Liste danach leer, abbrechen.
             OpenDataSourceRequested?.Invoke(this, EventArgs.Empty);
             if (AvailableColumns.Count == 0)
                 return;
@@ -122,7 +122,7 @@ public sealed partial class ContentSourceDialogViewModel : ObservableObject
     [RelayCommand]
     private void AddPromptField()
     {
-        // DEA-2173: neues Prompt-Feld über die Factory anlegen lassen; sonst auf das erste vorhandene Feld zurückfallen.
+        // Neues Prompt-Feld über die Factory anlegen lassen; sonst auf das erste vorhandene Feld zurückfallen.
         var name = string.Empty;
         if (CreatePromptFieldFactory is not null)
         {
@@ -183,7 +183,7 @@ public sealed partial class ContentSourceDialogViewModel : ObservableObject
     }
 
     /// <summary>
-    /// DEA-2173: hält die verfügbare Prompt-Feldliste beim Umbenennen mit dem Dokument im Gleichschritt, ohne die Reihenfolge der Liste zu ändern.
+    /// Hält die verfügbare Prompt-Feldliste beim Umbenennen mit dem Dokument im Gleichschritt, ohne die Reihenfolge der Liste zu ändern.
     /// </summary>
     internal void HandlePromptFieldRename(string oldName, string newName)
     {
@@ -222,7 +222,7 @@ public sealed partial class ContentSourceDialogViewModel : ObservableObject
     }
 
     /// <summary>
-    /// DEA-2175: macht Daten- und Prompt-Felder in der Designvorschau sichtbar, obwohl während des Entwurfs keine echten Datenzeilen vorliegen — jedes verfügbare Feld wird als „&lt;Name&gt;" eingesetzt.
+    /// Macht Daten- und Prompt-Felder in der Designvorschau sichtbar, obwohl während des Entwurfs keine echten Datenzeilen vorliegen — jedes verfügbare Feld wird als „&lt;Name&gt;" eingesetzt.
     /// </summary>
     private IReadOnlyDictionary<string, string> BuildDesignPlaceholders()
     {

@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Prevod mm -> WPF px (96 WPF px na palec).</summary>
     private const double MmToWpfPx = 96.0 / 25.4;
 
-    #region KROK 8 - kvalita zivota
+    #region kvalita zivota
 
     /// <summary>
     /// Size in WPF px of the area the canvas may occupy. ZoomFit only computes a fitted zoom when
@@ -1215,7 +1215,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
     #endregion
 
-    #region KROK 12 - Tabs
+    #region Tabs
     /// <summary>
     /// The tab is added before it is activated, so it is already in Tabs when OnActiveTabChanged
     /// runs.
@@ -1378,8 +1378,8 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var systemVarNames = GetSystemVariableNames();
             var elementColumns = Elements
-                .Where(e_ => e_ is TextElementViewModel or BarcodeElementViewModel)
-                .Select(e_ => e_.Name)
+                .Where(el => el is TextElementViewModel or BarcodeElementViewModel)
+                .Select(el => el.Name)
                 .Where(n => !string.IsNullOrWhiteSpace(n))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             var promptNames = PromptFields
@@ -1951,14 +1951,14 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (dialog.UseDataSource && _currentDataSource is not null && _currentDataSource.Type != DataSourceType.None)
         {
-            var providerS = new ZaltaNor.Engine.Data.DataProviderFactory(Microsoft.Data.SqlClient.SqlClientFactory.Instance).CreateProvider(_currentDataSource.Type);
-            var dataTableS = await providerS.GetDataAsync(_currentDataSource).ConfigureAwait(true);
+            var provider = new ZaltaNor.Engine.Data.DataProviderFactory(Microsoft.Data.SqlClient.SqlClientFactory.Instance).CreateProvider(_currentDataSource.Type);
+            var dataTable = await provider.GetDataAsync(_currentDataSource).ConfigureAwait(true);
 
-            var allRows = new List<IReadOnlyDictionary<string, string>>(dataTableS.Rows.Count);
-            foreach (System.Data.DataRow row in dataTableS.Rows)
+            var allRows = new List<IReadOnlyDictionary<string, string>>(dataTable.Rows.Count);
+            foreach (System.Data.DataRow row in dataTable.Rows)
             {
                 var data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (System.Data.DataColumn col in dataTableS.Columns)
+                foreach (System.Data.DataColumn col in dataTable.Columns)
                     data[col.ColumnName.Trim()] = row[col]?.ToString() ?? string.Empty;
                 allRows.Add(data);
             }
@@ -2265,7 +2265,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     #endregion
 
-    #region ELEM-14 - Alignment
+    #region Alignment
 
     /// <summary>
     /// Each align command hands AlignmentService's function to ExecuteAlignCommand, which runs the
@@ -2342,7 +2342,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     #endregion
 
-    #region ELEM-17 - Zoom
+    #region Zoom
 
     /// <summary>
     /// The sum is rounded to 2 decimals to remove floating-point drift, so 0.1 plus 0.2 stays 0.3
@@ -2402,7 +2402,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     #endregion
 
-    #region KROK 7
+    #region Selection
 
     /// <summary>
     /// Toggle element in/out of multi-selection (Ctrl+click).
