@@ -132,16 +132,15 @@ public partial class App : Application
     {
         try
         {
-            // Despite its name, this variable holds the full path of crash.log, not a folder.
-            var dir = Path.Combine(
+            var crashLogPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "ZaltaNor.PrintStation", "crash.log");
             // AppendAllText does not create missing folders, so the folder is created first.
-            Directory.CreateDirectory(Path.GetDirectoryName(dir)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(crashLogPath)!);
             // Im Log keine Benutzernamen/Pfade (ApplicationData enthaelt den
             // Usernamen).
             var safeDetail = RedactForLog(ex.ToString());
-            File.AppendAllText(dir,
+            File.AppendAllText(crashLogPath,
                 $"[{DateTime.Now:O}] source={source}\n{safeDetail}{Environment.NewLine}{Environment.NewLine}");
         }
         catch { /* ignore */ }

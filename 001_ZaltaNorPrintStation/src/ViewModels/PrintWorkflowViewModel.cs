@@ -150,29 +150,27 @@ public sealed partial class PrintWorkflowViewModel : ObservableObject
     }
 
     private void ApplyRowFilter() {
-        List<DataRowSelection> list = new List<DataRowSelection>(_allRows.Count);
-        List<(string, string)> filters = ColumnFilters
+        List<DataRowSelection> visibleRows = new List<DataRowSelection>(_allRows.Count);
+        List<(string ColumnName, string FilterText)> filters = ColumnFilters
             .Where(f => !string.IsNullOrEmpty(f.FilterText))
             .Select(f => (f.ColumnName, f.FilterText))
             .ToList();
 
-        foreach (DataRowSelection allRow in _allRows) {
-            bool flag = true;
-            foreach ((string, string) tuple in filters) {
-                string item = tuple.Item1;
-                string item2 = tuple.Item2;
+        foreach (DataRowSelection row in _allRows) {
+            bool matchesAll = true;
+            foreach ((string columnName, string filterText) in filters) {
                 // A row missing the filtered column, or holding null there, is excluded; all
                 // active filters must match (AND), each as a case-insensitive substring.
-                if (!allRow.Values.TryGetValue(item, out string? text) || text == null || !text.Contains(item2, StringComparison.OrdinalIgnoreCase)) {
-                    flag = false;
+                if (!row.Values.TryGetValue(columnName, out string? text) || text == null || !text.Contains(filterText, StringComparison.OrdinalIgnoreCase)) {
+                    matchesAll = false;
                     break;
                 }
             }
-            if (flag)
-                list.Add(allRow);
+            if (matchesAll)
+                visibleRows.Add(row);
         }
 
-        DataRows.ReplaceAll(list);
+        DataRows.ReplaceAll(visibleRows);
         RefreshSelectedRowCount();
     }
 
@@ -242,12 +240,12 @@ public sealed partial class PrintWorkflowViewModel : ObservableObject
     private void RefreshSelectedRowCount() {
         // Counts only visible rows, so selected rows hidden by a filter are neither printed nor
         // previewed.
-        int num = DataRows.Count(r => r.IsSelected);
-        SelectedRowCount = num;
+        int selectedCount = DataRows.Count(r => r.IsSelected);
+        SelectedRowCount = selectedCount;
         // Resets the preview to the first row when the selection shrinks below the current index;
         // with no selection the index becomes 0.
-        if (PreviewRowIndex >= num)
-            PreviewRowIndex = num > 0 ? 0 : 0;
+        if (PreviewRowIndex >= selectedCount)
+            PreviewRowIndex = 0;
 
         PreviewRequested?.Invoke(this, EventArgs.Empty);
     }
@@ -528,14 +526,12 @@ public sealed partial class PrintWorkflowViewModel : ObservableObject
     private static Dictionary<string, string> MergeRow(IReadOnlyDictionary<string, string> rowData, Dictionary<string, string> promptValues)
     {
         // Row values override prompt values whose key matches without regard to case.
-        Dictionary<string, string> dictionary = new(promptValues, StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> merged = new(promptValues, StringComparer.OrdinalIgnoreCase);
         foreach (KeyValuePair<string, string> item in rowData)
         {
-            string key = item.Key;
-            string value = item.Value;
-            dictionary[key] = value;
+            merged[item.Key] = item.Value;
         }
-        return dictionary;
+        return merged;
     }
 
     private async Task LoadDataSourceAsync(DataSourceDefinition ds)

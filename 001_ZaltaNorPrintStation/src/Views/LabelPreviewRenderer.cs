@@ -69,7 +69,7 @@ internal static class LabelPreviewRenderer
         if (labelWidth <= 0 || doc.Metadata.PrintHeight <= 0) return null;
 
         // Pixel pro Zoll bezogen auf die Etikettenbreite.
-        var dpiPerMm = size.Width / labelWidth * 25.4;
+        var pixelsPerInch = size.Width / labelWidth * 25.4;
 
         try
         {
@@ -79,7 +79,7 @@ internal static class LabelPreviewRenderer
             var canvas = surface.Canvas;
             canvas.Clear(SKColors.White);
 
-            var target = new SkiaRenderTarget(canvas, dpiPerMm)
+            var target = new SkiaRenderTarget(canvas, pixelsPerInch)
             {
                 // Druck-DPI des Etiketts für die Dither-Vorschau (Standard 203).
                 DitherPreviewDpi = doc.Metadata.DPI > 0 ? doc.Metadata.DPI : 203,

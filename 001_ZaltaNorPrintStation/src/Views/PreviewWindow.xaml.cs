@@ -59,7 +59,7 @@ public partial class PreviewWindow : Window
         // gives 1800 x 900, and Math.Max keeps a very flat label at least 1 px tall.
         var h = Math.Max(1, (int)(px * ar));
         // Scale handed to the render target: a 100 mm wide label gives 1800 / 100 * 25.4 = 457.2.
-        var mmPerPixel = (double)px / wMm * 25.4;
+        var pixelsPerInch = px / wMm * 25.4;
 
         try
         {
@@ -67,7 +67,7 @@ public partial class PreviewWindow : Window
             if (surface is null) return;
             var canvas = surface.Canvas;
             canvas.Clear(SKColors.White);
-            var target = new SkiaRenderTarget(canvas, mmPerPixel)
+            var target = new SkiaRenderTarget(canvas, pixelsPerInch)
             {
                 DitherPreviewDpi = doc.Metadata.DPI > 0 ? doc.Metadata.DPI : 203
             };
@@ -81,9 +81,9 @@ public partial class PreviewWindow : Window
             // into a Bgra32 buffer.
             using var bitmap = SKBitmap.Decode(data.ToArray());
             if (bitmap is null) return;
-            var info = new System.Windows.Media.Imaging.WriteableBitmap(
+            var previewBitmap = new System.Windows.Media.Imaging.WriteableBitmap(
                 bitmap.Width, bitmap.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null);
-            info.Lock();
+            previewBitmap.Lock();
             try
             {
                 // Assumes tightly packed rows of 4 bytes per pixel, matching the Bgra32
@@ -91,16 +91,16 @@ public partial class PreviewWindow : Window
                 var byteCount = bitmap.Width * bitmap.Height * 4;
                 var buffer = new byte[byteCount];
                 Marshal.Copy(bitmap.GetPixels(), buffer, 0, byteCount);
-                Marshal.Copy(buffer, 0, info.BackBuffer, byteCount);
-                info.AddDirtyRect(new Int32Rect(0, 0, bitmap.Width, bitmap.Height));
+                Marshal.Copy(buffer, 0, previewBitmap.BackBuffer, byteCount);
+                previewBitmap.AddDirtyRect(new Int32Rect(0, 0, bitmap.Width, bitmap.Height));
             }
             finally
             {
-                info.Unlock();
+                previewBitmap.Unlock();
             }
             // Frozen so it cannot be changed after it is assigned as the image source.
-            info.Freeze();
-            PreviewImage.Source = info;
+            previewBitmap.Freeze();
+            PreviewImage.Source = previewBitmap;
             // Fits once the image exists; later fits come from SizeChanged until the user zooms.
             FitToWindow();
         }
