@@ -125,10 +125,10 @@ public partial class App : Application
             new SkiaPdfExportService(renderer), Path.Combine(DataRoot, "PdfArchive"), images, spoolMonitor: new WindowsSpoolMonitor());
 
         // One factory per provider — the source refuses to build without it.
-        var providers = SqlClientFactory.Instance;
+        var sqlClientFactory = SqlClientFactory.Instance;
         // Every profile's data source gets the SqlClient factory, whatever provider name it asks
         // for.
-        var triggers = new TriggerFactory(_ledger, hotFolderState, _ => providers);
+        var triggers = new TriggerFactory(_ledger, hotFolderState, _ => sqlClientFactory);
         _service = new AutomationService(_ledger, triggers, printer);
         var liveTest = new ProfileLiveTest(_ledger, triggers, printer);
 
@@ -178,7 +178,7 @@ public partial class App : Application
         var serviceLog = new ServiceLogReader(Path.Combine(DataRoot, "Logs"));
 
         var viewModel = new MainViewModel(store, drafts, _service, _ledger, printService,
-            providers, language, action => Dispatcher.BeginInvoke(action), reprint, renderCheck,
+            sqlClientFactory, language, action => Dispatcher.BeginInvoke(action), reprint, renderCheck,
             heartbeat, serviceLog, liveTest);
         viewModel.PdfArchiveFolder = Path.Combine(DataRoot, "PdfArchive");
 

@@ -652,7 +652,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     public async Task SetServiceAccountAsync()
     {
-        ServiceAccountWindow dialog = new(ServiceIdentity.Current("ZaltaNorAutomation"))
+        ServiceAccountWindow dialog = new(ServiceIdentity.Current(ServiceControl.ServiceName))
         {
             Owner = System.Windows.Application.Current?.MainWindow,
         };
@@ -826,10 +826,10 @@ public sealed partial class MainViewModel : ObservableObject
             }
             return;
         }
-        var service = await _heartbeat.ReadAsync().ConfigureAwait(true);
+        var serviceStates = await _heartbeat.ReadAsync().ConfigureAwait(true);
         foreach (ProfileRow row in Profiles)
         {
-            if (!service.TryGetValue(row.Profile.Id, out ServiceProfileState state))
+            if (!serviceStates.TryGetValue(row.Profile.Id, out ServiceProfileState state))
             {
                 row.Live = null;
                 row.CountsFromService = false;
