@@ -414,8 +414,8 @@ public sealed class WindowsPrintService : IPrintService
         fixedDoc.DocumentPaginator.PageSize = new Size(sheetWidthWpf, sheetHeightWpf);
 
         var labelIndex = 0;
-        var sheetTotal = labelData.Count;
-        while (labelIndex < sheetTotal)
+        var labelCount = labelData.Count;
+        while (labelIndex < labelCount)
         {
             // Only the first sheet is shifted by startOffset. Later sheets always fill from slot
             // 0.
@@ -426,7 +426,7 @@ public sealed class WindowsPrintService : IPrintService
         }
 
         // Empty label data still produces one sheet page, so the job is never sent with no pages.
-        if (sheetTotal == 0)
+        if (labelCount == 0)
         {
             var emptyIndex = 0;
             var page = BuildSheetPage(document, layout, labelData, ref emptyIndex,
@@ -710,8 +710,7 @@ public sealed class WindowsPrintService : IPrintService
             LogCounterTrace(i, document);
             var ph = PageContext.Augment(placeholders, i + 1, copies, copiesPerPage);
             var page = BuildPage(document, ph, dpi, labelWidth, labelHeight, addWatermark);
-            var pc = new PageContent { Child = page };
-            fixedDoc.Pages.Add(pc);
+            fixedDoc.Pages.Add(new PageContent { Child = page });
         }
 
         var open = ResolveQueue(printerName);
@@ -915,8 +914,7 @@ public sealed class WindowsPrintService : IPrintService
         // The same placeholders are repeated once per copy, so every copy renders with identical
         // data apart from the page context.
         var zpl = BuildZebraZplBatch(document, Enumerable.Range(0, copies).Select(_ => placeholders), copies, printerDpi, widthMm, heightMm, onBeforePage, addWatermark, copiesPerPage);
-        var zplBytes = System.Text.Encoding.ASCII.GetBytes(zpl);
-        SendRawDataToPrinter(printerName, zplBytes);
+        SendRawDataToPrinter(printerName, System.Text.Encoding.ASCII.GetBytes(zpl));
     }
 
     private void PrintAsZebraRasterBatch(LabelDocument document, IReadOnlyList<IReadOnlyDictionary<string, string>> perLabelPlaceholders, string printerName, Action<int>? onBeforeLabel, bool addWatermark, int copiesPerPage = 1)
@@ -932,8 +930,7 @@ public sealed class WindowsPrintService : IPrintService
         }
 
         var zpl = BuildZebraZplBatch(document, perLabelPlaceholders, perLabelPlaceholders.Count, printerDpi, widthMm, heightMm, onBeforeLabel, addWatermark, copiesPerPage);
-        var zplBytes = System.Text.Encoding.ASCII.GetBytes(zpl);
-        SendRawDataToPrinter(printerName, zplBytes);
+        SendRawDataToPrinter(printerName, System.Text.Encoding.ASCII.GetBytes(zpl));
     }
 
     /// <summary>
@@ -1719,7 +1716,7 @@ public sealed class WindowsPrintService : IPrintService
         public IntPtr pDevMode;
         public uint DesiredAccess;
     }
-    private struct PRINTER_INFO_2_FIELDS
+    private struct PRINTER_INFO_2
     {
         public IntPtr pServerName;
         public IntPtr pPrinterName;
@@ -1861,7 +1858,7 @@ public sealed class WindowsPrintService : IPrintService
             // Every other field, including the strings the buffer points into, goes back to
             // SetPrinterW unchanged. newPortPtr must stay allocated until SetPrinterW returns, so
             // the finally block frees it only after that call.
-            var offset = (int)Marshal.OffsetOf<PRINTER_INFO_2_FIELDS>(nameof(PRINTER_INFO_2_FIELDS.pPortName));
+            var offset = (int)Marshal.OffsetOf<PRINTER_INFO_2>(nameof(PRINTER_INFO_2.pPortName));
             Marshal.WriteIntPtr(buf, offset, newPortPtr);
             if (!SetPrinterW(h, 2, buf, 0))
             {

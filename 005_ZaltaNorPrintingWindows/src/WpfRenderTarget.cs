@@ -308,7 +308,7 @@ namespace ZaltaNor.Printing.Windows
 
             _dc.PushClip(new RectangleGeometry(new Rect(xWpf, yWpf, maxWWpf, maxHWpf)));
 
-            var spans = new List<(FormattedText Ft, bool IsSpaceToken)>();
+            var spans = new List<(FormattedText Ft, bool ForceBreak)>();
             foreach (var run in runs)
             {
                 if (string.IsNullOrEmpty(run.Text)) continue;
@@ -391,23 +391,23 @@ namespace ZaltaNor.Printing.Windows
 
                 // Row height is the tallest ascent plus the deepest descent. This lets runs of
                 // different font sizes share one baseline without overlapping the next row.
-                double maxB = 0, maxD = 0;
+                double maxAscent = 0, maxDescent = 0;
                 for (int k = lineStart; k < endExclusive; k++)
                 {
                     var ft = spans[k].Ft;
                     double ascent = ft.Baseline;
                     double descent = ft.Height - ft.Baseline;
-                    if (ascent > maxB) maxB = ascent;
-                    if (descent > maxD) maxD = descent;
+                    if (ascent > maxAscent) maxAscent = ascent;
+                    if (descent > maxDescent) maxDescent = descent;
                 }
 
-                double rowHeight = maxB + maxD;
+                double rowHeight = maxAscent + maxDescent;
                 // Layout stops at the first row that would not fit fully in the box. Later text is
                 // dropped rather than partly drawn, and the clip still guards against any
                 // overhang.
                 if (blockY + rowHeight > yWpf + maxHWpf) break;
 
-                double baselineY = blockY + maxB;
+                double baselineY = blockY + maxAscent;
                 double penX = xWpf;
                 for (int k = lineStart; k < endExclusive; k++)
                 {
