@@ -365,7 +365,7 @@ public sealed class WindowsPrintService : IPrintService
                 // Capabilities mohou být nedostupné (síťová tiskárna offline, PDF, XPS virtuál bez definice).
             }
 
-            return (int?)null;
+            return null;
         });
     }
 
@@ -388,12 +388,12 @@ public sealed class WindowsPrintService : IPrintService
     /// </summary>
     private void ExecutePrintJobDirect(LabelDocument document, IReadOnlyDictionary<string, string>? placeholders, string? printerName, int copies, Action<int>? onBeforePage, bool addWatermark = false)
     {
-        double labelWpf = document.Metadata.Width;
-        double labelHpf = document.Metadata.Height;
+        double labelWidthMm = document.Metadata.Width;
+        double labelHeightMm = document.Metadata.Height;
         double dpi = document.Metadata.DPI > 0 ? document.Metadata.DPI : 96.0;
 
-        double pageWidthWpf = labelWpf * 96.0 / 25.4;
-        double pageHeightWpf = labelHpf * 96.0 / 25.4;
+        double pageWidthWpf = labelWidthMm * 96.0 / 25.4;
+        double pageHeightWpf = labelHeightMm * 96.0 / 25.4;
 
         FixedDocument fixedDocument = new();
         fixedDocument.DocumentPaginator.PageSize = new Size(pageWidthWpf, pageHeightWpf);
