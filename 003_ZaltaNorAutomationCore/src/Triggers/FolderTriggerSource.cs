@@ -20,7 +20,7 @@ using ZaltaNor.Engine.Data;
 
 namespace ZaltaNor.Automation.Core.Triggers;
 
-/// <summary>A trigger source that polls a folder for CSV files (CONCEPT §9.5).</summary>
+/// <summary>A trigger source that polls a folder for CSV files.</summary>
 /// <remarks>
 /// <para>
 /// A file becomes a batch by an atomic move into its own GUID folder under <c>work</c>, next to an
@@ -396,7 +396,7 @@ public sealed class FolderTriggerSource : ITriggerSource, IDisposable
 
 	/// <summary>The settle-timer / completeness gate. <c>true</c> means the file is attended: its settle
 	/// timer is dropped and it may be claimed this cycle. The gate rechecks until the file has been quiet for
-	/// the settle time, can be read exclusively AND is a complete file (CONCEPT §9.5). A file that settled
+	/// the settle time, can be read exclusively AND is a complete file. A file that settled
 	/// but is still incomplete is taken anyway once it has been quiet for the grace period (three scan
 	/// intervals, at least 5 s). A file that stops changing and cannot be read stays pending
 	/// indefinitely.</summary>
