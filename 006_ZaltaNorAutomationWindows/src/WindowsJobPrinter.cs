@@ -676,12 +676,12 @@ public sealed class WindowsJobPrinter : IJobPrinter
     /// </summary>
     private static void SeedElementCounters(LabelDocument document, int start)
     {
-        var text = start.ToString(CultureInfo.InvariantCulture);
+        var startText = start.ToString(CultureInfo.InvariantCulture);
         foreach (var element in document.Elements)
         {
-            if (element is TextElement { CounterEnabled: true } text2)
+            if (element is TextElement { CounterEnabled: true } textElement)
             {
-                text2.CounterCurrentValue = start;
+                textElement.CounterCurrentValue = start;
             }
             var source = DataSourceOf(element);
             if (source is null)
@@ -692,7 +692,7 @@ public sealed class WindowsJobPrinter : IJobPrinter
             {
                 if (segment.Kind == ContentSegmentKind.Counter && segment.Counter is not null)
                 {
-                    segment.Counter.CurrentValue = text;
+                    segment.Counter.CurrentValue = startText;
                 }
             }
         }
