@@ -3,7 +3,7 @@ using System;
 namespace ZaltaNor.Automation.Core.Running;
 
 /// <summary>
-/// UI-visible state of one profile's citizenship loop (ZaltaNor.Automation-Integration-Plan.md §3.16, §19.3).
+/// UI-visible state of one profile's citizenship loop.
 /// </summary>
 public sealed record ProfileStatus(
     string ProfileId,

@@ -1,6 +1,6 @@
 namespace ZaltaNor.Automation.Core.Triggers;
 
-/// <summary>A batch's per-row result counts, fed to the shared ring recorder (§3.16).</summary>
+/// <summary>A batch's per-row result counts, fed to the shared ring recorder.</summary>
 public sealed record BatchOutcome(int Printed, int Failed, int Quarantined)
 {
     /// <summary>Total rows in the batch; equals the sum of the three outcome buckets.</summary>

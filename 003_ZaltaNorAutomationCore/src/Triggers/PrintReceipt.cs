@@ -2,7 +2,7 @@ using System;
 
 namespace ZaltaNor.Automation.Core.Triggers;
 
-/// <summary>Record of one successful print-out (§3.16, §8.3).</summary>
+/// <summary>Record of one successful print-out.</summary>
 /// <param name="PrinterName">Exact Windows printer name the document was printed to.</param>
 /// <param name="Copies">Copies requested from the printer driver.</param>
 /// <param name="TemplateFingerprint">Fingerprint of the printed template (the file's content hash, or <see cref="DelpilavFingerprint.Compute"/>).</param>

@@ -6,7 +6,7 @@ namespace ZaltaNor.Automation.Core.Triggers;
 /// <summary>
 /// One trigger event row. The trigger data is content-free before data binding:
 /// every source adapter normalizes its rows to this shape and every column value
-/// is bound into the profile's template at print time (§3.1, §3.19).
+/// is bound into the profile's template at print time.
 /// </summary>
 public sealed class TriggerRow
 {
