@@ -3,7 +3,7 @@ using System;
 namespace ZaltaNor.Automation.Core.Running;
 
 /// <summary>
-/// UI-visible state of one profile's citizenship loop.
+/// UI-visible state of one profile's run loop.
 /// </summary>
 public sealed record ProfileStatus(
     string ProfileId,

@@ -1,7 +1,7 @@
 namespace ZaltaNor.Automation.Core.Triggers;
 
 /// <summary>
-/// Typed error a per-job action raises so the citizenship can pick the right circuit:
+/// Typed error a per-job action raises so the profile runner can pick the right circuit:
 /// transient conditions retry, permanent conditions (template gone, no design entry for the
 /// printer's route) quarantine immediately.
 /// </summary>

@@ -25,7 +25,7 @@ public sealed class TriggerBatch
     /// <summary>Per-source batch identity (inbox file name + fingerprint, socket dedup key, spool token, …).</summary>
     public string BatchId { get; }
 
-    /// <summary>The rows in their original read order — citizenship processes them in this order.</summary>
+    /// <summary>The rows in their original read order — the profile runner processes them in this order.</summary>
     public IReadOnlyList<TriggerRow> Rows { get; }
 
     /// <summary>The producer ack handle for this batch.</summary>
