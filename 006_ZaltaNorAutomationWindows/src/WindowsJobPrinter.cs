@@ -406,11 +406,11 @@ public sealed class WindowsJobPrinter : IJobPrinter
 
     /// <summary>
     /// How long the job leg is willing to wait for the spooler to finish with the run —
-    /// the job's own `wait_seconds` when given and between 5 and 3600, otherwise the
+    /// the job's own <see cref="PrintJob.WaitSeconds"/> when given and within the profile's print-wait bounds, otherwise the
     /// agent-wide <see cref="SpoolWaitOptions.Timeout"/>.
     /// </summary>
     private TimeSpan TimeoutFor(PrintJob job)
-        => job.WaitSeconds is { } seconds and >= 5 and <= 3600
+        => job.WaitSeconds is { } seconds and >= AutomationProfile.MinimumPrintWaitSeconds and <= AutomationProfile.MaximumPrintWaitSeconds
             ? TimeSpan.FromSeconds(seconds)
             : _spoolWait.Timeout;
 

@@ -51,8 +51,8 @@ Directory.CreateDirectory(AutomationPaths.TemplateArchiveDirectory);
 // which a service wants — there is no console under the SCM.
 builder.Logging.ClearProviders();
 // The rolling file is added after ClearProviders, so it is the one provider present in every run;
-// its second argument is 10 * 1024 * 1024 = 10,485,760 bytes.
-builder.Logging.AddRollingFile(AutomationPaths.LogsDirectory, 10 * 1024 * 1024);
+// its second argument is the provider's default size cap, 10 * 1024 * 1024 = 10,485,760 bytes.
+builder.Logging.AddRollingFile(AutomationPaths.LogsDirectory, RollingFileLoggerProvider.DefaultMaxFileSizeBytes);
 
 // Interactive runs are watched as they happen; the service writes to its log
 // file and to the Application event log instead.
@@ -206,10 +206,10 @@ static void ApplyPersistedLanguage()
     {
         // All three assignments are needed: CoreText, threads created from now on, and the current
         // start-up thread all use the same culture.
-        var c = new CultureInfo(culture);
-        CoreText.Culture = c;
-        CultureInfo.DefaultThreadCurrentUICulture = c;
-        CultureInfo.CurrentUICulture = c;
+        var uiCulture = new CultureInfo(culture);
+        CoreText.Culture = uiCulture;
+        CultureInfo.DefaultThreadCurrentUICulture = uiCulture;
+        CultureInfo.CurrentUICulture = uiCulture;
     }
     catch (CultureNotFoundException)
     {

@@ -28,8 +28,7 @@ public static class FileQueue
         // A null sequence throws, while an empty one yields an empty list.
         ArgumentNullException.ThrowIfNull(files);
 
-        // An order value outside the two named cases keeps the input order unchanged; the cast
-        // gives all switch arms one common type.
+        // An order value outside the two named cases keeps the input order unchanged.
         var sorted = order switch
         {
             // Ties break on name, so two files with the same timestamp still
@@ -41,7 +40,7 @@ public static class FileQueue
             Profiles.FileOrder.ByName => files
                 .OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase),
 
-            _ => (IEnumerable<PendingFile>)files,
+            _ => files,
         };
 
         var queue = new List<QueuedFile>();

@@ -67,7 +67,7 @@ public sealed class TriggerFactory
                 profile,
                 _ledger,
                 _time,
-                1048576,
+                TcpTriggerSource.DefaultMaxMessageBytes,
                 true),
 
             TriggerKind.Database => new DatabaseTriggerSource(

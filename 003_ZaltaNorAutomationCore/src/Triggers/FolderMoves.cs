@@ -10,7 +10,7 @@ internal static class FolderMoves
     /// </summary>
     public static void RemoveOriginMarker(string workFolder)
     {
-        string markerPath = Path.Combine(workFolder, ".origin");
+        string markerPath = Path.Combine(workFolder, FolderTriggerSource.OriginMarkerName);
         try
         {
             if (File.Exists(markerPath))

@@ -247,16 +247,16 @@ public sealed class TcpTriggerSource : ITriggerSource
         var text = _encoding.GetString(frame);
         var systemColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            ["_Sender"] = remote,
-            ["_Received"] = _time.GetUtcNow().ToString("O"),
-            ["_Profile"] = string.IsNullOrWhiteSpace(_profile.Name) ? _profile.Id : _profile.Name,
+            [SystemColumns.Sender] = remote,
+            [SystemColumns.Received] = _time.GetUtcNow().ToString("O"),
+            [SystemColumns.Profile] = string.IsNullOrWhiteSpace(_profile.Name) ? _profile.Id : _profile.Name,
         };
         // The raw ledger row carries the system columns plus the full text and byte count; parsed
         // rows get only the system columns.
         var rawColumns = new Dictionary<string, string>(systemColumns, StringComparer.OrdinalIgnoreCase)
         {
-            ["_Content"] = text,
-            ["_Bytes"] = frame.Length.ToString(CultureInfo.InvariantCulture),
+            [SystemColumns.Content] = text,
+            [SystemColumns.Bytes] = frame.Length.ToString(CultureInfo.InvariantCulture),
         };
 
         // Claim the whole message under RawRowKey before parsing, so a refused claim keeps every
