@@ -56,7 +56,7 @@ public static class SpoolJobOwner
 		=> !string.IsNullOrWhiteSpace(owner) && accountNames.Contains(owner, StringComparer.OrdinalIgnoreCase);
 }
 
-/// <summary>Timing for <see cref="SpoolGate"/>.</summary>
+/// <summary>Timing for the spool wait in <see cref="WindowsJobPrinter"/>.</summary>
 /// <param name="Poll">How often the queue's job list is looked at.</param>
 /// <param name="ErrorGrace">
 /// How long a job must keep reporting an error before the gate reports it. The spooler flags a job
@@ -74,7 +74,7 @@ public sealed record SpoolWaitOptions(TimeSpan Poll, TimeSpan ErrorGrace, TimeSp
 		Timeout: TimeSpan.FromMinutes(10));
 }
 
-/// <summary>Why <see cref="SpoolGate"/> does not treat a job as delivered.</summary>
+/// <summary>Why <see cref="WindowsJobPrinter"/> does not treat a job as delivered.</summary>
 public sealed class SpoolJobFailedException : Exception
 {
 	/// <summary>Creates the exception with its report.</summary>

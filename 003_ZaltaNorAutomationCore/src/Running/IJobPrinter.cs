@@ -54,7 +54,7 @@ public interface IJobPrinter
 /// <summary>
 /// Retry/backoff parameters for transient print failures.
 ///
-/// The count comes from the profile (<c>retry_count</c>); back-off doubles from the first delay,
+/// The count comes from the profile (<see cref="ErrorHandling.Retries"/>); back-off doubles from the first delay,
 /// capped so a pile-up of retries spreads out instead of hammering the printer.
 /// </summary>
 public sealed class RetryPolicy

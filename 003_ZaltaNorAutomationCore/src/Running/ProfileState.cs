@@ -11,13 +11,13 @@ public enum ProfileState
     /// <summary>Not running. The resting state.</summary>
     Stopped,
 
-    /// <summary>Between <c>StartAsync</c> and the first batch of the watch loop.</summary>
+    /// <summary>Between <see cref="AutomationService.Start"/> and the first batch of the watch loop.</summary>
     Starting,
 
     /// <summary>Polling its source normally.</summary>
     Running,
 
-    /// <summary>The watch loop ended with a fault; see <c>ProfileRunner.Faulted</c>.</summary>
+    /// <summary>The watch loop ended with a fault; see <see cref="ProfileStatus.LastError"/>.</summary>
     Faulted,
 
     /// <summary>Running, but the last poll could not reach its source.</summary>

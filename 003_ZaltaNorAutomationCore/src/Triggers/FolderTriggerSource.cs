@@ -26,7 +26,7 @@ namespace ZaltaNor.Automation.Core.Triggers;
 /// A file becomes a batch by an atomic move into its own GUID folder under <c>work</c>, next to an
 /// <c>.origin</c> marker that records where it came from. If the process dies mid-batch, the leftover
 /// GUID folder is resumed on the next start, before any new file.
-/// The <see cref="IAckChannel" /> handed out by this source moves the file to <c>done</c> (success) or
+/// The <see cref="FolderTriggerAck" /> handed out by this source moves the file to <c>done</c> (success) or
 /// <c>failed</c> (print or data error).
 /// Stale files and files over the batch limit are set aside in <c>review</c>; files that cannot be parsed go to <c>failed</c>.
 /// </para>
@@ -571,10 +571,10 @@ public sealed class FolderTriggerSource : ITriggerSource, IDisposable
 				fields[column.ColumnName] = source[column] as string ?? string.Empty;
 			// The underscore fields are written after the CSV columns, so a column with the same
 			// name (ignoring case) is overwritten.
-			fields["_File"] = fileName;
-			fields["_Subfolder"] = subfolderField;
-			fields["_Received"] = received;
-			fields["_Profile"] = _profileName;
+			fields[SystemColumns.File] = fileName;
+			fields[SystemColumns.Subfolder] = subfolderField;
+			fields[SystemColumns.Received] = received;
+			fields[SystemColumns.Profile] = _profileName;
 
 			// 1-based number of the data row within the file.
 			var id = (i + 1).ToString(CultureInfo.InvariantCulture);
