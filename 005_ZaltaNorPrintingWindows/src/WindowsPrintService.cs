@@ -243,7 +243,7 @@ public sealed class WindowsPrintService : IPrintService
         {
             // This uses the same registration rule as the single-label export. Errors containing
             // "183" are tolerated, and anything else aborts before the port changes.
-            if (!portAlreadySet && !TryAddLocalPort(outputFilePath, out var regErr) && regErr is not null && !regErr.Contains("183"))
+            if (!portAlreadySet && !TryLocalPortCommand("AddPort", outputFilePath, out var regErr) && regErr is not null && !regErr.Contains("183"))
             {
                 throw new InvalidOperationException(PrintingText.Format("PortRegisterFailed", regErr));
             }
@@ -1246,35 +1246,8 @@ public sealed class WindowsPrintService : IPrintService
         finally
         {
             try { File.Delete(tmpPath); } catch { }
-            DeleteLocalPort(tmpPath);
-        }
-    }
-
-    // "DeletePort" removes the local port the RFID export registered for its temporary file.
-    private static void DeleteLocalPort(string portName)
-    {
-        var defaults = new PrinterDefaults { pDatatype = null, pDevMode = IntPtr.Zero, DesiredAccess = SERVER_ACCESS_ADMINISTER };
-        if (!OpenPrinterW(",XcvMonitor Local Port", out var hXcv, ref defaults))
-        {
-            return;
-        }
-        try
-        {
-            var nameUtf16 = System.Text.Encoding.Unicode.GetBytes(portName + "\0");
-            var p = Marshal.AllocHGlobal(nameUtf16.Length);
-            try
-            {
-                Marshal.Copy(nameUtf16, 0, p, nameUtf16.Length);
-                XcvDataW(hXcv, "DeletePort", p, (uint)nameUtf16.Length, IntPtr.Zero, 0, out _, out _);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(p);
-            }
-        }
-        finally
-        {
-            ClosePrinter(hXcv);
+            // The local port the export registered for the temporary file is removed again.
+            TryLocalPortCommand("DeletePort", tmpPath, out _);
         }
     }
 
@@ -1621,7 +1594,7 @@ public sealed class WindowsPrintService : IPrintService
         {
             // A failed registration whose error text contains "183" does not stop the export, and
             // the redirect is still tried. Any other error throws before the printer is changed.
-            if (!portAlreadySet && !TryAddLocalPort(outputFilePath, out var regErr) && regErr is not null && !regErr.Contains("183"))
+            if (!portAlreadySet && !TryLocalPortCommand("AddPort", outputFilePath, out var regErr) && regErr is not null && !regErr.Contains("183"))
             {
                 throw new InvalidOperationException(PrintingText.Format("PortRegisterFailed", regErr));
             }
@@ -1781,9 +1754,9 @@ public sealed class WindowsPrintService : IPrintService
         }
     }
 
-    // "AddPort" is sent to the local port monitor through the ",XcvMonitor Local Port" pseudo-printer,
-    // opened with SERVER_ACCESS_ADMINISTER; the input is the NUL-terminated UTF-16 port name.
-    private static bool TryAddLocalPort(string portName, out string? error)
+    // "AddPort" or "DeletePort" is sent to the local port monitor through the ",XcvMonitor Local Port"
+    // pseudo-printer, opened with SERVER_ACCESS_ADMINISTER; the input is the NUL-terminated UTF-16 port name.
+    private static bool TryLocalPortCommand(string command, string portName, out string? error)
     {
         error = null;
         var defaults = new PrinterDefaults { pDatatype = null, pDevMode = IntPtr.Zero, DesiredAccess = SERVER_ACCESS_ADMINISTER };
@@ -1803,9 +1776,9 @@ public sealed class WindowsPrintService : IPrintService
             {
                 Marshal.Copy(nameUtf16, 0, p, nameUtf16.Length);
                 // Registration succeeds only when the call returns true and the status is 0.
-                if (!XcvDataW(hXcv, "AddPort", p, (uint)nameUtf16.Length, IntPtr.Zero, 0, out _, out var status) || status != 0)
+                if (!XcvDataW(hXcv, command, p, (uint)nameUtf16.Length, IntPtr.Zero, 0, out _, out var status) || status != 0)
                 {
-                    error = $"XcvData AddPort: status={status}, lastError={Marshal.GetLastWin32Error()}";
+                    error = $"XcvData {command}: status={status}, lastError={Marshal.GetLastWin32Error()}";
                     return false;
                 }
                 return true;

@@ -1916,9 +1916,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             for (int i = 0; i < rowsToPrint.Count; i++)
             {
-                var placeholders = new Dictionary<string, string>(rowsToPrint[i], StringComparer.OrdinalIgnoreCase);
-                if (_printPromptValues is not null)
-                    foreach (var kvp in _printPromptValues) placeholders[kvp.Key] = kvp.Value;
+                var placeholders = WithPromptValues(rowsToPrint[i]);
                 var pagesBefore = i * copiesPerRow;
                 await _printService.PrintAsync(CurrentDocument, placeholders, dialog.SelectedPrinter, copiesPerRow,
                     onBeforePage: pageIndex =>
