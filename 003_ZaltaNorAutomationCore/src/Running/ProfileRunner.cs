@@ -400,11 +400,12 @@ public sealed class ProfileRunner
 
         while (true)
         {
+            IReadOnlyList<PrintReceipt>? receipts = null;
             try
             {
                 // A page the printer will not take means everything on it once -
                 // there is no half of a page to hand back.
-                var receipts = await _printer.PrintTogetherAsync(
+                receipts = await _printer.PrintTogetherAsync(
                     jobs,
                     new JobStageReporter(async (stage, detail) =>
                     {
@@ -434,7 +435,9 @@ public sealed class ProfileRunner
             {
                 throw;
             }
-            catch (Exception ex)
+            // Once the page is printed, a ledger or acknowledgement failure is not a print failure:
+            // it goes to the caller, so the page is neither printed again nor failed.
+            catch (Exception ex) when (receipts is null)
             {
                 var transient = _printer.IsTransient(ex);
 
@@ -477,9 +480,10 @@ public sealed class ProfileRunner
 
         while (true)
         {
+            PrintReceipt? receipt = null;
             try
             {
-                var receipt = await _printer.PrintAsync(
+                receipt = await _printer.PrintAsync(
                     job,
                     new JobStageReporter((stage, detail) => RecordDiagnosticStepAsync(batch, row, stage, detail)),
                     cancellationToken).ConfigureAwait(false);
@@ -494,7 +498,8 @@ public sealed class ProfileRunner
             {
                 throw;
             }
-            catch (Exception ex)
+            // As for a page: a failure after the print goes to the caller.
+            catch (Exception ex) when (receipt is null)
             {
                 var transient = _printer.IsTransient(ex);
 

@@ -2768,9 +2768,14 @@ public sealed partial class MainViewModel : ObservableObject
             }
             if (result == PromptResult.Save)
             {
-                // Saving works on the active tab, so activate this one first.
+                // Saving works on the active tab, so activate this one first, and the write is
+                // waited for before the next tab is activated. A save that did not happen (Save As
+                // cancelled, or the write failed) stops the close like a Cancel.
                 ActiveTab = tab;
-                SaveCommand.Execute(null);
+                var saved = new System.Windows.Threading.DispatcherFrame();
+                SaveCommand.ExecuteAsync(null).ContinueWith(_ => saved.Continue = false, TaskScheduler.FromCurrentSynchronizationContext());
+                System.Windows.Threading.Dispatcher.PushFrame(saved);
+                if (IsModified) return false;
             }
         }
         return true;

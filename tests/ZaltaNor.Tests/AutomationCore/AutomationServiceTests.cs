@@ -73,4 +73,37 @@ public class AutomationServiceTests
         Assert.Equal(RowState.Printed, (await ledger.GetRowAsync("p", "b2", "2"))!.State);
         Assert.False(await ledger.TryClaimAsync("p", "b", row));
     }
+
+    /// <summary>The source refuses the acknowledgement of row 2 after it printed, alone or on a page with row 1.</summary>
+    [Theory]
+    [InlineData(1)]
+    [InlineData(2)]
+    public async Task A_failure_after_the_print_neither_prints_again_nor_fails_the_printed_rows(int perSheet)
+    {
+        var root = TestEnvironment.NewTempFolder("runner");
+        using var ledger = new SqliteJobLedger(Path.Combine(root, "ledger.db"));
+        var printer = new RecordingPrinter { PerSheet = perSheet };
+        var profile = Profile(Folder(root));
+        var rows = new[] { "1", "2" }.Select(key => new TriggerRow(key, new Dictionary<string, string>
+            { ["Template"] = "A.lpx", ["Printer"] = "P1", ["Copies"] = "1" })).ToList();
+
+        await Assert.ThrowsAsync<IOException>(() =>
+            new ProfileRunner(profile, ledger, printer).RunBatchAsync(new TriggerBatch("b", rows, new RefusingAck("2"))));
+
+        Assert.Equal(2, printer.Jobs.Count);
+        foreach (var key in new[] { "1", "2" })
+        {
+            Assert.Equal(RowState.Printed, (await ledger.GetRowAsync(profile.Id, "b", key))!.State);
+        }
+    }
+
+    private sealed class RefusingAck(string rowKey) : ITriggerAck
+    {
+        public Task RowPrintedAsync(TriggerRow row, PrintReceipt receipt, CancellationToken cancellationToken) =>
+            row.RowKey == rowKey ? throw new IOException("source gone") : Task.CompletedTask;
+
+        public Task RowFailedAsync(TriggerRow row, JobError error, CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task BatchFinishedAsync(BatchOutcome outcome, CancellationToken cancellationToken) => Task.CompletedTask;
+    }
 }

@@ -28,6 +28,23 @@ internal sealed class RecordingPrinter : IJobPrinter
     }
 
     public bool IsTransient(Exception exception) => false;
+
+    /// <summary>Labels per page; above one, rows that fit share a page.</summary>
+    public int PerSheet { get; set; } = 1;
+
+    public Task<int> LabelsPerSheetAsync(PrintJob job, CancellationToken cancellationToken) => Task.FromResult(PerSheet);
+
+    public async Task<IReadOnlyList<PrintReceipt>> PrintTogetherAsync(
+        IReadOnlyList<PrintJob> jobs, JobStageReporter reportStage, CancellationToken cancellationToken)
+    {
+        var receipts = new List<PrintReceipt>();
+        foreach (var job in jobs)
+        {
+            receipts.Add(await PrintAsync(job, cancellationToken));
+        }
+
+        return receipts;
+    }
 }
 
 internal static class AutomationTestKit
